@@ -133,7 +133,7 @@ namespace ScheduleLink.Core.Excel
         private static BorderWeight DiagonalWeight(XElement border, string flag)
         {
             // Without its flag the diagonal element is ignored, even when it carries a style.
-            if (!border.BoolAttr(flag, fallback: false)) return BorderWeight.None;
+            if (!border.BoolAttr(flag, whenMissing: false)) return BorderWeight.None;
             return Weight(border.Child("diagonal"));
         }
 

@@ -125,22 +125,22 @@ namespace ScheduleLink.Core.Layout
                 // A top border lies on boundary row, and a bottom border on boundary row + 1.
                 // Example: a bottom border on row 5 marks boundary 6, so the enclosed rows end at
                 // 5.
-                if (borders.Top != BorderLineStyle.None)
+                if (borders.Top != BorderWeight.None)
                 {
                     lines.AddHorizontal(reference.Row, reference.Column);
                 }
 
-                if (borders.Bottom != BorderLineStyle.None)
+                if (borders.Bottom != BorderWeight.None)
                 {
                     lines.AddHorizontal(reference.Row + 1, reference.Column);
                 }
 
-                if (borders.Left != BorderLineStyle.None)
+                if (borders.Left != BorderWeight.None)
                 {
                     lines.AddVertical(reference.Column, reference.Row);
                 }
 
-                if (borders.Right != BorderLineStyle.None)
+                if (borders.Right != BorderWeight.None)
                 {
                     lines.AddVertical(reference.Column + 1, reference.Row);
                 }

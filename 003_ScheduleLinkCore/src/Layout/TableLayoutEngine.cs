@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ScheduleLink.Core.Excel;
-using ScheduleLink.Core.Rendering;
 
 namespace ScheduleLink.Core.Layout
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ScheduleLink.Core.Excel;
-using ScheduleLink.Core.Objects;
-using ScheduleLink.Core.Schedule;
 
 namespace ScheduleLink.Core.Layout
 {

@@ -178,7 +178,7 @@ namespace ScheduleLink.Core.Word
             }
             else if (p.Typed != null)
             {
-                kind = p.Typed.Kind == MarkerKind.Number ? WordListKind.Number : WordListKind.Symbol;
+                kind = p.Typed.Kind == MarkerKind.Digits ? WordListKind.Numbered : WordListKind.Lettered;
                 marker = p.Typed.Text;
                 // Lines above the first note pass -1, which is clamped to level 0.
                 level = Math.Max(0, typedLevel);

@@ -112,7 +112,7 @@ namespace ScheduleLink.Core.WriteBack
                     // A number cell may only receive a bare marker with no surrounding text, and
                     // its label is written back as an integer.
                     var marker = NoteMarkers.ParseOnly(write.Text);
-                    if (marker is null || marker.Kind != MarkerKind.None)
+                    if (marker is null || marker.Kind != MarkerKind.Digits)
                         throw new WriteBackRefusedException(WriteBackRefusal.WouldChangeCellType,
                             string.Format("{0} holds a number; Schedule Link will not change it to \"{1}\".", write.Cell, write.Text));
                     payload.Number(cellElement, int.Parse(marker.Label, CultureInfo.InvariantCulture));
@@ -121,7 +121,7 @@ namespace ScheduleLink.Core.WriteBack
                 {
                     // Booleans, errors and other non-text kinds are refused rather than
                     // overwritten with text.
-                    if (existing is not null && existing.Kind != CellValueKind.Text && existing.Kind != CellValueKind.Blank && !grown)
+                    if (existing is not null && existing.Kind != CellValueKind.Text && existing.Kind != CellValueKind.Empty && !grown)
                         throw new WriteBackRefusedException(WriteBackRefusal.WouldChangeCellType,
                             string.Format("{0} does not hold text; Schedule Link will not change its type.", write.Cell));
                     payload.Text(cellElement, write.Text);
