@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ScheduleLink.Core.Export;
 
 namespace ScheduleLink.Ui.Drawing;
 

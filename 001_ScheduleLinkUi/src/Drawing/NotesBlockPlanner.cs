@@ -1,3 +1,4 @@
+using ScheduleLink.Core.Excel;
 using ScheduleLink.Core.Layout;
 
 namespace ScheduleLink.Ui.Drawing;

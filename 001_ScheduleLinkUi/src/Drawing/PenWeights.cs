@@ -18,11 +18,11 @@ public static class PenWeights
         // The pen is clamped first: a stored value outside 1..5 must not run a pen
         // past the ceiling the controls offer, or past zero (a zero-width pen).
         var baseline = Math.Max(1, Math.Min(5, baseWeight));
-        // ThickThin counts as Thick; Thin, Hair and any other weight add no step.
+        // Double counts as Thick; Thin, Hair and any other weight add no step.
         var step = border switch
         {
             BorderWeight.Medium => 1,
-            BorderWeight.Thick or BorderWeight.ThickThin => 2,
+            BorderWeight.Thick or BorderWeight.Double => 2,
             _ => 0,
         };
         // The sum is clamped again: base 4 with a Thick border draws at 5, not 6.

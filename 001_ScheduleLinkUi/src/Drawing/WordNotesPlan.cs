@@ -136,7 +136,7 @@ public sealed class WordNotesPlan
             case WordListKind.Bulleted:
                 style = NoteListStyle.Bullet;
                 break;
-            case WordListKind.NamedOutline:
+            case WordListKind.Lettered:
                 // Outline markers containing any upper-case letter draw as upper letters, all
                 // others as lower letters.
                 style = line.Marker != null && line.Marker.Any(char.IsUpper)

@@ -226,7 +226,7 @@ public static class CellEdits
             problem = new EditProblem(
                 "This value comes from a formula",
                 $"{anchor} on '{sheet.Name}' holds the formula ={existing.Formula}. Formulas are only changed in Excel; change the cells it uses instead. {EditMessages.NothingWritten}",
-                WriteBackRefusal.Formula);
+                WriteBackRefusal.FormulaCell);
             return null;
         }
 
@@ -258,9 +258,9 @@ public static class CellEdits
         TableLayout layout = new TableLayoutEngine().Layout(sheet);
         (string heading, string rowLabel) = CellLabels.For(layout, anchor);
         CellValueKind kind = existing?.Kind ?? CellValueKind.Empty;
-        if (kind == CellValueKind.DateTime)
+        if (kind == CellValueKind.Date)
         {
-            // A DateTime kind is treated as Empty; a date or time format is still caught by isDate
+            // A Date kind is treated as Empty; a date or time format is still caught by isDate
             // below.
             kind = CellValueKind.Empty;
         }

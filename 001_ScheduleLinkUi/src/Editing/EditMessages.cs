@@ -115,17 +115,17 @@ public static class EditMessages
 
         switch (ex.Reason)
         {
-            case WriteBackRefusal.WorkbookNotFound:
+            case WriteBackRefusal.FileMissing:
                 return new EditProblem(file + " was not found",
                     why + " Use Manage Links > Relink if it was moved.", ex.Reason);
 
-            case WriteBackRefusal.WorkbookChanged:
+            case WriteBackRefusal.FileChanged:
                 return new EditProblem(file + " changed since it was drawn",
                     "Someone saved " + file + " after the schedule was last drawn, so writing now could "
                         + "overwrite their change. Reload the schedule first, then make the edit again. "
                         + NothingWritten, ex.Reason);
 
-            case WriteBackRefusal.WorkbookLocked:
+            case WriteBackRefusal.FileOpenInOffice:
                 // The only case with a plain sentence and a More help text: plain replaces the
                 // normal sentence in Show, and StillOpen is the text behind the Still says open?
                 // button.
@@ -136,18 +136,18 @@ public static class EditMessages
                     "Close " + file + " in " + program + ", then click {action}.",
                     StillOpen(file, program, ex.Message));
 
-            case WriteBackRefusal.WorkbookBusy:
+            case WriteBackRefusal.FileInUse:
                 return new EditProblem(file + " is in use by another program",
                     "Close the program that has it open (a sync client or a viewer, for example), then try again. "
                         + why, ex.Reason, true,
                     "close the program that has it open");
 
-            case WriteBackRefusal.WorkbookNotWritable:
+            case WriteBackRefusal.FileReadOnly:
                 return new EditProblem(file + " cannot be written",
                     why + " Check that it is not read-only and that you may change files in its folder.", ex.Reason, true,
                     "make it writable");
 
-            case WriteBackRefusal.UnsupportedFormat:
+            case WriteBackRefusal.UnsupportedFile:
                 return new EditProblem("Schedule Link cannot edit " + file, why, ex.Reason);
 
             case WriteBackRefusal.FormulaCell:
@@ -155,24 +155,24 @@ public static class EditMessages
                     "Formulas are only changed in " + program + ". Change the cells the formula uses instead. "
                         + why, ex.Reason);
 
-            case WriteBackRefusal.InFormulaRange:
+            case WriteBackRefusal.FormulaRange:
                 return new EditProblem("This value is filled by a formula",
                     "It belongs to an array formula, a spill range or a data table, so it is only changed in "
                         + program + ". " + why, ex.Reason);
 
-            case WriteBackRefusal.SheetIsProtected:
+            case WriteBackRefusal.ProtectedSheet:
                 return new EditProblem("This sheet is protected", why, ex.Reason);
 
-            case WriteBackRefusal.StructuredReferenceCell:
+            case WriteBackRefusal.TableHeaderCell:
                 return new EditProblem("This is an Excel Table header",
                     "Excel Table headers and totals are named by the table itself. Rename the column in Excel. "
                         + why, ex.Reason);
 
-            case WriteBackRefusal.InvalidNumber:
+            case WriteBackRefusal.NonFiniteNumber:
                 return new EditProblem("That is not a number Excel can store", why, ex.Reason, true,
                     "type another number");
 
-            case WriteBackRefusal.TypeChanging:
+            case WriteBackRefusal.WouldChangeCellType:
                 return new EditProblem("That would change what kind of value the cell holds", why, ex.Reason, true,
                     "type only the value, with no units or words");
 
@@ -180,29 +180,29 @@ public static class EditMessages
                 return new EditProblem("That value cannot be entered here", why, ex.Reason, true,
                     "change the value");
 
-            case WriteBackRefusal.MergedCellsUnsupported:
+            case WriteBackRefusal.MergedCell:
                 return new EditProblem("This cell is part of merged cells", why, ex.Reason);
 
-            case WriteBackRefusal.MissingCellAddresses:
+            case WriteBackRefusal.MissingCellReferences:
                 return new EditProblem("This sheet cannot be edited safely",
                     "The workbook was saved by a program that leaves out cell addresses. Open it in Excel "
                         + "and save it once, then try again. " + why, ex.Reason);
 
-            case WriteBackRefusal.NotNotes:
+            case WriteBackRefusal.NotesLayout:
                 return new EditProblem("These notes cannot be edited from the drawing", why, ex.Reason);
 
-            case WriteBackRefusal.NoRoomForRows:
+            case WriteBackRefusal.RowsInUse:
                 return new EditProblem("There is no room for the new notes", why, ex.Reason);
 
-            case WriteBackRefusal.UnsupportedContent:
+            case WriteBackRefusal.ProtectedContent:
                 return new EditProblem(program + " content would be lost", why, ex.Reason);
 
-            case WriteBackRefusal.VerificationFailed:
+            case WriteBackRefusal.ValidationFailed:
                 // Appending "is unchanged" after NothingWritten restates that the safety check ran
                 // before the file was touched.
                 return new EditProblem("The edit failed a safety check", why + " " + file + " is unchanged.", ex.Reason);
 
-            case WriteBackRefusal.PasswordProtected:
+            case WriteBackRefusal.PasswordToModify:
                 // Not retryable, with no fix; the path and the "Open in" label give the dialog a
                 // button that opens the file in its own program.
                 return new EditProblem(file + " is protected by its owner",
@@ -226,12 +226,12 @@ public static class EditMessages
     /// <summary>The source exists but the file has been altered since the schedule was drawn.</summary>
     public static EditProblem ChangedSinceDrawn(string linkName, string path, string program)
     {
-        // Shares the WorkbookChanged reason with the refusal from the write itself, so callers
+        // Shares the FileChanged reason with the refusal from the write itself, so callers
         // treat both alike.
         return new EditProblem(Path.GetFileName(path) + " changed since " + linkName + " was drawn",
             "Reload " + linkName + " first so you edit what is really in " + program + ", then make the "
                 + "edit again. " + NothingWritten,
-            WriteBackRefusal.WorkbookChanged);
+            WriteBackRefusal.FileChanged);
     }
 
     /// <summary>The link's source is missing or unreadable.</summary>
@@ -240,19 +240,19 @@ public static class EditMessages
         return new EditProblem(Path.GetFileName(path) + " was not found",
             "The file linked to " + linkName + " is not at " + path + ". Use Manage Links > Relink. "
                 + NothingWritten,
-            WriteBackRefusal.WorkbookNotFound);
+            WriteBackRefusal.FileMissing);
     }
 
     /// <summary>The path sits outside the link's own folder.</summary>
     public static EditProblem OtherProject(string linkName, string path)
     {
-        // Reported as WorkbookNotFound, because from this project's side the file is missing even
+        // Reported as FileMissing, because from this project's side the file is missing even
         // though a copy exists elsewhere.
         return new EditProblem(Path.GetFileName(path) + " is not in this project's folder",
             "It exists only at its original location (" + path + "), which may belong to another project. "
                 + "Schedule Link never writes to it. "
                 + "Copy the file into this project's folder or use Manage Links > Relink. " + NothingWritten,
-            WriteBackRefusal.WorkbookNotFound);
+            WriteBackRefusal.FileMissing);
     }
 
     /// <summary>The source could not be read at all.</summary>

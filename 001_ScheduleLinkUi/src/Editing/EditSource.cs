@@ -62,11 +62,11 @@ public static class EditSource
         // Any other status falls through to reading the file; only these two stop here.
         switch (resolution.Status)
         {
-            case LinkStatus.OtherProject:
+            case LinkStatus.FoundOnlyAtOriginalPath:
                 return EditSourceCheck.Fail(record, resolution.Path,
                     EditMessages.OtherProject(record.Name, resolution.Path));
 
-            case LinkStatus.Missing:
+            case LinkStatus.NotFound:
                 return EditSourceCheck.Fail(record, resolution.Path,
                     EditMessages.NotFound(record.Name, resolution.Path));
         }

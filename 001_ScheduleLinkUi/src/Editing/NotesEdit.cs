@@ -85,7 +85,7 @@ public static class NotesEdits
                 problem = new EditProblem("These are not notes",
                     sourceCell + " on '" + sheet.Name + "' is not part of a notes block under or beside the "
                         + "schedule. Use Edit Cell to change it. " + EditMessages.NothingWritten,
-                    WriteBackRefusal.NotNotes);
+                    WriteBackRefusal.NotesLayout);
                 return null;
             }
 
@@ -99,7 +99,7 @@ public static class NotesEdits
                     "'" + sheet.Name + "' has more than one block of notes and this one has no heading (such as "
                         + "NOTES:), so Schedule Link cannot be sure which rows to change. Add a heading above "
                         + "them in Excel, or edit them in Excel. " + EditMessages.NothingWritten,
-                    WriteBackRefusal.NotNotes);
+                    WriteBackRefusal.NotesLayout);
                 return null;
             }
 
@@ -152,7 +152,7 @@ public static class NotesEdits
             {
                 problem = new EditProblem("The document has no notes to edit",
                     record.Name + " has no numbered notes. " + EditMessages.NothingWritten,
-                    WriteBackRefusal.NotNotes);
+                    WriteBackRefusal.NotesLayout);
                 return null;
             }
 

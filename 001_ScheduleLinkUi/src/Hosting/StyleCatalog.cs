@@ -63,6 +63,9 @@ namespace ScheduleLink.Ui.Hosting
             ? "Check new schedules on the current layout before they are placed"
             : "Check new schedules on the active sheet before they are placed";
 
+        /// <summary>Whether the link window offers lines per role; both hosts do, as the settings page does.</summary>
+        public bool OffersRoleLines => true;
+
         /// <summary>AutoCAD's lineweights for the weight codes 1 to 5: millimetres x 100.</summary>
         public static readonly int[] AutoCadHundredthsMm = { 18, 25, 35, 50, 70 };
 

@@ -37,7 +37,7 @@ namespace ScheduleLink.Ui.Links
             // 'split across sheets' links being offered as one another's.
             var groups = new HashSet<string>(StringComparer.Ordinal);
             // Only Excel links take part in split groups; for any other kind the group is ignored.
-            if (relinked.Kind == LinkOptions.KindExcel && relinked.Options.SplitGroup.Length > 0)
+            if (relinked.Kind == LinkKind.ExcelSchedule && relinked.Options.SplitGroup.Length > 0)
                 groups.Add(relinked.Options.SplitGroup);
             var others = new List<LinkRecord>();
             // Results keep the order of 'all'.
@@ -51,7 +51,7 @@ namespace ScheduleLink.Ui.Links
                 // The full paths are compared case-insensitively, so "C:\A.xlsx" and "c:\a.XLSX"
                 // count as the same workbook.
                 if (!string.Equals(link.Link.FullPath, path, StringComparison.OrdinalIgnoreCase)) continue;
-                if (link.Kind == LinkOptions.KindExcel && link.Options.SplitGroup.Length > 0)
+                if (link.Kind == LinkKind.ExcelSchedule && link.Options.SplitGroup.Length > 0)
                 {
                     // A group contributes ONE member, the first one met.
                     if (!groups.Add(link.Options.SplitGroup)) continue;

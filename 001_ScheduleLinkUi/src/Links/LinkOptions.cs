@@ -359,7 +359,7 @@ public sealed class LinkOptions
                     options.SheetName = value.Length == 0 ? null : value;
                     break;
                 case "mode":
-                    options.RangeMode = value == "range" ? DrawRangeMode.Range : DrawRangeMode.Default;
+                    options.RangeMode = value == "range" ? DrawRangeMode.Range : DrawRangeMode.PrintAreaOrUsedRange;
                     break;
                 case "range":
                     options.Range = value.Length == 0 ? null : value;
@@ -452,13 +452,13 @@ public sealed class LinkOptions
             if (key.StartsWith(rolePrefix, StringComparison.Ordinal))
             {
                 // FirstOrDefault yields the enum default when no role name matches. The guard
-                // below keeps every key other than "rl.grid" from being stored under TablePart.
+                // below keeps every key other than "rl.grid" from being stored under Grid.
                 LineRole role = LineRoleNames.All.FirstOrDefault(
                     r => LineRoleNames.Key(r) == key[rolePrefix.Length..]);
                 // A value LineSpec cannot parse yields null and is dropped, so the role falls back
                 // to the base line.
                 LineSpec? spec = LineSpec.Parse(value, null);
-                if (spec is not null && (role != LineRole.TablePart || key == "rl.grid"))
+                if (spec is not null && (role != LineRole.Grid || key == "rl.grid"))
                 {
                     options._roleLines[role] = spec;
                 }

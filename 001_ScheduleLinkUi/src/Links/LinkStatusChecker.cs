@@ -45,11 +45,11 @@ public sealed class LinkStatusChecker
             LinkResolution resolution = _resolver.Resolve(record.Link, hostDocumentPath);
             // Resolution answers come first, so a missing file or a mapped-path file never touches
             // the fingerprint.
-            if (resolution.Status == LinkStatus.Missing)
+            if (resolution.Status == LinkStatus.NotFound)
             {
                 return new LinkCheck(record, LinkState.NotFound, resolution.Path, null);
             }
-            if (resolution.Status == LinkStatus.ResolvedViaMap)
+            if (resolution.Status == LinkStatus.FoundOnlyAtOriginalPath)
             {
                 return new LinkCheck(record, LinkState.FoundOnlyAtOriginalPath,
                     resolution.Path, null);
@@ -62,7 +62,7 @@ public sealed class LinkStatusChecker
             }
             FileFingerprint? stored = record.Fingerprint;
             // A size and timestamp match only suggests "unchanged"; it is still reported as
-            // NeedsCheck, because only hashing proves it.
+            // Checking, because only hashing proves it.
             bool maybeUnchanged = stored is not null
                 && stored.Length == info.Length
                 && stored.LastWriteUtc == info.LastWriteTimeUtc;
@@ -75,7 +75,7 @@ public sealed class LinkStatusChecker
             }
             // Stale split parts always need a check, whatever their metadata says.
             LinkState state = maybeUnchanged || IsStalePart(record)
-                ? LinkState.NeedsCheck : LinkState.Changed;
+                ? LinkState.Checking : LinkState.Changed;
             return new LinkCheck(record, state, resolution.Path, null);
         }
         catch (Exception ex) when (IsFileProblem(ex))
@@ -96,18 +96,18 @@ public sealed class LinkStatusChecker
         try
         {
             LinkResolution resolution = _resolver.Resolve(record.Link, hostDocumentPath);
-            if (resolution.Status == LinkStatus.Missing)
+            if (resolution.Status == LinkStatus.NotFound)
             {
                 return new LinkCheck(record, LinkState.NotFound, resolution.Path, null);
             }
-            if (resolution.Status == LinkStatus.ResolvedViaMap)
+            if (resolution.Status == LinkStatus.FoundOnlyAtOriginalPath)
             {
                 return new LinkCheck(record, LinkState.FoundOnlyAtOriginalPath, resolution.Path, null);
             }
             if (IsStalePart(record))
             {
                 return new LinkCheck(record, File.Exists(resolution.Path)
-                    ? LinkState.NeedsCheck : LinkState.NotFound, resolution.Path, null);
+                    ? LinkState.Checking : LinkState.NotFound, resolution.Path, null);
             }
             // With no stored fingerprint there is nothing to compare, so the link is treated as
             // changed.

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using Core = ScheduleLink.Core.Links;
+using CoreLinks = ScheduleLink.Core.Links;
 
 namespace ScheduleLink.Ui.Links;
 
@@ -15,7 +15,7 @@ namespace ScheduleLink.Ui.Links;
 /// </remarks>
 public sealed class SourceSnapshot
 {
-    private SourceSnapshot(string path, byte[] bytes, Core.FileFingerprint fingerprint)
+    private SourceSnapshot(string path, byte[] bytes, CoreLinks.FileFingerprint fingerprint)
     {
         Path = path;
         Bytes = bytes;
@@ -29,7 +29,7 @@ public sealed class SourceSnapshot
     public byte[] Bytes { get; }
 
     /// <summary>The size, modified time and SHA-256 of <see cref="Bytes"/>.</summary>
-    public Core.FileFingerprint Fingerprint { get; }
+    public CoreLinks.FileFingerprint Fingerprint { get; }
 
     /// <summary>
     /// A stream over these bytes, for the workbook readers.
@@ -92,7 +92,7 @@ public sealed class SourceSnapshot
                 return new SourceSnapshot(
                     path,
                     bytes,
-                    new Core.FileFingerprint(bytes.Length, stamped.LastWriteTimeUtc, HashOf(bytes)));
+                    new CoreLinks.FileFingerprint(bytes.Length, stamped.LastWriteTimeUtc, HashOf(bytes)));
             }
         }
     }

@@ -85,7 +85,7 @@ public static class SplitReconciler
                 continue;
             plans.Add(new PartPlan(
                 surplus.Key,
-                existing[surplus.Value].Hidden ? PartAction.MarkStale : PartAction.Delete,
+                existing[surplus.Value].Hidden ? PartAction.KeepStale : PartAction.MarkStale,
                 existingIndex: surplus.Value));
         }
         // Within one part number the plan for the first view comes before the Duplicate entries.

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using ScheduleLink.Ui.Diagnostics;
 using ScheduleLink.Ui.Drawing;
+using ScheduleLink.Ui.Hosting;
 using ScheduleLink.Ui.Links;
 
 namespace ScheduleLink.Ui.Settings;
@@ -89,6 +90,17 @@ public sealed class UserSettings
         get => Get("arrangeCorner") == "topRight";
         set => Set("arrangeCorner", value ? "topRight" : "topLeft");
     }
+
+    /// <summary>
+    /// Whether Arrange on Sheet opens on the area saved on the sheet; only "true" turns it on.
+    /// </summary>
+    public bool ArrangeFromSavedArea => Get("arrangeFromSavedArea") == "true";
+
+    /// <summary>
+    /// The area choice Arrange on Sheet opens on; a missing or unknown name reads as Saved.
+    /// </summary>
+    public ArrangeAreaMode ArrangeAreaMode =>
+        Enum.TryParse(Get("arrangeAreaMode"), out ArrangeAreaMode mode) ? mode : ArrangeAreaMode.Saved;
 
     public double WordNotesWidthInches
     {

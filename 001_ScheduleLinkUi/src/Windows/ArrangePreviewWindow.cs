@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using ScheduleLink.Core.Layout;
-using ScheduleLink.Ui.Harness;
 using ScheduleLink.Ui.Hosting;
 using ScheduleLink.Ui.Links;
 
@@ -37,6 +36,122 @@ public sealed class ArrangePreviewWindow : ScheduleLinkWindow
     public ArrangePreviewChoice Choice { get; private set; } = ArrangePreviewChoice.Cancel;
     /// <summary>The Excel workbooks dropped on it, after it has closed.</summary>
     public IReadOnlyList<string> DroppedFiles { get; private set; } = new List<string>();
+
+    public ArrangePreviewWindow(IntPtr owner, ArrangePreview preview, LayoutRect? outline, Func<int, string> pageName, bool linkMode)
+    {
+        _preview = preview ?? throw new ArgumentNullException(nameof(preview));
+        _pageName = pageName ?? throw new ArgumentNullException(nameof(pageName));
+        _linkMode = linkMode;
+        Title = linkMode ? "Schedule Link: Check the new schedules on the sheet" : "Schedule Link: Check the arrangement";
+        SizeToContent = SizeToContent.Manual;
+        Width = Math.Min(1120, SystemParameters.WorkArea.Width - 40);
+        Height = WindowLayout.DefaultHeight(SystemParameters.WorkArea.Height, 560, 820);
+        NativeWindows.SetOwner(this, owner);
+        NativeWindows.CentreOnOwner(this, owner);
+
+        Steps = new StepList(ArrangeWindow.StepNames);
+        // Choosing the tables and the area is behind; this window is the check.
+        Steps.SetCurrent(2);
+
+        // The tables, in the order they are packed; rows are dragged to reorder them.
+        _list = new ListBox
+        {
+            AllowDrop = true,
+            Background = Brushes.Transparent,
+            BorderBrush = Theme.Divider,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch
+        };
+        ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
+        _list.DragOver += (s, e) =>
+        {
+            e.Effects = RowId(e.Data) is not null ? DragDropEffects.Move : DragDropEffects.None;
+            e.Handled = true;
+        };
+        _list.Drop += OnListDrop;
+
+        _gap = Field(Inches.Format(preview.Gap));
+        _border = Field(Inches.Format(preview.BorderOffset));
+        _gapProblem = new TextBlock { Foreground = Theme.Bad, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        _borderProblem = new TextBlock { Foreground = Theme.Bad, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        _topLeft = RadioChoice("topLeft", "Top-left", 0, "");
+        _topRight = RadioChoice("topRight", "Top-right", 1, "");
+        _topLeft.IsChecked = preview.Corner == PackCorner.TopLeft;
+        _topRight.IsChecked = preview.Corner == PackCorner.TopRight;
+        _gap.TextChanged += OnGapTextChanged;
+        _border.TextChanged += OnBorderTextChanged;
+        _topLeft.Checked += OnTopLeftChecked;
+        _topRight.Checked += OnTopRightChecked;
+
+        var numbers = new Grid { Margin = new Thickness(0, S.Gap, 0, 0) };
+        numbers.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
+        numbers.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
+        numbers.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        AddNumber(numbers, 0, "Between tables", "Use at least half an inch for bid documents.", _gap, _gapProblem);
+        AddNumber(numbers, 1, "From the border", "Use 1/4\" against an unmarked edge, or your catalogue's clear zone.", _border, _borderProblem);
+        var reset = Theme.SmallButton("Put back where they were packed");
+        reset.ToolTip = "Undo every move made by hand in this window.";
+        reset.Click += OnResetClick;
+        var options = new StackPanel();
+        options.Children.Add(numbers);
+        options.Children.Add(FieldLabel("Start from the corner", ""));
+        options.Children.Add(Vertical(_topLeft, _topRight));
+        options.Children.Add(reset);
+        DockPanel.SetDock(options, Dock.Bottom);
+        var side = new DockPanel();
+        side.Children.Add(options);
+        side.Children.Add(_list);
+
+        // The sheet, with a tab a sheet when the tables run onto more than one.
+        _tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, S.Small) };
+        DockPanel.SetDock(_tabs, Dock.Top);
+        _canvas = new SheetCanvas(this, outline);
+        var sheet = new DockPanel();
+        sheet.Children.Add(_tabs);
+        sheet.Children.Add(new Border { Background = Theme.PreviewSurround, BorderBrush = Theme.Divider, BorderThickness = new Thickness(1), Child = _canvas });
+
+        var columns = new Grid();
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(S.Gap) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        columns.Children.Add(side);
+        Grid.SetColumn(sheet, 2);
+        columns.Children.Add(sheet);
+
+        var page = new DockPanel();
+        DockPanel.SetDock(Steps, Dock.Top);
+        page.Children.Add(Steps);
+        page.Children.Add(columns);
+        BodyInner = page;
+
+        var back = Theme.Button("Back");
+        back.ToolTip = linkMode ? "Back to the workbooks, to add or change them." : "Back to the tables and the area.";
+        back.Click += OnBackClick;
+        ActionPanel.Children.Add(back);
+        ActionPanel.Children.Add(_ok = Primary(linkMode ? "Link" : "Arrange", OnArrangeClick));
+        ActionPanel.Children.Add(CancelButton(OnCancelClick));
+
+        AcceptExcelDrops(OnFilesDropped);
+        Refresh();
+    }
+
+    private void AddNumber(Grid grid, int row, string label, string tip, TextBox box, TextBlock problem)
+    {
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var name = FieldLabel(label, tip);
+        Grid.SetRow(name, row * 2);
+        grid.Children.Add(name);
+        Grid.SetRow(box, row * 2);
+        Grid.SetColumn(box, 1);
+        grid.Children.Add(box);
+        var unit = Secondary("inches");
+        Grid.SetRow(unit, row * 2);
+        Grid.SetColumn(unit, 2);
+        grid.Children.Add(unit);
+        Grid.SetRow(problem, row * 2 + 1);
+        Grid.SetColumnSpan(problem, 3);
+        grid.Children.Add(problem);
+    }
 
     private void AcceptExcelDrops(Action<IReadOnlyList<string>> dropped)
     {

@@ -36,9 +36,9 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
     private readonly Button _ok;
 
     /// <summary>
-    /// The Excel files dropped onto this window. Null when nothing was dropped.
+    /// The Excel files dropped onto this window. Empty when nothing was dropped.
     /// </summary>
-    public IReadOnlyList<string> DroppedFiles { get; private set; }
+    public IReadOnlyList<string> DroppedFiles { get; private set; } = Array.Empty<string>();
 
     /// <summary>
     /// Both handlers act only when the drag carries files, so other drags pass through untouched. A
@@ -157,9 +157,9 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
         // ArrangeFromSavedArea takes priority over the stored ArrangeAreaMode. If neither matches
         // a choice, the saved-area option is ticked, so exactly one area option is always checked.
         if (settings.ArrangeFromSavedArea) { _saved.IsChecked = true; }
-        else if (settings.ArrangeAreaMode == ArrangeAreaMode.PickPolyline) { _polyline.IsChecked = true; }
-        else if (settings.ArrangeAreaMode == ArrangeAreaMode.PickCorners) { _corners.IsChecked = true; }
-        else if (settings.ArrangeAreaMode == ArrangeAreaMode.DragArea) { _drag.IsChecked = true; }
+        else if (settings.ArrangeAreaMode == ArrangeAreaMode.Polyline) { _polyline.IsChecked = true; }
+        else if (settings.ArrangeAreaMode == ArrangeAreaMode.Corners) { _corners.IsChecked = true; }
+        else if (settings.ArrangeAreaMode == ArrangeAreaMode.Rectangle) { _drag.IsChecked = true; }
         else { _saved.IsChecked = true; }
         step2.Children.Add(options);
         _topLeft = this.RadioChoice("topLeft", "Top-left", 0, "");
@@ -192,7 +192,7 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
 
         _gap.TextChanged += (s, e) => Validate();
         // Any accepted drop of Excel files closes the window with a false result. The caller can
-        // tell it apart from Cancel by DroppedFiles not being null.
+        // tell it apart from Cancel by DroppedFiles not being empty.
         AcceptExcelDrops(files => DialogResult = false);
         _border.TextChanged += (s, e) => Validate();
 
@@ -207,6 +207,51 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
     }
 
     /// <summary>
+    /// The window as the hosts open it: over their window, the area choices named for the title
+    /// block, and, when it comes back after files were dropped on it, as it was left with the
+    /// newly linked tables ticked too.
+    /// </summary>
+    public ArrangeWindow(System.IntPtr owner, UserSettings settings, IReadOnlyList<ArrangeCandidate> candidates,
+        string titleBlock, bool hasSavedArea, bool offersPolyline, ArrangeRequest? again = null,
+        IReadOnlyList<string>? added = null)
+        : this(candidates, settings.ArrangeFromTopRight, settings.ArrangeGapInches, settings.ArrangeBorderInches, settings)
+    {
+        NativeWindows.SetOwner(this, owner);
+        NativeWindows.CentreOnOwner(this, owner);
+        _saved.Content = ArrangeTexts.SavedAreaChoice(titleBlock, hasSavedArea);
+        _drag.Content = ArrangeTexts.DragAreaChoice(titleBlock, hasSavedArea);
+        _corners.Content = ArrangeTexts.CornersAreaChoice(hasSavedArea);
+        _polyline.Visibility = offersPolyline ? Visibility.Visible : Visibility.Collapsed;
+        // Without a saved area there is none to use, so the area is dragged.
+        _saved.IsEnabled = hasSavedArea;
+        if (!hasSavedArea && _saved.IsChecked == true)
+        {
+            _drag.IsChecked = true;
+        }
+
+        if (again == null)
+        {
+            return;
+        }
+
+        var ticked = new HashSet<string>(again.Ids.Concat(added ?? Array.Empty<string>()), System.StringComparer.Ordinal);
+        foreach (Row row in _rows)
+        {
+            row.Selected = ticked.Contains(row.Candidate.Id);
+        }
+        ((again.Corner == PackCorner.TopRight) ? _topRight : _topLeft).IsChecked = true;
+        _gap.Text = again.GapInches.ToString("0.##");
+        _border.Text = again.BorderInches.ToString("0.##");
+        (again.AreaMode switch
+        {
+            ArrangeAreaMode.Saved when hasSavedArea => _saved,
+            ArrangeAreaMode.Corners => _corners,
+            ArrangeAreaMode.Polyline when offersPolyline => _polyline,
+            _ => _drag
+        }).IsChecked = true;
+    }
+
+    /// <summary>
     /// Builds a request from the current fields without confirming or saving. A gap or border that
     /// fails to parse, or is over 12 inches, falls back to the stored setting, so the result always
     /// has usable numbers. The area mode defaults to DragArea when no other option is checked.
@@ -216,9 +261,9 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
         double gap = Inches.TryParse(_gap.Text, out double g) && g <= 12 ? g : _settings.ArrangeGapInches;
         double border = Inches.TryParse(_border.Text, out double b) && b <= 12 ? b : _settings.ArrangeBorderInches;
         ArrangeAreaMode mode = _saved.IsChecked == true ? ArrangeAreaMode.Saved
-            : _corners.IsChecked == true ? ArrangeAreaMode.PickCorners
-            : _polyline.IsChecked == true ? ArrangeAreaMode.PickPolyline
-            : ArrangeAreaMode.DragArea;
+            : _corners.IsChecked == true ? ArrangeAreaMode.Corners
+            : _polyline.IsChecked == true ? ArrangeAreaMode.Polyline
+            : ArrangeAreaMode.Rectangle;
         return new ArrangeRequest(
             _rows.Where(r => r.Selected).Select(r => r.Candidate.Id).ToList(),
             _topRight.IsChecked == true ? PackCorner.TopRight : PackCorner.TopLeft,
@@ -267,9 +312,9 @@ public sealed class ArrangeWindow : ScheduleLinkWindow
         Steps?.SetCurrent(2);
         Request = new ArrangeRequest(_rows.Where(r => r.Selected).Select(r => r.Candidate.Id).ToList(),
             corner, gap, _saved.IsChecked == true, border,
-            _corners.IsChecked == true ? ArrangeAreaMode.PickCorners
-                : _polyline.IsChecked == true ? ArrangeAreaMode.PickPolyline
-                : ArrangeAreaMode.DragArea);
+            _corners.IsChecked == true ? ArrangeAreaMode.Corners
+                : _polyline.IsChecked == true ? ArrangeAreaMode.Polyline
+                : ArrangeAreaMode.Rectangle);
         DialogResult = true;
     }
 

@@ -78,7 +78,7 @@ namespace ScheduleLink.Ui.Windows
             // Reuse the shared check when it is a FileLicenseCheck, so this window and the rest of
             // the add-in read the same state. Otherwise a private one is made. Refresh then
             // rereads the license before anything is shown.
-            _check = License.Current as FileLicenseCheck ?? new FileLicenseCheck();
+            _check = ScheduleLink.Ui.Licensing.License.Current as FileLicenseCheck ?? new FileLicenseCheck();
             _check.Refresh();
             _hostName = hostName;
 
@@ -415,7 +415,7 @@ namespace ScheduleLink.Ui.Windows
         /// details rows and activation text.
         /// </summary>
         private static bool IsTrialFile(LicenseStatus status)
-            => status.Mode == LicenseMode.Licensed && status.Data?.Edition == LicenseEdition.Evaluation && status.Data.Expires != null;
+            => status.Mode == LicenseMode.Licensed && status.Data?.Edition == LicenseEdition.Trial && status.Data.Expires != null;
 
         /// <summary>Who the license is for, by company name when there is one.</summary>
         private static string Who(LicenseData d)
@@ -523,7 +523,7 @@ namespace ScheduleLink.Ui.Windows
                 : Theme.Surface2;
             // A trial file has mode Licensed but licensed is false here, so its chip reads
             // "Trial".
-            _chip.Content = Theme.Chip(licensed ? "Licensed" : status.Mode == LicenseMode.None ? "Not licensed" : "Trial", headline);
+            _chip.Content = Theme.Chip(licensed ? "Licensed" : status.Mode == LicenseMode.NotLicensed ? "Not licensed" : "Trial", headline);
 
             // The place for entering a license key depends on this computer, so it is decided by the verdict rather
             // than left as it happened to be: with none, the box at the top says so; once licensed, it is down by
@@ -574,7 +574,7 @@ namespace ScheduleLink.Ui.Windows
             {
                 DateTime lease = data.LeaseUntil.Value;
                 if (status.Verdict?.Seat != null)
-                    Row("Online lease", status.Verdict.State == LicenseState.Expired
+                    Row("Online lease", status.Verdict.State == LicenseState.CheckInRequired
                         ? "Ended " + LicenseData.FriendlyDate(lease) + ". Check in to keep using this license."
                         : "Until " + LicenseData.FriendlyDate(lease) + ". Renewed by itself when this computer is online.");
             }
@@ -784,7 +784,7 @@ namespace ScheduleLink.Ui.Windows
             LicenseEdition.Founding => "Founding user (early access)",
             LicenseEdition.Firm => "Firm License",
             LicenseEdition.Site => "Site",
-            LicenseEdition.Evaluation => "Evaluation",
+            LicenseEdition.Trial => "Evaluation",
             LicenseEdition.Complimentary => "Complimentary",
             _ => "Single License"
         };
@@ -870,11 +870,11 @@ namespace ScheduleLink.Ui.Windows
                     _paste.Clear();
                     SetResult("License installed. Thank you!", Theme.Good);
                     break;
-                case LicenseState.Malformed:
+                case LicenseState.Invalid:
                     Log.Warn("License refused from " + what + ": " + verdict.Message);
                     SetResult("Not installed: " + verdict.Message, Theme.Bad);
                     break;
-                case LicenseState.SeatMismatch:
+                case LicenseState.OtherComputer:
                     Log.Warn("License for other computers refused from " + what + ": " + verdict.File!.Data!.LicenseId);
                     SetResult("Not installed: " + verdict.Message, Theme.Bad);
                     break;

@@ -8,6 +8,8 @@ using ScheduleLink.Core.Excel;
 using ScheduleLink.Ui.Diagnostics;
 using ScheduleLink.Ui.Hosting;
 using ScheduleLink.Ui.Links;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace ScheduleLink.Ui.Windows;
 
@@ -73,7 +75,7 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
         _settings = settings;
         _linkSchedules = linkSchedules;
         _reader = new WorkbookReader();
-        _builder = new Drawing.DrawingPlanBuilder(settings);
+        _builder = new Drawing.DrawingPlanBuilder();
 
         var grid = new GridView();
         grid.Columns.Add(new GridViewColumn { Header = "", CellTemplate = IncludeTemplate() });
@@ -114,7 +116,7 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
 
         _lineWeight = LineWeightChoice.CreateCombo(settings.LineWeight, onChanged: Refresh);
         _columnWidth = new TextBox { Width = 60, Text = settings.ColumnWidthPercent.ToString(), Margin = new Thickness(0, 0, 0, 8) };
-        _gap = new TextBox { Text = Inches.ToText(settings.StackGapInches) };
+        _gap = new TextBox { Text = Inches.Format(settings.StackGapInches) };
 
         // Meaningless while drawing on the sheet, which puts each schedule in its own place, so hidden then.
         _place = new CheckBox { Content = "Also place it on the sheet", Margin = new Thickness(0, 0, 0, 8) };
@@ -123,7 +125,7 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
         Controls.Children.Add(new TextBlock { Text = "Draw on", Style = (Style)FindResource("Section"), Margin = new Thickness(0, 4, 0, 4) });
         _drawView = new RadioButton
         {
-            Content = DrawOnChoice.DraftingLabel,
+            Content = DrawOnChoice.ViewText,
             GroupName = "DrawOn",
             IsEnabled = drawOnSheetEnabled,
             Margin = new Thickness(0, 0, 0, 4),
@@ -135,7 +137,7 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
         {
             _drawSheet = new RadioButton
             {
-                Content = DrawOnChoice.SheetLabel,
+                Content = DrawOnChoice.SheetText,
                 GroupName = "DrawOn",
                 Margin = new Thickness(0, 0, 0, 8),
             };
@@ -175,7 +177,7 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
         };
         _moreOptions = moreDetails;
 
-        _preview = new PreviewControl(settings) { MinHeight = 120, Margin = new Thickness(0, 4, 0, 0) };
+        _preview = new PreviewControl { MinHeight = 120, Margin = new Thickness(0, 4, 0, 0) };
         _previewCaption = new TextBlock
         {
             TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap,
@@ -205,6 +207,30 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
         Loaded += (_, _) => AddPaths(initialPaths);
 
         Closed += (_, _) => _closed = true;
+    }
+
+    /// <summary>
+    /// The window as the hosts open it: over their window, with the drawing target offered when
+    /// the host has that choice.
+    /// </summary>
+    public LinkMultipleWindow(IntPtr owner, Settings.UserSettings settings, bool canPlaceOnSheet,
+        DrawOnChoice? drawOn = null, IEnumerable<string>? files = null, bool linkSchedules = false,
+        bool? checkOnSheet = null)
+        : this(settings, files ?? [], [], string.Empty, linkSchedules, drawOn != null)
+    {
+        NativeWindows.SetOwner(this, owner);
+        NativeWindows.CentreOnOwner(this, owner);
+        _drawOn = drawOn;
+        _place.IsEnabled = canPlaceOnSheet;
+        // A choice carried over from the other window of the pass wins over the saved one.
+        _place.IsChecked = checkOnSheet ?? settings.PlaceOnSheet;
+        if (drawOn is not null)
+        {
+            // Without a sheet to draw on, only the drafting view can be picked.
+            _drawSheet!.IsEnabled = drawOn.SheetAvailable;
+            _drawSheet.IsChecked = drawOn.Initial == DrawTarget.Sheet;
+            _drawView.IsChecked = drawOn.Initial != DrawTarget.Sheet;
+        }
     }
 
     private void UpdateListButtons()
@@ -647,7 +673,8 @@ public sealed class LinkMultipleWindow: ScheduleLinkWindow
 
         var requests = _entries
             .Where(x => x.Snapshot is not null && x.Include)
-            .Select(x => new LinkRequest(x.Path, Options(x.Sheet!)))
+            .Select(x => new LinkRequest(x.Path, Options(x.Sheet!),
+                Target != DrawTarget.Sheet && _place.IsEnabled && _place.IsChecked == true, Target == DrawTarget.Sheet))
             .ToList();
         if (requests.Count == 0) return;
 

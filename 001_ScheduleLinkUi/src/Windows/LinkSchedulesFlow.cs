@@ -109,7 +109,7 @@ public static class LinkSchedulesFlow
             }
 
             var batch = new LinkMultipleWindow(owner, settings, onSheet, where, chosen,
-                revit: true, setting: setting);
+                linkSchedules: true, checkOnSheet: setting);
             bool ok = showModal(batch);
             if (batch.SwitchToOne.HasValue)
             {

@@ -16,6 +16,8 @@ using ScheduleLink.Ui.Drawing;
 using ScheduleLink.Ui.Hosting;
 using ScheduleLink.Ui.Links;
 using ScheduleLink.Ui.Settings;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace ScheduleLink.Ui.Windows;
 
@@ -126,7 +128,7 @@ public sealed class LinkWindow : ScheduleLinkWindow
         _builder = builder;
         _reader = reader;
         // Without a catalog the Revit default styles are offered.
-        _catalog = styles ?? StyleCatalog.RevitDefault();
+        _catalog = styles ?? StyleCatalog.Default;
         _drawOn = drawOn;
         _linkSchedules = linkSchedules;
 
@@ -157,7 +159,7 @@ public sealed class LinkWindow : ScheduleLinkWindow
         _lineWeight.SelectionChanged += (s, e) => Changed();
 
         _lineStyle = new ComboBox { Margin = new Thickness(0, 4, 0, 0) };
-        FillStyles(_lineStyle, _catalog.DefaultStyle);
+        FillStyles(_lineStyle, string.Empty);
         _lineStyle.SelectionChanged += (s, e) => Changed();
 
         _keepExcelWeights = new CheckBox
@@ -355,6 +357,49 @@ public sealed class LinkWindow : ScheduleLinkWindow
         }
 
         BodyInner = body;
+    }
+
+    /// <summary>
+    /// The window as the hosts open it: over their window, for a new link or a relink, starting
+    /// from a link's options when it has them.
+    /// </summary>
+    public LinkWindow(IntPtr owner, UserSettings settings, bool canPlaceOnSheet, string? path = null,
+        LinkOptions? options = null, bool relink = false, DrawOnChoice? drawOnSheet = null, string? name = null,
+        bool linkSchedules = false, bool? checkOnSheet = null)
+        : this(settings, new DrawingPlanBuilder(), new WorkbookReader(), path, Array.Empty<string>(),
+            name is null ? "Link an Excel schedule" : "Relink " + name, canPlaceOnSheet,
+            relink ? "Relink" : "Link", relink, false, StyleCatalog.Current, drawOnSheet, linkSchedules)
+    {
+        NativeWindows.SetOwner(this, owner);
+        NativeWindows.CentreOnOwner(this, owner);
+        // A choice carried over from the other window of the pass wins over the saved one.
+        if (checkOnSheet is { } check)
+        {
+            _place.IsChecked = check;
+        }
+
+        if (options == null)
+        {
+            return;
+        }
+
+        // The sheet and title rows are picked once the workbook has been read.
+        _pendingSheet = options.SheetName;
+        _pendingTitles = options.TitleRows;
+        if (options.RangeMode == DrawRangeMode.Range)
+        {
+            _customRange.IsChecked = true;
+            _range.Text = options.Range ?? string.Empty;
+        }
+        _columnWidth.Value = options.ColumnWidthPercent;
+        FillLineChoices(options);
+        // The per-kind boxes were built before these options came, so they are filled again.
+        foreach (var role in _roleBoxes.Keys.ToList())
+        {
+            FillRole(role, _roleBoxes[role].Style, _roleBoxes[role].Weight);
+        }
+        FillFonts(options.FontName);
+        FillSplit(options.Split);
     }
 
     private UIElement BuildSettings(bool canPlaceOnSheet, bool relink)
@@ -1114,7 +1159,7 @@ public sealed class LinkWindow : ScheduleLinkWindow
         {
             SheetName = _sheets.SelectedItem as string,
             // The default area, or the range picked.
-            RangeMode = _customRange.IsChecked == true ? DrawRangeMode.Range : DrawRangeMode.DefaultArea,
+            RangeMode = _customRange.IsChecked == true ? DrawRangeMode.Range : DrawRangeMode.PrintAreaOrUsedRange,
             Range = _customRange.IsChecked == true ? _range.Text.Trim() : null,
             TitleRows = (_titleRows.SelectedItem as TitleChoice)?.Rows,
             ColumnWidthPercent = (int)_columnWidth.Value,

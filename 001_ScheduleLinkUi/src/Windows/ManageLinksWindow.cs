@@ -76,6 +76,172 @@ public sealed class ManageLinksWindow : ScheduleLinkWindow
     }
 
     /// <summary>
+    /// Opens on every link the host holds; <paramref name="startWith"/>, when it names any, is
+    /// picked and shown on its own until Show all.
+    /// </summary>
+    public ManageLinksWindow(ILinkHost host, UserSettings settings, IEnumerable<string>? startWith = null)
+    {
+        this._host = host ?? throw new ArgumentNullException(nameof(host));
+        this._settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        this._checker = new LinkStatusChecker();
+        var only = startWith?.Where(id => !string.IsNullOrEmpty(id)).ToList();
+        this._only = only is { Count: > 0 } ? new HashSet<string>(only, StringComparer.Ordinal) : null;
+
+        this.Title = "Schedule Link: Manage Links";
+        this.SizeToContent = SizeToContent.Manual;
+        this.Width = Math.Min(ListLayout.ManageLinksOpeningWidth, SystemParameters.WorkArea.Width - 40);
+        this.Height = WindowLayout.DefaultHeight(SystemParameters.WorkArea.Height, 480, 640);
+        this.MinWidth = ListLayout.MinWindowWidth;
+        NativeWindows.SetOwner(this, host.OwnerWindow);
+        NativeWindows.CentreOnOwner(this, host.OwnerWindow);
+
+        // The views along the top, and the search box.
+        this._pillAll = Pill("All", true);
+        this._pillAttention = Pill("Needs attention", false);
+        this._pillUpToDate = Pill("Up to date", false);
+        this._filter = new TextBox { Width = 220, VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Find by name, file, sheet or status (Ctrl+F)" };
+        this._filter.TextChanged += this.OnFilterTextChanged;
+        this._filter.KeyDown += this.OnFilterKeyDown;
+        this._showAll = Theme.SmallButton("Show all links");
+        this._showAll.Margin = new Thickness(S.Gap, 0, 0, 0);
+        this._showAll.Visibility = this._only is null ? Visibility.Collapsed : Visibility.Visible;
+        this._showAll.Click += this.OnShowAllClick;
+        var views = new StackPanel { Orientation = Orientation.Horizontal };
+        views.Children.Add(this._pillAll);
+        views.Children.Add(this._pillAttention);
+        views.Children.Add(this._pillUpToDate);
+        views.Children.Add(this._showAll);
+        var find = Placeholder.Wrap(this._filter, "Find");
+        DockPanel.SetDock(find, Dock.Right);
+        var top = new DockPanel { Margin = new Thickness(0, 0, 0, S.Small) };
+        top.Children.Add(find);
+        top.Children.Add(views);
+        DockPanel.SetDock(top, Dock.Top);
+
+        // The list of links.
+        this._statusColumn = new GridViewColumn { Header = "Status", CellTemplate = StatusTemplate() };
+        this._nameColumn = new GridViewColumn { Header = "Schedule or notes", CellTemplate = TrimmedTemplate(nameof(Row.Name)) };
+        this._placedColumn = new GridViewColumn { Header = "Where", CellTemplate = TrimmedTemplate(nameof(Row.Placed)) };
+        this._sourceColumn = new GridViewColumn { Header = "Source", CellTemplate = TrimmedTemplate(nameof(Row.FileName)) };
+        var grid = new GridView();
+        grid.Columns.Add(this._statusColumn);
+        grid.Columns.Add(this._nameColumn);
+        grid.Columns.Add(this._placedColumn);
+        grid.Columns.Add(this._sourceColumn);
+        this._list = new ListView
+        {
+            View = grid,
+            ItemsSource = this._rows,
+            SelectionMode = SelectionMode.Extended,
+            Background = Theme.Surface,
+            Foreground = Theme.Text,
+            BorderBrush = Theme.Divider
+        };
+        this._list.AddHandler(GridViewColumnHeader.ClickEvent, new RoutedEventHandler(this.SortByHeader));
+        this._list.SizeChanged += this.OnListSizeChanged;
+        this._list.SelectionChanged += this.OnListSelectionChanged;
+        this._list.MouseDoubleClick += this.OnListDoubleClick;
+        this._list.KeyDown += this.OnListKeyDown;
+        this._rows.CollectionChanged += this.OnRowsChanged;
+        this._empty = new TextBlock
+        {
+            Text = "Nothing is linked here yet. Link Schedules and Link Word Notes add links to this list.",
+            Foreground = Theme.Muted,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(24),
+            IsHitTestVisible = false,
+            Visibility = Visibility.Collapsed
+        };
+        var listArea = new Grid();
+        listArea.Children.Add(this._list);
+        listArea.Children.Add(this._empty);
+
+        // Under the list: the count and the ways to pick.
+        this._selectedCount = new TextBlock { Foreground = Theme.Muted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, S.Gap, 0) };
+        var selectAll = Theme.SmallButton("Select all");
+        selectAll.Click += this.OnSelectAllClick;
+        var selectNone = Theme.SmallButton("Select none");
+        selectNone.Click += this.OnSelectNoneClick;
+        this._selectChanged = Theme.SmallButton("Select the changed ones");
+        this._selectChanged.Click += this.OnSelectChangedClick;
+        var refresh = Theme.SmallButton("Refresh");
+        refresh.ToolTip = "Read the links again and check their files (F5)";
+        refresh.Click += this.OnRefreshClick;
+        var picking = new WrapPanel { Margin = new Thickness(0, S.Small, 0, 0) };
+        picking.Children.Add(this._selectedCount);
+        foreach (var button in new[] { selectAll, selectNone, this._selectChanged, refresh })
+        {
+            button.Margin = new Thickness(0, 0, S.Small, 0);
+            picking.Children.Add(button);
+        }
+        DockPanel.SetDock(picking, Dock.Bottom);
+        var left = new DockPanel();
+        left.Children.Add(picking);
+        left.Children.Add(listArea);
+
+        // The card beside the list: what the picked link is, and what can be done with it.
+        this._details = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Theme.Text };
+        this._actions = new StackPanel { Margin = new Thickness(0, S.Gap, 0, 0) };
+        this._actions.Children.Add(GroupLabel("Update", first: true));
+        this._reload = this.Action("Reload", this.Reload, many: true);
+        this._actions.Children.Add(this._reload);
+        this._actions.Children.Add(GroupLabel("Source"));
+        this._actions.Children.Add(this.Action("Relink...", this.Relink, many: false));
+        this._actions.Children.Add(this.Action("Open the file", this.OpenInExcel, many: false));
+        this._actions.Children.Add(this.Action("Open its folder", this.OpenFolder, many: false));
+        this._actions.Children.Add(GroupLabel("In the " + (host.HostName.StartsWith("Revit", StringComparison.Ordinal) ? "model" : "drawing")));
+        this._actions.Children.Add(this.Action("Go to it", this.GoTo, many: false));
+        this._actions.Children.Add(this.Action("Unlink", this.Unlink, many: true));
+        var cardStack = new StackPanel();
+        cardStack.Children.Add(this._details);
+        cardStack.Children.Add(this._actions);
+        var card = new Border
+        {
+            Background = Theme.Surface,
+            BorderBrush = Theme.Divider,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(14),
+            Child = new ScrollViewer { Content = cardStack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
+        };
+
+        var columns = new Grid();
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 300 });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+        this._cardColumn = new ColumnDefinition { Width = new GridLength(ListLayout.ManageLinksSideCard), MinWidth = 200, MaxWidth = 420 };
+        columns.ColumnDefinitions.Add(this._cardColumn);
+        columns.Children.Add(left);
+        var splitter = new GridSplitter { Width = 10, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent, ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+        Grid.SetColumn(splitter, 1);
+        columns.Children.Add(splitter);
+        Grid.SetColumn(card, 2);
+        columns.Children.Add(card);
+
+        var page = new DockPanel();
+        page.Children.Add(top);
+        page.Children.Add(columns);
+        this.BodyInner = page;
+
+        var recheck = Theme.Button("Check files again");
+        recheck.Click += this.OnRecheckClick;
+        var close = Theme.Button("Close", isDefault: false);
+        close.Click += this.OnCloseClick;
+        this.ActionPanel.Children.Add(recheck);
+        this.ActionPanel.Children.Add(close);
+
+        this.KeyDown += this.OnRefreshKey;
+        this.KeyDown += this.OnFindKey;
+        this.Loaded += (_, _) => this.Refresh();
+    }
+
+    private RadioButton Pill(string text, bool chosen)
+    {
+        var pill = new RadioButton { Content = text, GroupName = "ManageLinksView", IsChecked = chosen, Margin = new Thickness(0, 0, S.Gap, 0), VerticalAlignment = VerticalAlignment.Center };
+        pill.Checked += this.OnPillChecked;
+        return pill;
+    }
+
+    /// <summary>
     /// The record the user asked to go to; null when the window was closed without that.
     /// </summary>
     public string? GoToLinkId { get; private set; }

@@ -179,15 +179,15 @@ internal sealed class OnlineActivationPanel : StackPanel
 
         switch (result.Kind)
         {
-            case OnlineResultKind.Succeeded:
+            case OnlineResultKind.Done:
                 // The key is cleared only on success, so after a failure the user can fix a typo
                 // without typing it all again.
                 _key.Clear();
                 ShowNameRow(false);
                 // A success whose verdict is not Licensed is shown as a warning, not as good.
-                Show(result.Message, result.Verdict?.State == LicenseState.Licensed ? Theme.Good : Theme.Warning);
+                Show(result.Message, result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);
                 break;
-            case OnlineResultKind.NameRequired:
+            case OnlineResultKind.NeedsUserName:
                 // The server asks for a name. The user types it and clicks Activate again, which
                 // resends the same key with the name.
                 ShowNameRow(true);
@@ -221,9 +221,9 @@ internal sealed class OnlineActivationPanel : StackPanel
         var result = await Run("Checking in with velvifen.com...", online => online.CheckInAsync(false));
         if (result is null)
             return;
-        if (result.Kind == OnlineResultKind.Succeeded)
+        if (result.Kind == OnlineResultKind.Done)
             Show(result.Message, Theme.Good);
-        else if (result.Kind == OnlineResultKind.Current)
+        else if (result.Kind == OnlineResultKind.NothingToDo)
             Show("This license does not need a check-in.", Theme.Muted);
         else
             ShowFailure(result);
@@ -246,7 +246,7 @@ internal sealed class OnlineActivationPanel : StackPanel
         var result = await Run("Releasing this computer...", online => online.DeactivateAsync());
         if (result is null)
             return;
-        if (result.Kind == OnlineResultKind.Succeeded)
+        if (result.Kind == OnlineResultKind.Done)
             Show(result.Message, Theme.Good);
         else
             ShowFailure(result);
@@ -270,8 +270,8 @@ internal sealed class OnlineActivationPanel : StackPanel
                                online => online.ConvertToOfflineAsync());
         if (result is null)
             return;
-        if (result.Kind == OnlineResultKind.Succeeded)
-            Show(result.Message, result.Verdict?.State == LicenseState.Licensed ? Theme.Good : Theme.Warning);
+        if (result.Kind == OnlineResultKind.Done)
+            Show(result.Message, result.Verdict?.State == LicenseState.Valid ? Theme.Good : Theme.Warning);
         else
             ShowFailure(result);
     }

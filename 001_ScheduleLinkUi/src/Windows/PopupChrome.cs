@@ -9,6 +9,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Color = System.Windows.Media.Color;
 using FontFamily = System.Windows.Media.FontFamily;
+using Path = System.Windows.Shapes.Path;
 
 namespace ScheduleLink.Ui.Windows;
 

@@ -45,7 +45,7 @@ public sealed class SettingsWindow : Window
         ResizeMode = ResizeMode.CanResizeWithGrip;
         NativeWindows.CentreOnOwner(this, owner);
         Width = 720;
-        Height = WindowLayout.OpeningHeight(SystemParameters.WorkArea.Height);
+        Height = WindowLayout.OpeningHeight(SystemParameters.WorkArea.Height, 480, WindowLayout.MaxOpeningHeight);
         MinWidth = 580;
         MinHeight = 480;
         NativeWindows.SetOwner(this, owner);
