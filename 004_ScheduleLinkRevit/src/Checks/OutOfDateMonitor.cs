@@ -152,8 +152,8 @@ public sealed class OutOfDateMonitor : IExternalEventHandler, IDisposable
                 // A full check may search further than the quick one used before printing, which
                 // is why it is only done here in the background.
                 var checks = records.Select(r => _checker.FullCheck(r, docPath)).ToList();
-                var changed = checks.Where(c => c.State == LinkState.OutOfDate).ToList();
-                var missing = checks.Count(c => c.State is LinkState.Unresolved or LinkState.Missing);
+                var changed = checks.Where(c => c.State == LinkState.Changed).ToList();
+                var missing = checks.Count(c => c.State is LinkState.FoundOnlyAtOriginalPath or LinkState.NotFound);
                 // Nothing to offer: leave quietly.
                 if (changed.Count == 0 && missing == 0) return;
                 // The handler may have been disposed while the scan ran on a worker thread;
@@ -233,7 +233,7 @@ public sealed class OutOfDateMonitor : IExternalEventHandler, IDisposable
             return;
         }
 
-        var verdict = License.Current.Check(LicenseCheckPoint.Reload, "Reload");
+        var verdict = License.Current.Check(LicenseCheckPoint.Command, "Reload");
         if (!verdict.Allowed)
         {
             var owner = app.MainWindowHandle;
@@ -311,7 +311,7 @@ public sealed class OutOfDateMonitor : IExternalEventHandler, IDisposable
         // Quick scan only: no drive crawling on what must answer synchronously.
         var docPath = HostPaths.For(doc);
         var stale = records.Select(r => _checker.QuickCheck(r, docPath))
-                           .Where(c => c.State != LinkState.Current).ToList();
+                           .Where(c => c.State != LinkState.UpToDate).ToList();
         if (stale.Count == 0) return true;
 
         // Keyed by the model and the prompt's content: a prompt should come back when
@@ -324,12 +324,12 @@ public sealed class OutOfDateMonitor : IExternalEventHandler, IDisposable
 
         var message = PopupTexts.PrintCheck(PopupTexts.PrintCheckBody(stale, "Manage Links"));
         // Closing the dialog is mapped to the same result as pressing Continue.
-        message.Button(TaskDialogResult.CommandLink1.ToString(), "Continue " + action, PopupRole.Accent)
+        message.Button(TaskDialogResult.CommandLink1.ToString(), "Continue " + action, PopupRole.Recommended)
              .Cancel(TaskDialogResult.CommandLink1.ToString());
         var popup = new ThemedTaskDialog(message);
 
         // Missing files cannot be reloaded into existence; only the changed ones are offered.
-        var changed = stale.Where(c => c.State == LinkState.OutOfDate).ToList();
+        var changed = stale.Where(c => c.State == LinkState.Changed).ToList();
         popup.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Continue, and do not ask again in this session",
                              PopupTexts.PrintWarningOffHint);
         if (changed.Count > 0)

@@ -92,7 +92,7 @@ public abstract class CommandBase : IExternalCommand
             // The licence is checked before the document, so a denied user is never told to open a
             // project first.
             LicenseResult licence = License.Current.Check(
-                LicenseCheckPoint.Action, Name);
+                LicenseCheckPoint.Command, Name);
             if (!licence.Allowed)
             {
                 // Owned by Revit's own window rather than free-floating, and only on a denial.

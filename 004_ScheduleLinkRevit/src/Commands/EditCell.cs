@@ -80,9 +80,9 @@ public sealed class ColumnWidthCommand : CommandBase
         // quietly.
         if (drawn is not CurveElement line || !Ids.IsVertical(line, out double fromX)) return Result.Cancelled;
         if (RevitEdits.TargetOf(context.Document, drawn) is not { } dragTarget) return Result.Cancelled;
-        // Only the new x is used, since a column border moves horizontally; any outcome but Saved
+        // Only the new x is used, since a column border moves horizontally; any outcome but Written
         // reports Cancelled.
-        return RevitEdits.ColumnWidth(context.App, context.Document, dragTarget, fromX, target.X) != EditEnd.Saved
+        return RevitEdits.ColumnWidth(context.App, context.Document, dragTarget, fromX, target.X) != EditEnd.Written
             ? Result.Cancelled
             : Result.Succeeded;
     }
@@ -155,7 +155,7 @@ internal static class EditPicks
             ThemedTaskDialog.Show(PopupTexts.NotLinked());
             return Result.Cancelled;
         }
-        return RevitEdits.Edit(context.App, doc, editTarget, null, null) != EditEnd.Saved
+        return RevitEdits.Edit(context.App, doc, editTarget, null, null) != EditEnd.Written
             ? Result.Cancelled
             : Result.Succeeded;
     }

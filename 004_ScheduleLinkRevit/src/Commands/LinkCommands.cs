@@ -49,7 +49,7 @@ public sealed class LinkCommand : CommandBase
         using (WaitCursor.Show())
             view = Transactions.OneUndo(document,
                 "Schedule Link: Link " + Path.GetFileNameWithoutExtension(request.Path),
-                tracked: true, () =>
+                alsoWhenWorkshared: true, () =>
                 {
                     var made = new LinkService(document).Link(request, result);
                     // Placement is tried only for a view that was actually made, inside the same
@@ -98,7 +98,7 @@ public sealed class LinkMultipleCommand : CommandBase
         var views = new List<ViewDrafting>();
         using (WaitCursor.Show())
             Transactions.OneUndo(context.Document, "Schedule Link: Link Multiple",
-                tracked: true, () =>
+                alsoWhenWorkshared: true, () =>
             {
                 var service = new LinkService(context.Document);
                 foreach (var item in request.Items)
@@ -126,7 +126,7 @@ internal static class SheetLinking
     {
         var document = context.Document;
         var pick = SheetPlacement.PickPlace(context.UiDocument, items.Count, result,
-            context.Owner, onSheet: true);
+            context.Owner, drawOnSheet: true);
         // Skipped means the user backed out of the pick, so no notice is shown; a pick with no
         // sheet or point still shows the problems gathered so far.
         if (pick.Skipped) return Result.Cancelled;
@@ -138,7 +138,7 @@ internal static class SheetLinking
         var sheet = pick.Sheet;
 
         using (WaitCursor.Show())
-            Transactions.OneUndo(document, undoName, tracked: true, () =>
+            Transactions.OneUndo(document, undoName, alsoWhenWorkshared: true, () =>
             {
                 var service = new LinkService(document);
                 // The running point starts at the picked point and moves down after each table

@@ -45,7 +45,7 @@ public sealed class LinkSchedulesCommand : CommandBase
         {
             var views = new List<ViewDrafting>();
             using (WaitCursor.Show())
-                Transactions.OneUndo(doc, "Schedule Link: Link Schedules", tracked: true, () =>
+                Transactions.OneUndo(doc, "Schedule Link: Link Schedules", alsoWhenWorkshared: true, () =>
                 {
                     var service = new LinkService(doc);
                     foreach (var one in request.Items)
@@ -65,7 +65,7 @@ public sealed class LinkSchedulesCommand : CommandBase
         }
 
         LinkCheckOutcome outcome;
-        // The group lets a check that ends in Recreate or Cancelled roll back every change made
+        // The group lets a check that ends in Back or Cancelled roll back every change made
         // during it, so the model returns to its state before the dialog.
         using (var group = new TransactionGroup(doc, "Schedule Link: Link Schedules"))
         {
@@ -82,13 +82,13 @@ public sealed class LinkSchedulesCommand : CommandBase
                 if (group.HasStarted() && !group.HasEnded()) group.RollBack();
                 throw;
             }
-            // Only a Done outcome keeps the changes, merged into one undo entry; any other outcome
+            // Only a Linked outcome keeps the changes, merged into one undo entry; any other outcome
             // discards them.
-            if (outcome == LinkCheckOutcome.Done) group.Assimilate();
+            if (outcome == LinkCheckOutcome.Linked) group.Assimilate();
             else if (group.HasStarted() && !group.HasEnded()) group.RollBack();
         }
 
-        if (outcome == LinkCheckOutcome.Recreate)
+        if (outcome == LinkCheckOutcome.Back)
             return Run(context, request.Paths, request);
         if (outcome == LinkCheckOutcome.Cancelled) return Result.Cancelled;
 

@@ -50,11 +50,11 @@ public static class Ribbon
     [
         new("Link", "SL_LinkSchedules", "Link\nSchedules", typeof(LinkSchedulesCommand), IconKind.Link,
             "Link one Excel schedule or several, check them on this sheet, then place them.", true),
-        new("Update", "SL_Reload", "Reload", typeof(ReloadCommand), IconKind.Update,
+        new("Update", "SL_Reload", "Reload", typeof(ReloadCommand), IconKind.Reload,
             "Redraw the selected linked schedules (or those on the active sheet or view) from Excel. Only what Schedule Link drew is replaced.", true),
-        new("Update", "SL_ReloadAll", "Reload\nAll", typeof(ReloadAllCommand), IconKind.UpdateAll,
+        new("Update", "SL_ReloadAll", "Reload\nAll", typeof(ReloadAllCommand), IconKind.ReloadAll,
             "Redraw every linked schedule in the model from Excel.", true),
-        new("Manage", "SL_ManageLinks", "Manage\nLinks", typeof(ManageLinksCommand), IconKind.Manage,
+        new("Manage", "SL_ManageLinks", "Manage\nLinks", typeof(ManageLinksCommand), IconKind.ManageLinks,
             "See which linked schedules are up to date, and reload, relink, open in Excel, go to or unlink them.", true),
         new("Link", "SL_LinkWordNotes", "Link Word\nNotes", typeof(LinkWordNotesCommand), IconKind.WordNotes,
             "Link Word general notes: one text note with native numbered and lettered lists, on the active sheet or in the active view.", true),
@@ -210,8 +210,8 @@ public sealed class SettingsCommand : IExternalCommand
             var document = commandData.Application.ActiveUIDocument?.Document;
             // With no document or in a family, no project line styles are offered.
             var catalog = document is null || document.IsFamilyDocument
-                ? new StyleCatalog(placementOnly: false, [])
-                : new StyleCatalog(placementOnly: false, LineStyles.OfferedNames(document), LineStyles.Names(document));
+                ? new StyleCatalog(isAutoCad: false, [])
+                : new StyleCatalog(isAutoCad: false, LineStyles.OfferedNames(document), LineStyles.Names(document));
             var window = new SettingsWindow(commandData.Application.MainWindowHandle, catalog);
             window.ShowDialog();
             // Cancelling the dialogue leaves the ribbon untouched.

@@ -103,10 +103,9 @@ public static class NoteTexts
     /// </summary>
     public static ListType ListTypeOf(NoteListStyle style) => style switch
     {
-        NoteListStyle.Numbered => ListType.ArabicNumbers,
-        NoteListStyle.LowerLetter => ListType.LowerCaseLetters,
-        NoteListStyle.UpperLetter => ListType.UpperCaseLetters,
-        NoteListStyle.RomanNumeral => ListType.RomanNumerals,
+        NoteListStyle.Numbers => ListType.ArabicNumbers,
+        NoteListStyle.LowerLetters => ListType.LowerCaseLetters,
+        NoteListStyle.UpperLetters => ListType.UpperCaseLetters,
         _ => ListType.Bullet,
     };
 

@@ -270,7 +270,7 @@ public sealed class DirectEditMonitor : IExternalEventHandler, IDisposable
             var cell = entity.Get<string>("Cell") ?? string.Empty;
             if (el is TextNote note)
             {
-                items.Add(new(Ids.Of(note.Id), TrackedKind.DrawnText, link.LinkId, cell,
+                items.Add(new(Ids.Of(note.Id), TrackedKind.Cell, link.LinkId, cell,
                     note.Text, note.Coord.X, note.Coord.Y)
                 {
                     Formatted = Formatted(note),
@@ -464,7 +464,7 @@ public sealed class DirectEditMonitor : IExternalEventHandler, IDisposable
             : matched[0].Target.Notes is not null ? "Edit Notes" : "Edit Cell";
 
         var verdict = Ui.Licensing.License.Current.Check(
-            Ui.Licensing.LicenseCheckPoint.DirectEdit, noun);
+            Ui.Licensing.LicenseCheckPoint.Command, noun);
         if (!verdict.Allowed)
         {
             ThemedTaskDialog.Show(Ui.Hosting.PopupTexts.EditNotLicensed(verdict.Message));
@@ -504,8 +504,8 @@ public sealed class DirectEditMonitor : IExternalEventHandler, IDisposable
             ? RevitEdits.ColumnWidth(app, doc, target, change.OldX, change.NewX!.Value)
             : RevitEdits.Edit(app, doc, target, DirectTyped(change), change);
 
-        // Any outcome other than EditEnd.None puts the drawn table or notes back.
-        if (outcome != EditEnd.None) RevitEdits.Restore(doc, target, change);
+        // Any outcome other than EditEnd.Written puts the drawn table or notes back.
+        if (outcome != EditEnd.Written) RevitEdits.Restore(doc, target, change);
     }
 
     /// <summary>

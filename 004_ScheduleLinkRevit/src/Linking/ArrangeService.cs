@@ -40,7 +40,7 @@ public sealed partial class ArrangeService
     private bool _quick;
     // A link check arranges only the tables just read in and reports how that went.
     private bool _linkCheck;
-    private LinkCheckOutcome _linkOutcome = LinkCheckOutcome.NothingToPlace;
+    private LinkCheckOutcome _linkOutcome = LinkCheckOutcome.Cancelled;
     // The ids a run is limited to, and the first window's choices to show again
     // after files were dropped on it.
     private HashSet<string>? _onlyIds;
@@ -78,7 +78,8 @@ public sealed partial class ArrangeService
     {
         if (requests == null) throw new ArgumentNullException(nameof(requests));
         var ids = LinkRequests(requests, result, out var names);
-        if (ids.Count == 0) return LinkCheckOutcome.NoLinkedTables;
+        // Nothing was linked, so there is nothing to roll back; the command reports the problems.
+        if (ids.Count == 0) return LinkCheckOutcome.Linked;
 
         // Only what was just read in is arranged; nothing already on the sheet
         // moves, so a busy sheet can still be checked for these tables.
@@ -91,10 +92,9 @@ public sealed partial class ArrangeService
         // arrangement's placement count; problems and notes still carry over.
         if (arranged is not null) { arranged.Succeeded = 0; result.Merge(arranged); }
 
-        // A null result from Run means the run ended before drawing anything, so no tables were
-        // arranged and the check reports no linked tables; only a completed run reports the
-        // outcome it recorded.
-        return arranged is not null ? LinkCheckOutcome.NoLinkedTables : _linkOutcome;
+        // A completed run keeps what was linked and placed; a null result from Run means the run
+        // ended before drawing anything, and the check reports the outcome it recorded.
+        return arranged is not null ? LinkCheckOutcome.Linked : _linkOutcome;
     }
 
     private HostResult? Run(ArrangeResume? resume)
@@ -144,10 +144,10 @@ public sealed partial class ArrangeService
                 // it off that sheet.
                 if (existing.SheetId != sheet.Id) continue;
                 candidates.Add(new ArrangeCandidate(ViewPrefix + l.View.Id, l.View.Name,
-                    LinkKind.ScheduleView, true, null, l.Link.FullPath));
+                    LinkKind.ExcelSchedule, true, null, l.Link.FullPath));
             }
             else candidates.Add(new ArrangeCandidate(ViewPrefix + l.View.Id, l.View.Name,
-                LinkKind.ScheduleView, false, null, l.Link.FullPath));
+                LinkKind.ExcelSchedule, false, null, l.Link.FullPath));
         }
 
         // A table on this sheet that owns no elements yet and is held in a DataStorage has never
@@ -157,9 +157,9 @@ public sealed partial class ArrangeService
         tables = tables.Except(unplacedTables).ToList();
         foreach (var t in tables)
             candidates.Add(new ArrangeCandidate(TablePrefix + t.Holder.Id, t.Name,
-                LinkKind.ScheduleView, true, null, t.Link.FullPath));
+                LinkKind.ExcelSchedule, true, null, t.Link.FullPath));
         foreach (var n in notes)
-            candidates.Add(new ArrangeCandidate(NotePrefix + n.Note.Id, n.Name, LinkKind.Word, true, null,
+            candidates.Add(new ArrangeCandidate(NotePrefix + n.Note.Id, n.Name, LinkKind.WordNotes, true, null,
                 n.Link.FullPath));
         // Tables that are not drawn yet: the stored unplaced ones, and those on
         // this sheet that own no elements.
@@ -171,7 +171,7 @@ public sealed partial class ArrangeService
         {
             _unplaced[UnplacedPrefix + u.Holder.Id] = u;
             candidates.Add(new ArrangeCandidate(UnplacedPrefix + u.Holder.Id, u.Name,
-                LinkKind.ScheduleView, false, null, u.Link.FullPath));
+                LinkKind.ExcelSchedule, false, null, u.Link.FullPath));
         }
         if (candidates.Count == 0)
         {
@@ -245,7 +245,7 @@ public sealed partial class ArrangeService
                 settings.ArrangeGapInches,
                 // A quick run takes the stored area when there is one; with none
                 // stored the area is dragged.
-                stored is not null, settings.ArrangeBorderInches, ArrangeAreaMode.DefaultArea);
+                stored is not null, settings.ArrangeBorderInches, ArrangeAreaMode.Rectangle);
         else
         {
             // After files were dropped on it, the window opens again with the
@@ -290,9 +290,9 @@ public sealed partial class ArrangeService
         // Tables read from their workbooks in this run, kept so none is read twice.
         _prepared.Clear();
         // With no stored area, keeping it falls back to dragging one.
-        var mode = request.AreaMode == ArrangeAreaMode.KeepStored && stored is null
-            ? ArrangeAreaMode.DefaultArea : request.AreaMode;
-        var keepStored = mode == ArrangeAreaMode.KeepStored;
+        var mode = request.AreaMode == ArrangeAreaMode.Saved && stored is null
+            ? ArrangeAreaMode.Rectangle : request.AreaMode;
+        var keepStored = mode == ArrangeAreaMode.Saved;
         // An area handed back by a resumed run is used once, before anything is drawn.
         SheetPackingArea? resumedArea = resume?.Area;
 
@@ -441,7 +441,7 @@ public sealed partial class ArrangeService
                     i => i == 0 ? sheet.SheetNumber : "+ new sheet " + pageNumbers(i), _linkCheck);
             confirm?.ShowDialog();
 
-            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.AddTables)
+            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.LinkFiles)
             {
                 // Nothing has been drawn yet, so the picker saw the sheet exactly
                 // as it was; only the tables it brings in are new.
@@ -451,23 +451,23 @@ public sealed partial class ArrangeService
                 // plus the newly linked ids.
                 return Merged(repickResult, Run(new ArrangeResume(request, area, newArea, chosenIds)));
             }
-            // A link check has no area to pick again, so Repick ends the check as failed.
-            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.Repick && _linkCheck)
+            // A link check has no area to pick again, so Back goes back to the workbooks.
+            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.Back && _linkCheck)
             {
-                _linkOutcome = LinkCheckOutcome.Failed;
+                _linkOutcome = LinkCheckOutcome.Back;
                 return null;
             }
-            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.Repick)
+            if (confirm is not null && confirm.Choice == ArrangePreviewChoice.Back)
             {
                 // Picking again always draws a new area.
                 keepStored = false;
-                // Dropping KeepStored here keeps the next pass from reusing the stored area it
+                // Dropping Saved here keeps the next pass from reusing the stored area it
                 // just rejected.
-                if (mode == ArrangeAreaMode.KeepStored) mode = ArrangeAreaMode.DefaultArea;
+                if (mode == ArrangeAreaMode.Saved) mode = ArrangeAreaMode.Rectangle;
                 continue;
             }
             // Any other choice, including closing the preview, ends the run with no change.
-            if (confirm is not null && confirm.Choice != ArrangePreviewChoice.Draw) return null;
+            if (confirm is not null && confirm.Choice != ArrangePreviewChoice.Arrange) return null;
 
             // Settings are saved only after a preview the user confirmed, and only when
             // remembering changed something.
@@ -1145,7 +1145,29 @@ public sealed partial class ArrangeService
         return Array.Empty<ShapePoint>();
     }
 
+    // One side of a clicked shape, drawn on the sheet so the user sees it grow.
+    // It is drawn inside CornersArea's group, which always rolls it back.
     private void DrawSide(ViewSheet sheet, SheetFrame frame, ShapePoint from, ShapePoint to)
     {
+        var (fromX, fromY) = frame.ToFeet(from);
+        var (toX, toY) = frame.ToFeet(to);
+        var start = new XYZ(fromX, fromY, 0);
+        var end = new XYZ(toX, toY, 0);
+        if (start.DistanceTo(end) < Doc.Application.ShortCurveTolerance) return;
+
+        using var tx = new Transaction(Doc, "Schedule Link: area outline");
+        ScheduleLink.Revit.Drawing.Transactions.Quiet(tx);
+        try
+        {
+            tx.Start();
+            Doc.Create.NewDetailCurve(sheet, Line.CreateBound(start, end));
+            tx.Commit();
+        }
+        catch (Exception ex) when (LinkService.IsRevitProblem(ex))
+        {
+            // A side that cannot be drawn only loses the guide; the clicks still count.
+            if (tx.HasStarted() && !tx.HasEnded()) tx.RollBack();
+            Log.Warn("Arrange area outline: " + ex.Message);
+        }
     }
 }

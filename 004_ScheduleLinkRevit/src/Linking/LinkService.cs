@@ -21,7 +21,7 @@ public sealed class LinkService
     private readonly Document _doc;
     private readonly LinkPathResolver _resolver = new();
     private readonly WorkbookReader _reader = new();
-    private readonly DrawingPlanBuilder _builder = new(measurer: FontSupport.MeasurerFor);
+    private readonly DrawingPlanBuilder _builder = new(measurerFor: FontSupport.MeasurerFor);
 
     public LinkService(Document doc) => _doc = doc;
 
@@ -133,7 +133,7 @@ public sealed class LinkService
         // placed at its own offset from that point.
         var group = request.Options.Split.IsActive ? Guid.NewGuid().ToString("N") : string.Empty;
         // Worked out before the transaction, one offset per piece, in the same order as pieces.
-        var offsets = SplitPlacement.Offsets(pieces);
+        var offsets = SplitPlacement.Offsets(pieces, SheetTables.SplitGapInches);
 
         using var transaction = new Transaction(_doc, "Schedule Link: Link " + pieces[0].Plan.Name);
         var capture = Transactions.Quiet(transaction);
@@ -184,7 +184,7 @@ public sealed class LinkService
                      $"as {pieces.Count} table(s)");
             // The height of the whole block of parts, not just part 1, so the host can place
             // anything that follows beneath it.
-            return SplitPlacement.TotalHeight(pieces);
+            return SplitPlacement.TotalHeight(pieces, SheetTables.SplitGapInches);
         }
         catch (Exception ex) when (IsRevitProblem(ex))
         {
@@ -237,7 +237,7 @@ public sealed class LinkService
         StoredLink stored;
         switch (resolved.Status)
         {
-            case LinkStatus.Moved:
+            case LinkStatus.FoundOnlyAtOriginalPath:
                 if (!OriginalPaths.Decide(() => ConfirmOriginalPath(name, resolved.Path)))
                 {
                     result.Problem(name + ": skipped; the workbook is missing from this project's folder.");
@@ -247,7 +247,7 @@ public sealed class LinkService
                 // Keep exactly what was stored, like Reload does.
                 stored = link;
                 break;
-            case LinkStatus.Missing:
+            case LinkStatus.NotFound:
                 result.Problem(
                     $"{name}: {Path.GetFileName(resolved.Path)} was not found at {resolved.Path}. " +
                     "Use Manage Links > Relink.");
@@ -730,7 +730,7 @@ public sealed class LinkService
         var resolved = _resolver.Resolve(link.Link, DocPath);
         switch (resolved.Status)
         {
-            case LinkStatus.Missing:
+            case LinkStatus.NotFound:
                 result.Problem(
                     $"{name}: {Path.GetFileName(resolved.Path)} was not found at {resolved.Path}. " +
                     "Use Manage Links > Relink.");
@@ -738,7 +738,7 @@ public sealed class LinkService
                 // The record is left as it was so it is not lost when the workbook is missing.
                 stored = link.Link;
                 return false;
-            case LinkStatus.Moved:
+            case LinkStatus.FoundOnlyAtOriginalPath:
                 if (!OriginalPaths.Decide(() => ConfirmOriginalPath(name, resolved.Path)))
                 {
                     result.Problem(name + ": skipped; the workbook is missing from this project's folder.");
@@ -788,7 +788,7 @@ public sealed class LinkService
         }
 
         // Each part's offset from the corner of the whole block.
-        var offsets = SplitPlacement.Offsets(pieces);
+        var offsets = SplitPlacement.Offsets(pieces, SheetTables.SplitGapInches);
 
         // Where the whole block begins on the sheet, worked back from the lowest valid part that
         // is drawn, for drawing a new part where it belongs.
@@ -820,7 +820,7 @@ public sealed class LinkService
         {
             switch (action.Action)
             {
-                case PartAction.Redraw:
+                case PartAction.Update:
                     {
                         // An existing view that is still needed is redrawn as the part it now is,
                         // under a refreshed name.
@@ -857,7 +857,7 @@ public sealed class LinkService
                     }
 
                 case PartAction.MarkStale:
-                case PartAction.Restore:
+                case PartAction.KeepStale:
                     // Only the part's stale flag is touched here; its drawing is left as it is.
                     MarkStale(live[action.ExistingIndex],
                               changeNow: action.Action == PartAction.MarkStale,
@@ -866,7 +866,7 @@ public sealed class LinkService
                               result);
                     break;
 
-                case PartAction.LeaveDuplicate:
+                case PartAction.Duplicate:
                     result.Problem($"{baseName}: more than one {(representative.OnSheet ? "table" : "view")} is marked as " +
                                    $"part {action.Part}; the extra one {live[action.ExistingIndex].Name} was left alone.");
                     break;

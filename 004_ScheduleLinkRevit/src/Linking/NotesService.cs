@@ -24,7 +24,7 @@ public sealed class NotesService
     private readonly Document _doc;
 
     /// <summary>Resolves the place the notes live.</summary>
-    private readonly LinkPathResolver _resolver = new(mapper: null);
+    private readonly LinkPathResolver _resolver = new(drives: null);
 
     /// <summary>What to do with each link whose document is missing from this project's folder.</summary>
     public OriginalPathChoice OriginalPaths { get; set; } = new();
@@ -292,7 +292,7 @@ public sealed class NotesService
             LinkResolution resolved = _resolver.Resolve(link.Link, DocPath);
             switch (resolved.Status)
             {
-                case LinkStatus.Found:
+                case LinkStatus.FoundOnlyAtOriginalPath:
                     // A link in this state is used only if OriginalPaths allows it, and it may ask
                     // the user; declining skips this link without touching the model.
                     if (!OriginalPaths.Decide(() => ConfirmOriginalPath(name, resolved.Path!)))
@@ -303,7 +303,7 @@ public sealed class NotesService
                     }
                     stored = link.Link;
                     break;
-                case LinkStatus.Missing:
+                case LinkStatus.NotFound:
                     result.Problem($"{name}: {Path.GetFileName(resolved.Path!)} was not found at "
                         + $"{resolved.Path}. Use Manage Links > Relink.");
                     return;
@@ -383,7 +383,7 @@ public sealed class NotesService
             // Given the old and new fingerprints, so the reload can be counted according to
             // whether the document changed, and whether it was a relink.
             ReloadReport.Count(result, oldFingerprint, snapshot.Fingerprint, relink is not null);
-            ReloadReport.NoteIfOpen(result, path, onDisk: null, OpenNoteMemory.Session);
+            ReloadReport.NoteIfOpen(result, path, null, OpenNoteMemory.Session);
             Log.Info("Reloaded Word notes " + name + " from " + path);
         }
         catch (Exception ex) when (LinkService.IsRevitProblem(ex))
@@ -434,7 +434,7 @@ public sealed class NotesService
         {
             // Reads the document with up to three retries, for a document that another program may
             // have open.
-            snapshot = SourceSnapshot.Read(path, retries: 3);
+            snapshot = SourceSnapshot.Read(path, attempts: 3);
             using Stream text = snapshot.OpenStream();
             var document = new Core.Word.WordNotesReader().Read(text,
                 new Core.Word.WordReadOptions

@@ -92,7 +92,7 @@ public sealed class RevitLinkHost : ILinkHost
         // Cleared so each reload resolves paths afresh rather than from an earlier action.
         _service.OriginalPaths.Reset();
         using var _ = WaitCursor.Show();
-        return Transactions.OneUndo(_doc, "Schedule Link: Reload", ensureWarnings: false, () =>
+        return Transactions.OneUndo(_doc, "Schedule Link: Reload", alsoWhenWorkshared: false, () =>
         {
             // Notes and unplaced tables share the id list, so they are kept out of the schedule
             // lookup, where they would be reported as deleted.
@@ -130,7 +130,7 @@ public sealed class RevitLinkHost : ILinkHost
         var link = Find(new[] { linkId }, out var missing).FirstOrDefault();
         return link == null ? new HostResult().With(missing)
             : Transactions.OneUndo(_doc, "Schedule Link: Relink " + link.Name,
-                ensureWarnings: false, () => _service.Relink(link, newPath, options));
+                alsoWhenWorkshared: false, () => _service.Relink(link, newPath, options));
     });
 
     /// <summary>

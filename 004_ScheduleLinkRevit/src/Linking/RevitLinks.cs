@@ -53,7 +53,7 @@ public static class RevitLinks
         using var _ = WaitCursor.Show();
         // The wait cursor is taken before the transaction so it stays up while the whole undo step
         // runs.
-        return Transactions.OneUndo(doc, undoName, ensureWarnings: false, () =>
+        return Transactions.OneUndo(doc, undoName, alsoWhenWorkshared: false, () =>
         {
             var service = new LinkService(doc);
             var result = service.Reload(links);

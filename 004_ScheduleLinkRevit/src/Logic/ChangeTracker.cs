@@ -6,18 +6,6 @@ using ScheduleLink.Core.Excel;
 namespace ScheduleLink.Revit.Logic
 {
     /// <summary>
-    /// Only Cell takes text changes, and only BorderLine takes moves. Each tracker method rejects
-    /// the other kind.
-    /// </summary>
-    public enum TrackedKind
-    {
-        /// <summary>A generated schedule cell: header, short title or footnote. Editable.</summary>
-        Cell,
-        /// <summary>A generated stroke or separator.</summary>
-        BorderLine,
-    }
-
-    /// <summary>
     /// One generated element of a schedule, captured when the link was drawn. <see cref="Formatted"/>
     /// holds a formatted snapshot handed on with the next text change. <see cref="Cell"/> is what the
     /// workbook calls the cell; the text and position are kept current.

@@ -117,7 +117,7 @@ namespace ScheduleLink.Revit.Logic
                 int? startNumber = null;
                 // Only a top-level numbered list paragraph that begins a new list carries a start
                 // number. The others continue Revit's own count.
-                if (paragraph.IsListed && paragraph.Style != NoteListStyle.BoldNoNumbers && indent == 0
+                if (paragraph.IsListed && paragraph.Style != NoteListStyle.Bullet && indent == 0
                     && paragraph.Number.HasValue && StartsList(previous, paragraph))
                 {
                     startNumber = paragraph.Number;

@@ -335,10 +335,10 @@ public static class LinkStorage
             kinds.Add(position is null ? null :
                 element is CurveElement line && line.GeometryCurve is Line l && l.IsBound
                     && Math.Abs(l.GetEndPoint(0).Y - l.GetEndPoint(1).Y) < 1e-9
-                    ? AnchorKind.Rule
+                    ? AnchorKind.HorizontalLine
                 : element is TextNote
                     ? AnchorKind.Text
-                    : AnchorKind.Other);
+                    : AnchorKind.OtherLine);
         }
         var pick = SheetTables.AnchorIndex(kinds);
         // A negative index means nothing suitable was found; callers get an invalid id and zero

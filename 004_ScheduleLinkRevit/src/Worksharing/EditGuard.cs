@@ -30,9 +30,9 @@ public static class EditGuard
             {
                 ModelUpdatesStatus status = WorksharingUtils.GetModelUpdatesStatus(doc, id);
                 if (status == ModelUpdatesStatus.UpdatedInCentral)
-                    blocked.Add(new BlockedElement(describe(id), EditBlock.UpdatedInCentral));
+                    blocked.Add(new BlockedElement(describe(id), EditBlock.UpdatedInCentral, string.Empty));
                 else if (status == ModelUpdatesStatus.DeletedInCentral)
-                    blocked.Add(new BlockedElement(describe(id), EditBlock.DeletedInCentral));
+                    blocked.Add(new BlockedElement(describe(id), EditBlock.DeletedInCentral, string.Empty));
             }
         }
         return blocked;
@@ -52,7 +52,7 @@ public static class EditGuard
             ScheduleLink.Ui.Diagnostics.Log.Error("Checkout failed", ex);
             // No owner is known here, so each element is reported as owned by another user without
             // a name.
-            return ids.Select(id => new BlockedElement(describe(id), EditBlock.OwnedByOtherUser)).ToList();
+            return ids.Select(id => new BlockedElement(describe(id), EditBlock.OwnedByOtherUser, string.Empty)).ToList();
         }
 
         var have = new HashSet<ElementId>(accepted);
