@@ -305,7 +305,7 @@ namespace ScheduleLink.AutoCad.Checks
                     List<LinkCheck> checks = records.Select(r => _checker.FullCheck(r, docPath)).ToList();
                     List<LinkCheck> changed = checks.Where(c => c.State == LinkState.Changed).ToList();
                     // AccessDenied is counted as missing, because neither can be reloaded.
-                    int missing = checks.Count(c => c.State == LinkState.NotFound || c.State == LinkState.AccessDenied);
+                    int missing = checks.Count(c => c.State == LinkState.NotFound || c.State == LinkState.Error);
                     if (changed.Count > 0 || missing > 0)
                     {
                         if (!_disposed) _offers.Enqueue(new PendingOffer(doc, title, changed, missing));
@@ -365,8 +365,8 @@ namespace ScheduleLink.AutoCad.Checks
 
             string answer = Dialogs.Show(
                 PopupTexts.OpenCheck(offer.Title, message)
-                    .Button("Reload", "Reload now", PopupRole.Primary)
-                    .Button("NotNow", "Not now", PopupRole.Secondary)
+                    .Button("Reload", "Reload now", PopupRole.Recommended)
+                    .Button("NotNow", "Not now", PopupRole.Normal)
                     .Cancel("NotNow"));
             // Every answer other than Reload leaves the links untouched, including closing the
             // dialog, which maps to NotNow.
@@ -384,7 +384,7 @@ namespace ScheduleLink.AutoCad.Checks
         {
             // The drawing is being changed, so this is a write-point check and
             // is done here rather than trusting the dialog above it.
-            LicenseResult licence = License.Current.Check(LicenseCheckPoint.Write, "Reload");
+            LicenseResult licence = License.Current.Check(LicenseCheckPoint.Command, "Reload");
             if (!licence.Allowed)
             {
                 doc.Editor.WriteMessage("\n" + (licence.Message ?? "Schedule Link is not licensed on this computer.").Replace("\n\n", " "));
@@ -458,7 +458,7 @@ namespace ScheduleLink.AutoCad.Checks
                 string docPath = doc.IsNamedDrawing ? doc.Name : null;
                 List<LinkCheck> problems = records
                     .Select(r => _checker.QuickCheck(r, docPath))
-                    .Where(c => c.State != LinkState.Unchanged)
+                    .Where(c => c.State != LinkState.UpToDate)
                     .ToList();
 
                 // The signature names this exact set of problems. An answer remembered for the

@@ -37,7 +37,7 @@ public static class CommandRunner
                 return; // no drawing open
             }
             // the licence gate every feature command passes before its work starts
-            var licence = Ui.Licensing.License.Current.Check(Ui.Licensing.LicenseCheckPoint.Feature, name);
+            var licence = Ui.Licensing.License.Current.Check(Ui.Licensing.LicenseCheckPoint.Command, name);
             if (!licence.Allowed)
             {
                 // When the check gives no reason, a default text is used for the command line.

@@ -1,10 +1,12 @@
 using System;
+using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using ScheduleLink.AutoCad.Hosting;
 using ScheduleLink.Ui.Diagnostics;
 using ScheduleLink.Ui.Hosting;
 using ScheduleLink.Ui.Windows;
+using Exception = System.Exception;
 
 namespace ScheduleLink.AutoCad.Commands
 {
@@ -34,7 +36,7 @@ namespace ScheduleLink.AutoCad.Commands
                         ScheduleLink.AutoCad.Licensing.LicenseDiagnostics.LocationSuffix(status));
                     return;
                 }
-                Application.ShowModalWindow(HostUi.MainHandle, new LicenseWindow(HostUi.MainHandle, AddinInfo.HostName), false);
+                ShowLicenseWindow();
             }
             catch (Exception ex)
             {
@@ -73,17 +75,7 @@ namespace ScheduleLink.AutoCad.Commands
                         "\nSchedule Link settings are in " + ScheduleLink.Ui.Diagnostics.AppPaths.SettingsFile);
                     return;
                 }
-                var doc = Application.DocumentManager.MdiActiveDocument;
-                // Without an active document there is no drawing to read layers from, so the
-                // window gets an empty catalog built from the literal true flag and a zero-length
-                // name list.
-                var styles = doc != null ? LinkCommands.LayerCatalog(doc)
-                                         : new StyleCatalog(true, new string[0]);
-                var window = new SettingsWindow(HostUi.MainHandle, styles);
-                Application.ShowModalWindow(HostUi.MainHandle, window, false);
-                // The ribbon is refreshed only after a save. Closing or cancelling the window
-                // leaves the shown tools untouched.
-                if (window.Saved) ScheduleLink.AutoCad.Ribbon.ScheduleRibbon.ApplyHiddenTools();
+                ShowSettingsWindow();
             }
             catch (Exception ex)
             {
@@ -91,6 +83,32 @@ namespace ScheduleLink.AutoCad.Commands
                 try { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\nThe settings window could not open: " + ex.Message); }
                 catch (Exception) { }
             }
+        }
+
+        /// <summary>
+        /// Not inlined, so the window types load only when a window is shown, never on a host
+        /// without a user interface.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowLicenseWindow()
+        {
+            Application.ShowModalWindow(HostUi.MainHandle, new LicenseWindow(HostUi.MainHandle, AddinInfo.HostName), false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowSettingsWindow()
+        {
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            // Without an active document there is no drawing to read layers from, so the
+            // window gets an empty catalog built from the literal true flag and a zero-length
+            // name list.
+            var styles = doc != null ? LinkCommands.LayerCatalog(doc)
+                                     : new StyleCatalog(true, new string[0]);
+            var window = new SettingsWindow(HostUi.MainHandle, styles);
+            Application.ShowModalWindow(HostUi.MainHandle, window, false);
+            // The ribbon is refreshed only after a save. Closing or cancelling the window
+            // leaves the shown tools untouched.
+            if (window.Saved) ScheduleLink.AutoCad.Ribbon.ScheduleRibbon.ApplyHiddenTools();
         }
 
         /// <summary>
@@ -129,7 +147,7 @@ namespace ScheduleLink.AutoCad.Commands
                 CommandParameter = Command,
                 ToolTip = "Version, license status and help. Activate with your license key, or install a license file (SCHEDLICENSE). Type SCHEDHELP for the quick start."
             };
-            setIcons(license, IconKind.About);
+            setIcons(license, IconKind.License);
             source.Items.Add(license);
 
             return new Autodesk.Windows.RibbonPanel { Source = source };

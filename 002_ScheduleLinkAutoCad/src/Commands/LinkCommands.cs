@@ -91,18 +91,18 @@ namespace ScheduleLink.AutoCad.Commands
                 // with none listed falls back to its single BlockId.
                 List<ObjectId> blocks = linked.SelectMany(b => b.AllBlockIds.Count > 0
                     ? (IEnumerable<ObjectId>)b.AllBlockIds : new[] { b.BlockId }).ToList();
-                // Every outcome but Keep discards what this pass linked, so a cancelled check or a
+                // Every outcome but Linked discards what this pass linked, so a cancelled check or a
                 // back-up leaves nothing behind; the finally block also discards them when the
                 // check throws, because outcome is still Cancelled then.
                 outcome = new ArrangeService(context.Document, context.Owner)
                     .RunLinkCheck(blocks, CommandContext.IntVariable, skipped);
             }
-            finally { if (outcome != LinkCheckOutcome.Keep) service.Discard(linked); }
-            if (outcome == LinkCheckOutcome.Keep) { context.Notice(skipped, "Linked"); return; }
+            finally { if (outcome != LinkCheckOutcome.Linked) service.Discard(linked); }
+            if (outcome == LinkCheckOutcome.Linked) { context.Notice(skipped, "Linked"); return; }
             // Backing up reruns the whole pass with the chosen paths and the earlier request, so
             // the form reopens holding them; the blocks from this pass are already discarded, and
             // the next pass links afresh.
-            if (outcome == LinkCheckOutcome.BackUp) { LinkSchedules(context, request.Paths, request); return; }
+            if (outcome == LinkCheckOutcome.Back) { LinkSchedules(context, request.Paths, request); return; }
             context.Say("Link Schedules cancelled; nothing was linked or placed.");
             foreach (string problem in skipped.Problems) context.Say(problem);
         }
@@ -205,10 +205,10 @@ namespace ScheduleLink.AutoCad.Commands
                 var checker = new LinkStatusChecker(null);
                 var checks = links.Select(l => (Link: l,
                     Check: checker.FullCheck(l.ToRecord(), service.DocPath))).ToList();
-                targets = checks.Where(c => c.Check.State == LinkState.StaleAfterRegenerate)
+                targets = checks.Where(c => c.Check.State == LinkState.Changed)
                     .Select(c => c.Link).ToList();
-                int missing = checks.Count(c => c.Check.State == LinkState.Missing
-                    || c.Check.State == LinkState.Unreadable);
+                int missing = checks.Count(c => c.Check.State == LinkState.NotFound
+                    || c.Check.State == LinkState.Error);
                 if (missing > 0)
                     context.Say($"{missing} linked file{(missing == 1 ? " is" : "s are")} missing; see SCHEDMANAGE.");
                 // The missing-file message is still shown before this return, so both can appear
@@ -297,7 +297,7 @@ namespace ScheduleLink.AutoCad.Commands
             string[] guideSteps = DrawingScale.NeedsScale(space)
                 ? new[] { "Type the model space scale on the command line (Enter for the current one)", "Pick the " + what }
                 : new[] { "Pick the " + what };
-            using (PickGuide guide = PickGuide.Show(context.Owner, "Place in " + (space == PlacementSpace.PaperSpace ? "paper space" : "model space"),
+            using (PickGuide guide = PickGuide.Show(context.Owner, "Place in " + (space == PlacementSpace.Paper ? "paper space" : "model space"),
                 guideSteps, "Press Esc to skip placing; it is still linked."))
                 return PickWithGuide(context, what, guide, null);
         }

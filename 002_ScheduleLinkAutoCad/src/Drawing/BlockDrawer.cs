@@ -79,7 +79,7 @@ namespace ScheduleLink.AutoCad.Drawing
 
                 var p = new Point3d(geometry.X(t.X), geometry.Y(t.BaselineY), 0);
                 text.VerticalMode = TextVerticalMode.TextBase;
-                text.HorizontalMode = t.Anchor == TextAnchor.Middle ? TextHorizontalMode.TextCenter
+                text.HorizontalMode = t.Anchor == TextAnchor.Center ? TextHorizontalMode.TextCenter
                                     : t.Anchor == TextAnchor.Right ? TextHorizontalMode.TextRight
                                     : TextHorizontalMode.TextLeft;
                 // For a left anchor AutoCAD uses Position; for any other anchor it uses

@@ -90,7 +90,7 @@ namespace ScheduleLink.AutoCad.Editing
                     // Only definitions named with the SCHD- prefix that carry column link data get
                     // grips; everything else caches null.
                     if (definition != null && definition.Name.StartsWith("SCHD-", System.StringComparison.OrdinalIgnoreCase)
-                        && LinkStorage.TryRead(tr, definition, out var data, out _) && data.Kind == LinkKind.Column)
+                        && LinkStorage.TryRead(tr, definition, out var data, out _) && data.Kind == LinkKind.ExcelSchedule)
                     {
                         var borders = new List<(double X1, double Y1, double X2, double Y2)>();
                         foreach (ObjectId id in definition)
@@ -428,7 +428,7 @@ namespace ScheduleLink.AutoCad.Editing
                 // dropped rather than retried on the next Idle.
                 drawing.Ready = null;
 
-                var license = License.Current.Check(LicenseCheckPoint.ColumnWidth, "Column Width");
+                var license = License.Current.Check(LicenseCheckPoint.Command, "Column Width");
                 if (!license.Allowed)
                 {
                     Dialogs.Show(PopupTexts.EditNotLicensed(license.Message));

@@ -50,9 +50,9 @@ public sealed class ArrangeService
     // the ids of the blocks linked from them, so it is shown again as it was.
     private (ArrangeRequest Request, IReadOnlyList<string> Added)? _firstWindowAgain;
 
-    // The answer of a Link Check that arranged nothing: Declined when the
-    // preview was left without arranging, otherwise Skipped.
-    private LinkCheckOutcome _linkOutcome = LinkCheckOutcome.Skipped;
+    // The answer of a Link Check that arranged nothing: Back when the
+    // preview was left through Back, otherwise Cancelled.
+    private LinkCheckOutcome _linkOutcome = LinkCheckOutcome.Cancelled;
 
     public ArrangeService(Document doc, nint owner)
     {
@@ -97,7 +97,7 @@ public sealed class ArrangeService
         if (r is not null) result.Merge(r);
         // A null result means nothing was arranged; the outcome then tells whether the preview was
         // declined or the check was skipped.
-        return r is null ? _linkOutcome : LinkCheckOutcome.Arranged;
+        return r is null ? _linkOutcome : LinkCheckOutcome.Linked;
     }
 
     private HostResult Run(Func<string, int> intVariable, ArrangeResume? resume)
@@ -213,7 +213,7 @@ public sealed class ArrangeService
                 settings.ArrangeFromTopRight
                     ? PackCorner.TopRight : PackCorner.TopLeft,
                 settings.ArrangeGapInches, area is not null,
-                settings.ArrangeBorderInches, ArrangeAreaMode.SheetTitleBlock);
+                settings.ArrangeBorderInches, ArrangeAreaMode.Rectangle);
         }
         else
         {
@@ -249,17 +249,17 @@ public sealed class ArrangeService
         var frame = new ArrangeFrame(titleBlock.OriginX, titleBlock.OriginY, units.UnitsPerInch);
 
         // The stored area is used only when the title block has one.
-        var effectiveMode = request.AreaMode == ArrangeAreaMode.WhereItWas && area is null
-            ? ArrangeAreaMode.SheetTitleBlock
+        var effectiveMode = request.AreaMode == ArrangeAreaMode.Saved && area is null
+            ? ArrangeAreaMode.Rectangle
             : request.AreaMode;
-        var newArea = effectiveMode == ArrangeAreaMode.WhereItWas;
+        var newArea = effectiveMode == ArrangeAreaMode.Saved;
         var priorArea = resume?.Area;
         while (true)
         {
             SheetPackingArea chosen;
             bool areaIsNew;
             // A resumed turn reuses the area already chosen, once; priorArea is then cleared so a
-            // later Auto choice asks again.
+            // later Back choice asks again.
             if (priorArea is not null)
             {
                 chosen = priorArea;
@@ -268,7 +268,7 @@ public sealed class ArrangeService
             }
             else if (newArea)
             {
-                // area is not null here, because WhereItWas survives only when an area was stored.
+                // area is not null here, because Saved survives only when an area was stored.
                 chosen = area!;
                 areaIsNew = false;
             }
@@ -280,9 +280,9 @@ public sealed class ArrangeService
             }
             else
             {
-                var drawn = effectiveMode == ArrangeAreaMode.PolylineOnLayout
+                var drawn = effectiveMode == ArrangeAreaMode.Polyline
                     ? PolylineArea(frame)
-                    : effectiveMode == ArrangeAreaMode.ThreeCorners
+                    : effectiveMode == ArrangeAreaMode.Corners
                         ? CornersArea(frame)
                         : DragArea(frame);
                 if (drawn is null)
@@ -292,7 +292,7 @@ public sealed class ArrangeService
                     return null;
                 }
                 chosen = drawn;
-                // A drawn area is written under the title block key when applied, so WhereItWas
+                // A drawn area is written under the title block key when applied, so Saved
                 // can reuse it; in a Link Check it is not stored.
                 areaIsNew = !_linkCheck;  // a drawn area is stored for the title block
             }
@@ -388,27 +388,27 @@ public sealed class ArrangeService
                 i => i == 0 ? layoutName : (newDrawings ? "+ new drawing " : "+ new layout ") + pageNames(i),
                 _linkCheck);
             AcadApp.ShowModalWindow(_owner, preview, false);
-            if (preview.Choice == ArrangePreviewChoice.ChangeSettings)
+            if (preview.Choice == ArrangePreviewChoice.LinkFiles)
             {
                 var linkResult = new HostResult();
                 var more = LinkDropped(preview.DroppedFiles, linkResult);
-                // Changing settings starts a new turn with the same area, the current request and
+                // Dropped files start a new turn with the same area, the current request and
                 // any files dropped on the preview.
                 return Merged(linkResult, Run(intVariable, new ArrangeResume(request, chosen, areaIsNew, more)));
             }
-            // In a Link Check this choice means going on without arranging.
-            if (preview.Choice == ArrangePreviewChoice.Auto && _linkCheck)
+            // In a Link Check Back goes back to the link window, without arranging.
+            if (preview.Choice == ArrangePreviewChoice.Back && _linkCheck)
             {
-                _linkOutcome = LinkCheckOutcome.Declined;
+                _linkOutcome = LinkCheckOutcome.Back;
                 return null;
             }
-            if (preview.Choice == ArrangePreviewChoice.Auto)
+            if (preview.Choice == ArrangePreviewChoice.Back)
             {
-                // Auto drops the stored area and loops back to ask for an area again with the
+                // Back drops the stored area and loops back to ask for an area again with the
                 // whole sheet as the mode.
                 newArea = false;          // the stored area is not used again
-                if (effectiveMode == ArrangeAreaMode.WhereItWas)
-                    effectiveMode = ArrangeAreaMode.SheetTitleBlock; // back to the full sheet
+                if (effectiveMode == ArrangeAreaMode.Saved)
+                    effectiveMode = ArrangeAreaMode.Rectangle; // back to the full sheet
                 continue;
             }
             if (preview.Choice != ArrangePreviewChoice.Arrange)
@@ -878,8 +878,8 @@ public sealed class ArrangeService
         if (files.Count == 1)
         {
             StyleCatalog.Current = LinkCommands.LayerCatalog(_doc);
-            var ask = new LinkWindow(_owner, settings, forReordering: false,
-                                     filePath: files[0]);
+            var ask = new LinkWindow(_owner, settings, canPlaceOnSheet: false,
+                                     path: files[0]);
             AcadApp.ShowModalWindow(_owner, ask, false);
             // A closed linking window links nothing, and the arrangement goes on with what it had.
             if (ask.DialogResult != true || ask.Request is null) return handles;
@@ -887,7 +887,7 @@ public sealed class ArrangeService
         }
         else
         {
-            var asked = new LinkMultipleWindow(_owner, settings, forReordering: false, files: files);
+            var asked = new LinkMultipleWindow(_owner, settings, canPlaceOnSheet: false, files: files);
             AcadApp.ShowModalWindow(_owner, asked, false);
             if (asked.DialogResult != true || asked.Request is null) return handles;
             foreach (var skipped in asked.Skipped) result.Problem(skipped);
@@ -1152,12 +1152,12 @@ public sealed class ArrangeService
                 candidates.Add(new ArrangeCandidate(
                     RefPrefix + here[i].Handle.Value.ToString("X", CultureInfo.InvariantCulture),
                     ScheduleLink.AutoCad.Logic.BlockNames.Title(link.Name) + (here.Count > 1 ? " (copy " + (i + 1).ToString(CultureInfo.InvariantCulture) + ")" : string.Empty),
-                    link.Kind, true, null, FullPath: link.Data.FullPath));
+                    link.Kind, true, null, sourcePath: link.Data.FullPath));
             // Linked word notes are never offered for fresh placement.
             if (onSheet.Count == 0 && !link.IsWordNotes)
                 candidates.Add(new ArrangeCandidate(
                     BlockPrefix + def.Handle.Value.ToString("X", CultureInfo.InvariantCulture),
-                    ScheduleLink.AutoCad.Logic.BlockNames.Title(link.Name), link.Kind, false, null, FullPath: link.Data.FullPath));
+                    ScheduleLink.AutoCad.Logic.BlockNames.Title(link.Name), link.Kind, false, null, sourcePath: link.Data.FullPath));
         }
         return candidates;
     }

@@ -502,7 +502,7 @@ namespace ScheduleLink.AutoCad.Linking
             path = resolved.Path;
             switch (resolved.Status)
             {
-                case LinkStatus.FoundAtOriginal:
+                case LinkStatus.FoundOnlyAtOriginalPath:
                     stored = link.Link;
                     // The answer is remembered, so a batch asks once rather than once per block.
                     if (!OriginalPaths.Decide(() => ConfirmOriginalPath("workbook", name, resolved.Path)))
@@ -572,7 +572,7 @@ namespace ScheduleLink.AutoCad.Linking
             {
                 switch (plan.Action)
                 {
-                    case PartAction.Redraw:
+                    case PartAction.Update:
                     {
                         var member = members[plan.ExistingIndex];
                         // Part numbers start at 1, while pieces are indexed from 0.
@@ -583,7 +583,7 @@ namespace ScheduleLink.AutoCad.Linking
                                 ? null : piece.Plan.Name, result);
                         break;
                     }
-                    case PartAction.CreateUndrawn:
+                    case PartAction.Create:
                         try
                         {
                             using (_doc.LockDocument())
@@ -611,11 +611,11 @@ namespace ScheduleLink.AutoCad.Linking
                                 "{0}: part {1} could not be created ({2}).", baseName, plan.Part, ex.Message));
                         }
                         break;
-                    case PartAction.Delete:
+                    case PartAction.MarkStale:
                     case PartAction.KeepStale:
                     {
                         var member = members[plan.ExistingIndex];
-                        if (plan.Action == PartAction.Delete)
+                        if (plan.Action == PartAction.MarkStale)
                         {
                             // A part the sheet no longer has is marked stale but kept, along with
                             // any references that insert it.
@@ -873,7 +873,7 @@ namespace ScheduleLink.AutoCad.Linking
                 var resolved = _resolver.Resolve(link.Link, DocPath);
                 switch (resolved.Status)
                 {
-                    case LinkStatus.FoundAtOriginal:
+                    case LinkStatus.FoundOnlyAtOriginalPath:
                         if (!OriginalPaths.Decide(() =>
                             ConfirmOriginalPath("Word document", name, resolved.Path)))
                         {

@@ -70,7 +70,7 @@ namespace ScheduleLink.AutoCad.Logic
         /// number, so builds from before Word still read them.
         /// </summary>
         public static int FormatFor(ScheduleLink.Ui.Hosting.LinkKind kind)
-            => kind == ScheduleLink.Ui.Hosting.LinkKind.Word ? WordFormat : CurrentFormat;
+            => kind == ScheduleLink.Ui.Hosting.LinkKind.WordNotes ? WordFormat : CurrentFormat;
 
         /// <summary>
         /// Field order is fixed: the marker first, then the format version, because TryDecode
@@ -106,7 +106,7 @@ namespace ScheduleLink.AutoCad.Logic
             Chunked("AddinVersion", data.AddinVersion);
             Chunked("DrawnUtc", data.DrawnUtc);
             // Excel links write no kind, so their records stay as they were.
-            if (data.Kind == ScheduleLink.Ui.Hosting.LinkKind.Word)
+            if (data.Kind == ScheduleLink.Ui.Hosting.LinkKind.WordNotes)
                 Chunked("Kind", "word");
 
             // Pointers come after every text field; decoding clears the current key on a pointer,
@@ -197,8 +197,8 @@ namespace ScheduleLink.AutoCad.Logic
             // Reading words rather than a number keeps every link written before
             // this existed, which carry no such field and mean an Excel range.
             data.Kind = Get("Kind") == "word"
-                ? ScheduleLink.Ui.Hosting.LinkKind.Word
-                : ScheduleLink.Ui.Hosting.LinkKind.Excel;
+                ? ScheduleLink.Ui.Hosting.LinkKind.WordNotes
+                : ScheduleLink.Ui.Hosting.LinkKind.ExcelSchedule;
 
             return true;
         }

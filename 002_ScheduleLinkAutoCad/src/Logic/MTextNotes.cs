@@ -178,7 +178,7 @@ namespace ScheduleLink.AutoCad.Logic
 
         private static string Bullet(ScheduleLink.Ui.Drawing.NoteParagraph p)
         {
-            return p.Style == ScheduleLink.Ui.Drawing.NoteListStyle.Bulleted ? "•" : string.Empty;
+            return p.Style == ScheduleLink.Ui.Drawing.NoteListStyle.Bullet ? "•" : string.Empty;
         }
 
         /// <summary>

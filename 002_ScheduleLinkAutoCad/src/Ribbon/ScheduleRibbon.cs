@@ -235,7 +235,7 @@ public static class ScheduleRibbon
         // leave stale buttons in the theme list.
         Buttons.RemoveAll(b => b.Button.Id == button.Id);
         Buttons.Add((button, icon));
-        var tone = IsDark ? IconTone.Dark : IconTone.Light;
+        var tone = IsDark ? IconTone.OnDark : IconTone.OnLight;
         button.LargeImage = Icons.Bitmap(icon, 32, tone);
         button.Image = Icons.Bitmap(icon, 16, tone);
     }
@@ -246,7 +246,7 @@ public static class ScheduleRibbon
         {
             var dark = IsDark;
             Theme.SetMode(dark ? ThemeMode.Dark : ThemeMode.Light);
-            var tone = dark ? IconTone.Dark : IconTone.Light;
+            var tone = dark ? IconTone.OnDark : IconTone.OnLight;
             foreach (var (button, icon) in Buttons)
             {
                 button.LargeImage = Icons.Bitmap(icon, 32, tone);
