@@ -308,10 +308,11 @@ public sealed class OutOfDateMonitor : IExternalEventHandler, IDisposable
         var records = RevitLinks.Records(doc);
         if (records.Count == 0) return true;
 
-        // Quick scan only: no drive crawling on what must answer synchronously.
+        // Quick scan only: no drive crawling on what must answer synchronously. Its answer for a
+        // file whose size and time still match is Checking, never UpToDate.
         var docPath = HostPaths.For(doc);
         var stale = records.Select(r => _checker.QuickCheck(r, docPath))
-                           .Where(c => c.State != LinkState.UpToDate).ToList();
+                           .Where(c => c.State is not (LinkState.UpToDate or LinkState.Checking)).ToList();
         if (stale.Count == 0) return true;
 
         // Keyed by the model and the prompt's content: a prompt should come back when
