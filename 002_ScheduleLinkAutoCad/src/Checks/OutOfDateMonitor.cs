@@ -450,7 +450,8 @@ namespace ScheduleLink.AutoCad.Checks
                 if (restarting) _restart.Remove(doc);
 
                 // This runs inside the lock event, before the print goes on. So it reads without a
-                // new lock and uses QuickCheck rather than FullCheck.
+                // new lock and uses QuickCheck rather than FullCheck, whose answer for a file whose
+                // size and time still match is Checking, never UpToDate.
                 List<LinkRecord> records = LinkService.ReadUnlocked(doc.Database)
                     .Select(l => l.ToRecord())
                     .ToList();
@@ -458,7 +459,7 @@ namespace ScheduleLink.AutoCad.Checks
                 string docPath = doc.IsNamedDrawing ? doc.Name : null;
                 List<LinkCheck> problems = records
                     .Select(r => _checker.QuickCheck(r, docPath))
-                    .Where(c => c.State != LinkState.UpToDate)
+                    .Where(c => c.State is not (LinkState.UpToDate or LinkState.Checking))
                     .ToList();
 
                 // The signature names this exact set of problems. An answer remembered for the
