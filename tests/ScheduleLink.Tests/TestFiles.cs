@@ -19,8 +19,11 @@ public static class TestFiles
         return folder;
     }
 
-    /// <summary>One sheet; each row is a list of cells written as inline strings, or numbers when they parse.</summary>
-    public static string Workbook(string folder, string sheetName, string[][] rows, string name = "book.xlsx", string? extraWorkbookXml = null)
+    /// <summary>
+    /// One sheet whose cells all carry thin borders, so the layout reads them as a table grid. A cell
+    /// is a number when it parses, "=F|V" is formula F with cached value V, anything else an inline string.
+    /// </summary>
+    public static string Workbook(string folder, string sheetName, string[][] rows, string name = "book.xlsx")
     {
         var data = new StringBuilder();
         for (var r = 0; r < rows.Length; r++)
@@ -29,11 +32,18 @@ public static class TestFiles
             for (var c = 0; c < rows[r].Length; c++)
             {
                 var value = rows[r][c];
-                if (value.Length == 0) continue;
-                var reference = $"{(char)('A' + c)}{r + 1}";
-                data.Append(double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)
-                    ? $"<c r=\"{reference}\"><v>{value}</v></c>"
-                    : $"<c r=\"{reference}\" t=\"inlineStr\"><is><t>{SecurityElement.Escape(value)}</t></is></c>");
+                var at = $"r=\"{(char)('A' + c)}{r + 1}\" s=\"1\"";
+                if (value.StartsWith("=", StringComparison.Ordinal))
+                {
+                    var formula = value.Substring(1).Split('|');
+                    data.Append($"<c {at}><f>{SecurityElement.Escape(formula[0])}</f><v>{formula[1]}</v></c>");
+                }
+                else
+                {
+                    data.Append(double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)
+                        ? $"<c {at}><v>{value}</v></c>"
+                        : $"<c {at} t=\"inlineStr\"><is><t>{SecurityElement.Escape(value)}</t></is></c>");
+                }
             }
             data.Append("</row>");
         }
@@ -42,24 +52,31 @@ public static class TestFiles
         {
             ["[Content_Types].xml"] = ContentTypes(
                 ("/xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"),
-                ("/xl/worksheets/sheet1.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")),
-            ["_rels/.rels"] = Rels(("rId1", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument", "xl/workbook.xml")),
-            ["xl/workbook.xml"] = $"<workbook xmlns=\"{Main}\" xmlns:r=\"{Rel}\">{extraWorkbookXml}<sheets><sheet name=\"{SecurityElement.Escape(sheetName)}\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
-            ["xl/_rels/workbook.xml.rels"] = Rels(("rId1", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet", "worksheets/sheet1.xml")),
+                ("/xl/worksheets/sheet1.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"),
+                ("/xl/styles.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml")),
+            ["_rels/.rels"] = Rels(("rId1", Rel + "/officeDocument", "xl/workbook.xml")),
+            ["xl/workbook.xml"] = $"<workbook xmlns=\"{Main}\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"{SecurityElement.Escape(sheetName)}\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
+            ["xl/_rels/workbook.xml.rels"] = Rels(("rId1", Rel + "/worksheet", "worksheets/sheet1.xml"), ("rId2", Rel + "/styles", "styles.xml")),
+            ["xl/styles.xml"] = $"<styleSheet xmlns=\"{Main}\"><fonts count=\"1\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
+                + "<fills count=\"1\"><fill><patternFill patternType=\"none\"/></fill></fills>"
+                + "<borders count=\"2\"><border/><border><left style=\"thin\"/><right style=\"thin\"/><top style=\"thin\"/><bottom style=\"thin\"/></border></borders>"
+                + "<cellXfs count=\"2\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"1\" applyBorder=\"1\"/></cellXfs></styleSheet>",
             ["xl/worksheets/sheet1.xml"] = $"<worksheet xmlns=\"{Main}\"><sheetData>{data}</sheetData></worksheet>",
         });
         return path;
     }
 
     /// <summary>A document of plain paragraphs, one a line.</summary>
-    public static string Document(string folder, params string[] paragraphs)
+    public static string Document(string folder, params string[] paragraphs) => Document(folder, "notes.docx", paragraphs);
+
+    public static string Document(string folder, string name, string[] paragraphs)
     {
         var body = string.Concat(paragraphs.Select(p => $"<w:p><w:r><w:t xml:space=\"preserve\">{SecurityElement.Escape(p)}</w:t></w:r></w:p>"));
-        var path = Path.Combine(folder, "notes.docx");
+        var path = Path.Combine(folder, name);
         Write(path, new Dictionary<string, string>
         {
             ["[Content_Types].xml"] = ContentTypes(("/word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")),
-            ["_rels/.rels"] = Rels(("rId1", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument", "word/document.xml")),
+            ["_rels/.rels"] = Rels(("rId1", Rel + "/officeDocument", "word/document.xml")),
             ["word/document.xml"] = $"<w:document xmlns:w=\"{W}\"><w:body>{body}</w:body></w:document>",
         });
         return path;

@@ -66,7 +66,7 @@ public class RevitJobTests : IDisposable
     private ViewLink Link(string path) => Link(_doc, path);
 
     internal static string Book(string folder, string width = "900") =>
-        Ui.BorderedBook.Write(folder, "Doors", [["Mark", "Width"], ["D1", width], ["D2", "1000"]]);
+        TestFiles.Workbook(folder, "Doors", [["Mark", "Width"], ["D1", width], ["D2", "1000"]]);
 
     private string Book(string width = "900") => Book(_folder, width);
 
@@ -162,7 +162,7 @@ public class RevitJobTests : IDisposable
     public void J5_relink_through_manage_links_redraws_the_same_view_from_the_other_workbook()
     {
         var link = Link(Book());
-        var other = Ui.BorderedBook.Write(_folder, "Windows", [["Mark", "Height"], ["W1", "1200"]], "other.xlsx");
+        var other = TestFiles.Workbook(_folder, "Windows", [["Mark", "Height"], ["W1", "1200"]], "other.xlsx");
         var host = new RevitLinkHost(_ui, _doc);
 
         var result = host.Relink(Assert.Single(host.ReadLinks()).Id, other, new LinkOptions { SheetName = "Windows" });

@@ -19,7 +19,7 @@ public class EditAndDrawingRuleTests
 
     private const string Long = "Lever handle with a long backset";
 
-    private string Book() => BorderedBook.Write(_folder, "Doors",
+    private string Book() => TestFiles.Workbook(_folder, "Doors",
         [["Mark", "Hardware"], ["D1", Long], ["D2", "Pull"]]);
 
     private static DrawingPlan Plan(Worksheet sheet, LinkOptions options) =>
@@ -101,7 +101,7 @@ public class EditAndDrawingRuleTests
     [Fact]
     public void AFormulaCellIsRefusedBeforeThePanelOpens()
     {
-        var path = BorderedBook.Write(_folder, "Doors", [["Mark", "Width", "Twice"], ["D1", "900", "=B2*2|1800"]]);
+        var path = TestFiles.Workbook(_folder, "Doors", [["Mark", "Width", "Twice"], ["D1", "900", "=B2*2|1800"]]);
         var record = new LinkRecord("link-1", "Doors", new LinkPathResolver().CreateLink(path, Host),
             new LinkOptions { SheetName = "Doors" }, FileFingerprint.Capture(path));
 

@@ -17,7 +17,7 @@ public class UiJobTests
 
     private string Host => Path.Combine(_folder, "model.rvt");
 
-    private string Book() => BorderedBook.Write(_folder, "Doors",
+    private string Book() => TestFiles.Workbook(_folder, "Doors",
         [["Mark", "Width"], ["D1", "900"], ["D2", "1000"]]);
 
     private LinkRecord Record(string path) => new("link-1", "Doors", new LinkPathResolver().CreateLink(path, Host),
@@ -94,7 +94,7 @@ public class UiJobTests
 
         Assert.Equal(LinkState.UpToDate, checker.FullCheck(record, Host).State);
 
-        BorderedBook.Write(_folder, "Doors", [["Mark", "Width"], ["D1", "950"]]);
+        TestFiles.Workbook(_folder, "Doors", [["Mark", "Width"], ["D1", "950"]]);
         Assert.Equal(LinkState.Changed, checker.FullCheck(record, Host).State);
 
         File.Delete(path);
