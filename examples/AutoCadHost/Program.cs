@@ -46,7 +46,7 @@ internal static class Program
                 continue;
             }
             document.Editor.WriteMessage("\nCommand: " + name.ToUpperInvariant());
-            // An instance command gets its object per document, as in AutoCAD.
+            // An instance command gets an object of its class to run on.
             var target = method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType);
             try { document.RunCommand(name.ToUpperInvariant(), () => method.Invoke(target, null)); }
             catch (TargetInvocationException e)

@@ -59,7 +59,6 @@ public static class Program
 
         // 4. A model, opened the way the user opens one.
         var folder = Path.Combine(Path.GetTempPath(), "RevitHost");
-        Directory.CreateDirectory(folder);
         var document = family
             ? new Document(revit, "Example Family", Path.Combine(folder, "Example Family.rfa"), isFamilyDocument: true)
             : Document.NewProject(revit, "Example Project", Path.Combine(folder, "Example Project.rvt"));

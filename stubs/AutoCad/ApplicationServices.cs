@@ -263,7 +263,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         /// <summary>
         /// Application-wide variables with their start values (VIEWSIZE and SCREENSIZE describe the
-        /// view a host may set); TILEMODE, CVPORT, INSUNITS and CMDACTIVE come from the active drawing.
+        /// view a host may set); TILEMODE, CVPORT and CMDACTIVE come from the active drawing.
         /// </summary>
         private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
@@ -298,7 +298,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             {
                 case "TILEMODE": return (short)(db == null || db.IsModelLayout ? 1 : 0);
                 case "CVPORT": return db?.Cvport ?? (short)2;
-                case "INSUNITS": return (short)(db?.Insunits ?? UnitsValue.Inches);
                 case "CMDACTIVE": return (short)(document?.CmdActive ?? 0);
             }
             return Variables.TryGetValue(name, out var value) ? value : throw new Exception(ErrorStatus.InvalidInput, "Unknown system variable " + name);
@@ -316,9 +315,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                     break;
                 case "CVPORT":
                     db!.Cvport = Convert.ToInt16(value, CultureInfo.InvariantCulture);
-                    break;
-                case "INSUNITS":
-                    db!.Insunits = (UnitsValue)Convert.ToInt32(value, CultureInfo.InvariantCulture);
                     break;
                 default:
                     if (!Variables.TryGetValue(upper, out var old))

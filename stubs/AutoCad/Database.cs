@@ -635,15 +635,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     ids.Remove(id);
         }
 
-        /// <summary>Writes the drawing's contents as text (see <see cref="Dump"/>); the stand-in has no DWG writer.</summary>
+        /// <summary>Writes the drawing's contents as text; the stand-in has no DWG writer.</summary>
         public void SaveAs(string fileName, DwgVersion version)
         {
             File.WriteAllText(fileName, Dump());
             Filename = fileName;
         }
 
-        /// <summary>For a host or test: every live object, one line each, under its owner.</summary>
-        public string Dump()
+        /// <summary>Every live object, one line each, under its owner.</summary>
+        private string Dump()
         {
             var text = new StringBuilder();
             void Write(DBObject o, int depth)

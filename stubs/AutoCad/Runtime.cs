@@ -18,16 +18,9 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
-        {
-            GroupName = groupName;
-            GlobalName = globalName;
-            Flags = flags;
-        }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) => GlobalName = globalName;
 
-        public string GroupName { get; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     public interface IExtensionApplication
@@ -61,9 +54,7 @@ namespace Autodesk.AutoCAD.Runtime
     {
         public Exception(ErrorStatus status) : this(status, status.ToString()) { }
 
-        public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
-
-        public ErrorStatus ErrorStatus { get; }
+        public Exception(ErrorStatus status, string message) : base(message) { }
     }
 
     public sealed class RXClass

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (Autodesk.Revit.ApplicationServices and Autodesk.Revit.Creation), for
 // building and running the Schedule Link add-in here. Written from the add-in's calls; not
-// Autodesk's code. The Application is the session: the open documents, the active one, and the
-// application events a host raises through ControlledApplication's Raise… methods.
+// Autodesk's code. The Application is the session: the active document, and the application
+// events a host raises through ControlledApplication's Raise… methods.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
@@ -10,7 +10,6 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public class Application
     {
-        private readonly List<Document> _documents = new();
         private readonly Dictionary<Document, UIDocument> _uiDocuments = new();
 
         public Application() => ControlledApplication = new ControlledApplication(this);
@@ -26,14 +25,10 @@ namespace Autodesk.Revit.ApplicationServices
 
         public bool IsJournalPlaying() => JournalPlaying;
 
-        /// <summary>The open documents, in the order they were opened.</summary>
-        public IReadOnlyList<Document> Documents => _documents;
-
         /// <summary>Opens a document and makes it active: DocumentOpened, then ViewActivated on its first sheet or view.</summary>
         public UIDocument OpenDocument(Document document)
         {
             if (document.Application != this) throw new Exceptions.ArgumentException("The document belongs to another session.");
-            if (!_documents.Contains(document)) _documents.Add(document);
             ActiveDocument = document;
             ControlledApplication.RaiseDocumentOpened(document);
             var ui = UiDocumentOf(document);
@@ -43,17 +38,6 @@ namespace Autodesk.Revit.ApplicationServices
             return ui;
         }
 
-        /// <summary>Closes a document unless a DocumentClosing handler cancels; returns whether it closed.</summary>
-        public bool CloseDocument(Document document)
-        {
-            if (ControlledApplication.RaiseDocumentClosing(document)) return false;
-            document.IsValidObject = false;
-            _documents.Remove(document);
-            _uiDocuments.Remove(document);
-            if (ActiveDocument == document) ActiveDocument = _documents.LastOrDefault();
-            return true;
-        }
-
         internal UIDocument UiDocumentOf(Document document)
         {
             if (!_uiDocuments.TryGetValue(document, out var ui)) _uiDocuments[document] = ui = new UIDocument(document);
@@ -61,7 +45,7 @@ namespace Autodesk.Revit.ApplicationServices
         }
     }
 
-    /// <summary>The application's events. Each Raise… method is the host's side of one of them.</summary>
+    /// <summary>The application's events. A Raise… method is the host's side of one of them.</summary>
     public class ControlledApplication
     {
         private readonly Application _application;
@@ -69,33 +53,25 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication(Application application) => _application = application;
 
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentPrintingEventArgs> DocumentPrinting;
         public event EventHandler<FileExportingEventArgs> FileExporting;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
-        public event EventHandler<DocumentReloadingLatestEventArgs> DocumentReloadingLatest;
-        public event EventHandler<DocumentReloadedLatestEventArgs> DocumentReloadedLatest;
-        public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral;
-        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
+
+        // Nothing here closes, reloads or synchronizes a model, so these never fire.
+        public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add { } remove { } }
+        public event EventHandler<DocumentReloadingLatestEventArgs> DocumentReloadingLatest { add { } remove { } }
+        public event EventHandler<DocumentReloadedLatestEventArgs> DocumentReloadedLatest { add { } remove { } }
+        public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral { add { } remove { } }
+        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral { add { } remove { } }
 
         public void RaiseDocumentOpened(Document document, RevitAPIEventStatus status = RevitAPIEventStatus.Succeeded) =>
             DocumentOpened?.Invoke(_application, new DocumentOpenedEventArgs(document, status));
-
-        /// <summary>Returns true when a handler cancelled the close.</summary>
-        public bool RaiseDocumentClosing(Document document) => Pre(DocumentClosing, new DocumentClosingEventArgs(document));
 
         /// <summary>Returns true when a handler cancelled the print.</summary>
         public bool RaiseDocumentPrinting(Document document) => Pre(DocumentPrinting, new DocumentPrintingEventArgs(document));
 
         /// <summary>Returns true when a handler cancelled the export.</summary>
         public bool RaiseFileExporting(Document document) => Pre(FileExporting, new FileExportingEventArgs(document));
-
-        public void RaiseDocumentReloadingLatest(Document document) => Pre(DocumentReloadingLatest, new DocumentReloadingLatestEventArgs(document));
-        public void RaiseDocumentReloadedLatest(Document document) =>
-            DocumentReloadedLatest?.Invoke(_application, new DocumentReloadedLatestEventArgs(document, RevitAPIEventStatus.Succeeded));
-        public void RaiseDocumentSynchronizingWithCentral(Document document) => Pre(DocumentSynchronizingWithCentral, new DocumentSynchronizingWithCentralEventArgs(document));
-        public void RaiseDocumentSynchronizedWithCentral(Document document) =>
-            DocumentSynchronizedWithCentral?.Invoke(_application, new DocumentSynchronizedWithCentralEventArgs(document, RevitAPIEventStatus.Succeeded));
 
         /// <summary>Raised by every committed transaction.</summary>
         internal void RaiseDocumentChanged(Document document, string transactionName,

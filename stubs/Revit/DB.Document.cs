@@ -16,8 +16,6 @@ public class Document
     private readonly SortedDictionary<long, Element> _elements = new();
     private readonly Dictionary<BuiltInCategory, Category> _categories = new();
     private readonly Dictionary<ElementId, string> _owners = new();
-    private readonly Dictionary<ElementId, ModelUpdatesStatus> _updates = new();
-    private readonly Dictionary<ElementId, List<ElementId>> _dependents = new();
     private readonly List<Change> _journal = new();
     private readonly List<(FailureSeverity Severity, string Text)> _failures = new();
     private readonly List<string> _warnings = new();
@@ -44,13 +42,11 @@ public class Document
     public bool IsFamilyDocument { get; }
     public bool IsValidObject { get; internal set; } = true;
 
-    // Facts a host sets to stage a model: linked, read-only, workshared (with its central path and
-    // whether the central model answers).
+    // Facts a host sets to stage a model: linked, read-only, workshared (with its central path).
     public bool IsLinked { get; set; }
     public bool IsReadOnly { get; set; }
     public bool IsWorkshared { get; set; }
     public string CentralPath { get; set; }
-    public bool CentralAvailable { get; set; } = true;
 
     /// <summary>True while a transaction is open.</summary>
     public bool IsModifiable => OpenTransaction is not null || _setup;
@@ -119,7 +115,7 @@ public class Document
         return doc;
     }
 
-    public TextNoteType AddTextNoteType(string name, string font, double sizeFeet)
+    private TextNoteType AddTextNoteType(string name, string font, double sizeFeet)
     {
         TextNoteType type = null;
         Setup(() =>
@@ -140,7 +136,7 @@ public class Document
     }
 
     /// <summary>A title block type whose sheet is <paramref name="widthFeet"/> by <paramref name="heightFeet"/>.</summary>
-    public FamilySymbol AddTitleBlockType(string familyName, string name, double widthFeet, double heightFeet)
+    private FamilySymbol AddTitleBlockType(string familyName, string name, double widthFeet, double heightFeet)
     {
         FamilySymbol symbol = null;
         Setup(() => symbol = Add(new FamilySymbol(this, familyName, widthFeet, heightFeet) { Name = name }));
@@ -148,36 +144,17 @@ public class Document
     }
 
     /// <summary>A view other than a drafting view or a sheet: a plan, section, legend or template.</summary>
-    public View AddView(ViewType viewType, string name, bool isTemplate = false)
+    private View AddView(ViewType viewType, string name, bool isTemplate = false)
     {
         View view = null;
         Setup(() => view = Add(new View(this, viewType, isTemplate) { Name = name }));
         return view;
     }
 
-    /// <summary>A project parameter bound to sheets: every sheet, now and later, carries it.</summary>
-    public void AddSheetParameter(string name, StorageType storageType)
-    {
-        SheetParameters.Add((name, storageType));
-        Setup(() =>
-        {
-            foreach (var sheet in Elements.OfType<ViewSheet>()) sheet.Define(BuiltInParameter.INVALID, name, storageType, null);
-        });
-    }
-
     /// <summary>Who holds an element in a workshared model; null or empty frees it.</summary>
     public void SetCheckout(ElementId id, string owner)
     {
         if (string.IsNullOrEmpty(owner)) _owners.Remove(id); else _owners[id] = owner;
-    }
-
-    public void SetModelUpdates(ElementId id, ModelUpdatesStatus status) => _updates[id] = status;
-
-    /// <summary>Makes <paramref name="dependent"/> go when <paramref name="on"/> is deleted, as a dimension goes with its line.</summary>
-    public void MakeDependent(ElementId on, ElementId dependent)
-    {
-        if (!_dependents.TryGetValue(on, out var list)) _dependents[on] = list = new List<ElementId>();
-        list.Add(dependent);
     }
 
     /// <summary>Puts elements in a new group; returns the group's id.</summary>
@@ -211,13 +188,11 @@ public class Document
 
     internal IEnumerable<Element> Elements => _elements.Values.ToList();
     internal ElementId DefaultTextType { get; set; }
-    internal List<(string Name, StorageType Type)> SheetParameters { get; } = new();
     internal Transaction OpenTransaction { get; set; }
     internal Stack<SubTransaction> SubTransactions { get; } = new();
     internal Stack<TransactionGroup> Groups { get; } = new();
     internal Stack<List<string>> GroupUndo { get; } = new();
     internal IReadOnlyDictionary<ElementId, string> Owners => _owners;
-    internal IReadOnlyDictionary<ElementId, ModelUpdatesStatus> Updates => _updates;
 
     internal Category CategoryOf(BuiltInCategory category) => _categories.TryGetValue(category, out var c) ? c : null;
 
@@ -269,8 +244,6 @@ public class Document
         if (!seen.Add(element.Id)) return;
         doomed.Add(element);
         var dependents = _elements.Values.Where(e => e.DependsOn(element)).ToList();
-        if (_dependents.TryGetValue(element.Id, out var extra))
-            dependents.AddRange(extra.Select(GetElement).Where(e => e is not null));
         foreach (var dependent in dependents) Collect(dependent, doomed, seen);
     }
 

@@ -180,7 +180,7 @@ public sealed class TextRange
 
 public sealed class Reference
 {
-    internal Reference(ElementId elementId, XYZ globalPoint) { ElementId = elementId; GlobalPoint = globalPoint; }
+    private Reference() { }
     public ElementId ElementId { get; }
     public XYZ GlobalPoint { get; }
 }

@@ -17,9 +17,6 @@ public class View : Element
     public bool IsTemplate { get; }
     public override Category Category => Document.CategoryOf(BuiltInCategory.OST_Views);
 
-    /// <summary>A host may forbid per-element overrides, as some views do.</summary>
-    public bool AllowsOverrides { get; set; } = true;
-
     public override string Name
     {
         get => base.Name;
@@ -41,7 +38,7 @@ public class View : Element
         }
     }
 
-    public bool AreGraphicsOverridesAllowed() => AllowsOverrides && !IsTemplate;
+    public bool AreGraphicsOverridesAllowed() => !IsTemplate;
 
     public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
     {
@@ -93,7 +90,6 @@ public class ViewSheet : View
     {
         Define(BuiltInParameter.SHEET_NUMBER, "Sheet Number", StorageType.String, null);
         Define(BuiltInParameter.SHEET_NAME, "Sheet Name", StorageType.String, null);
-        foreach (var (name, type) in document.SheetParameters) Define(BuiltInParameter.INVALID, name, type, null);
     }
 
     public override Category Category => Document.CategoryOf(BuiltInCategory.OST_Sheets);
@@ -501,12 +497,12 @@ public static class WorksharingUtils
     }
 
     public static ModelUpdatesStatus GetModelUpdatesStatus(Document document, ElementId elementId) =>
-        document.Updates.TryGetValue(elementId, out var status) ? status : ModelUpdatesStatus.CurrentWithCentral;
+        ModelUpdatesStatus.CurrentWithCentral;
 
     /// <summary>Takes what nobody else holds; returns the ids now held by this user.</summary>
     public static ICollection<ElementId> CheckoutElements(Document document, ICollection<ElementId> elementsToCheckout)
     {
-        if (!document.IsWorkshared || !document.CentralAvailable)
+        if (!document.IsWorkshared)
             throw new Exceptions.CentralModelException("The central model cannot be reached.");
         var taken = new List<ElementId>();
         foreach (var id in elementsToCheckout)

@@ -39,7 +39,7 @@ namespace Autodesk.Revit.UI
 
     public static class UIThemeManager
     {
-        public static UITheme CurrentTheme { get; internal set; } = UITheme.Light;
+        public static UITheme CurrentTheme { get; } = UITheme.Light;
     }
 
     /// <summary>What the host hands a command.</summary>
@@ -127,7 +127,8 @@ namespace Autodesk.Revit.UI
         public ControlledApplication ControlledApplication => Application.ControlledApplication;
 
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
-        public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
+        // The theme never changes here, so this never fires.
+        public event EventHandler<ThemeChangedEventArgs> ThemeChanged { add { } remove { } }
 
         /// <summary>The tabs and panels created so far, in order.</summary>
         public IReadOnlyList<string> Tabs => _tabs;
@@ -150,13 +151,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        /// <summary>The user switches Revit's theme.</summary>
-        public void ChangeTheme(UITheme theme)
-        {
-            UIThemeManager.CurrentTheme = theme;
-            ThemeChanged?.Invoke(this, new ThemeChangedEventArgs());
-        }
-
         internal void RaiseViewActivated(Document document, View current) =>
             ViewActivated?.Invoke(this, new ViewActivatedEventArgs(document, current));
     }
@@ -164,12 +158,11 @@ namespace Autodesk.Revit.UI
     public class UIDocument
     {
         private View _activeView;
-        private readonly List<ElementId> _shown = new();
 
         internal UIDocument(Document document)
         {
             Document = document;
-            Selection = new Selection.Selection(document);
+            Selection = new Selection.Selection();
         }
 
         public Document Document { get; }
@@ -189,29 +182,17 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        /// <summary>What the add-in last zoomed to.</summary>
-        public IReadOnlyList<ElementId> ShownElements => _shown;
-
         public void ShowElements(ElementId elementId) => ShowElements(new[] { elementId });
 
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds.Any(id => Document.GetElement(id) is null)) throw new Exceptions.ArgumentException("An element to show is not in the document.");
-            _shown.Clear();
-            _shown.AddRange(elementIds);
         }
     }
 
     public sealed class ContextualHelp
     {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath)
-        {
-            HelpType = helpType;
-            HelpPath = helpPath;
-        }
-
-        public ContextualHelpType HelpType { get; }
-        public string HelpPath { get; }
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { }
     }
 
     public abstract class RibbonItemData
@@ -288,9 +269,8 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; }
         public string ToolTip { get; }
         public bool Visible { get; set; } = true;
-        public ContextualHelp ContextualHelp { get; private set; }
 
-        public void SetContextualHelp(ContextualHelp contextualHelp) => ContextualHelp = contextualHelp;
+        public void SetContextualHelp(ContextualHelp contextualHelp) { }
     }
 
     public abstract class RibbonButton : RibbonItem

@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.ApplicationServices;
 using ScheduleLink.AutoCad;
 using ScheduleLink.AutoCad.Commands;
 using ScheduleLink.Core.Licensing;
@@ -14,23 +13,21 @@ public class AddinStartTests
     public void Loaded_without_a_window_it_reports_the_licence_and_a_worker_command_stops_after_the_licence_check()
     {
         // The add-in's own licence check, reading a fresh licence folder: the trial.
-        var folder = Path.Combine(Path.GetTempPath(), "acad-tests-" + Guid.NewGuid().ToString("N"));
+        using var s = new Sources();
+        var folder = Path.Combine(s.Folder, "licence");
         License.Current = new FileLicenseCheck(() => new LicenseService(
             new LicenseLocations(Path.Combine(folder, "user"), Path.Combine(folder, "all")),
             BuildStamp.Current, ThisComputer.Read(MachineIdSources.Default), () => DateTime.Today));
-        Document document = AcadApp.DocumentManager.Add();
         var app = new App();
 
         app.Initialize();
         AcadApp.RaiseIdle();
-        document.RunCommand(LicenseCommands.Command, LicenseCommands.License);
-        document.RunCommand("SCHEDRELOAD", Commands.Commands.Reload);
+        s.Drawing.RunCommand(LicenseCommands.Command, LicenseCommands.License);
+        s.Drawing.RunCommand("SCHEDRELOAD", Commands.Commands.Reload);
         app.Terminate();
 
-        var lines = string.Concat(document.Editor.Messages).Split('\n');
+        var lines = string.Concat(s.Drawing.Editor.Messages).Split('\n');
         Assert.Contains("Schedule Link " + AddinInfo.Version + ": Trial: 30 days left. Buy a license to keep going.", lines);
         Assert.Contains("Schedule Link needs the full AutoCAD window; it does not run in the Core Console.", lines);
-        document.CloseAndDiscard();
-        Directory.Delete(folder, true);
     }
 }

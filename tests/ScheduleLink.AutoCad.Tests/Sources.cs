@@ -1,16 +1,20 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using ScheduleLink.Tests;
 using ScheduleLink.Ui.Diagnostics;
+using ScheduleLink.Ui.Licensing;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ScheduleLink.AutoCad.Tests;
 
 /// <summary>
 /// A test's own folder (the add-in's settings and logs go there too), a drawing saved in it, and
-/// small .xlsx and .docx sources written as zip + XML.
+/// small .xlsx and .docx sources written as zip + XML. The licence check a test installs is put
+/// back when it ends.
 /// </summary>
 internal sealed class Sources : IDisposable
 {
+    private readonly ILicenseCheck _licence = License.Current;
+
     public Sources(bool readOnly = false)
     {
         Folder = Path.Combine(Path.GetTempPath(), "acad-tests", Guid.NewGuid().ToString("N"));
@@ -31,6 +35,7 @@ internal sealed class Sources : IDisposable
     {
         Drawing.CloseAndDiscard();
         AppPaths.Root = null!;
+        License.Current = _licence;
         try { Directory.Delete(Folder, true); }
         catch (IOException) { }
     }

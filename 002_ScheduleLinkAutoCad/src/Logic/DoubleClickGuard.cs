@@ -10,6 +10,9 @@ public enum DoubleClickGuardState
     Settling
 }
 
+/// <summary>
+/// PassThrough is value 0, so it is the default action.
+/// </summary>
 public enum DoubleClickAction
 {
     /// <summary>Not a double-click on a link, or a command is running:

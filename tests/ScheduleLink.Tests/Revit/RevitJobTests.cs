@@ -302,12 +302,18 @@ public class RevitJobTests : IDisposable
     {
         var link = Link(Book());
         Book("950");
+        Assert.True(Check(LicenseServiceTests.Day0).Check(LicenseCheckPoint.Startup, "Startup").Allowed);
         License.Current = Check(LicenseServiceTests.Day0.AddDays(60));
         var message = string.Empty;
 
         var outcome = new ReloadAllCommand().Execute(new ExternalCommandData(_ui), ref message, new ElementSet());
 
+        // The refusal goes to the licence prompt, a WPF window that can't open here; the command
+        // never reaches the trial reminder or its own work.
         Assert.Equal(Result.Cancelled, outcome);
+        var log = File.ReadAllText(Log.CurrentFile);
+        Assert.Contains("LicensePrompt.Show", log);
+        Assert.DoesNotContain("ShowTrialReminder", log);
         Assert.Contains("900", Texts(_doc, link.View.Id));
     }
 
