@@ -304,7 +304,7 @@ namespace ScheduleLink.AutoCad.Checks
                 {
                     List<LinkCheck> checks = records.Select(r => _checker.FullCheck(r, docPath)).ToList();
                     List<LinkCheck> changed = checks.Where(c => c.State == LinkState.Changed).ToList();
-                    // AccessDenied is counted as missing, because neither can be reloaded.
+                    // A file that can't be read (Error) is counted as missing, because neither can be reloaded.
                     int missing = checks.Count(c => c.State == LinkState.NotFound || c.State == LinkState.Error);
                     if (changed.Count > 0 || missing > 0)
                     {

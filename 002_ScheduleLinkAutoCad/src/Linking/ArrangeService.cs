@@ -51,7 +51,8 @@ public sealed class ArrangeService
     private (ArrangeRequest Request, IReadOnlyList<string> Added)? _firstWindowAgain;
 
     // The answer of a Link Check that arranged nothing: Back when the
-    // preview was left through Back, otherwise Cancelled.
+    // preview was left through Back, Linked when there was nothing to
+    // check, otherwise Cancelled.
     private LinkCheckOutcome _linkOutcome = LinkCheckOutcome.Cancelled;
 
     public ArrangeService(Document doc, nint owner)
@@ -96,7 +97,7 @@ public sealed class ArrangeService
         if (r is not null) r.Succeeded = 0;
         if (r is not null) result.Merge(r);
         // A null result means nothing was arranged; the outcome then tells whether the preview was
-        // declined or the check was skipped.
+        // left through Back, the check was skipped, or it was cancelled.
         return r is null ? _linkOutcome : LinkCheckOutcome.Linked;
     }
 
@@ -188,7 +189,10 @@ public sealed class ArrangeService
             }
             else if (_linkCheck)
             {
-                return null; // nothing of the sheet's to check after all
+                // Nothing of the sheet's to check after all: the check is skipped and what was
+                // linked stays.
+                _linkOutcome = LinkCheckOutcome.Linked;
+                return null;
             }
             else if (_quick)
             {
@@ -404,11 +408,11 @@ public sealed class ArrangeService
             }
             if (preview.Choice == ArrangePreviewChoice.Back)
             {
-                // Back drops the stored area and loops back to ask for an area again with the
-                // whole sheet as the mode.
+                // Back drops the stored area and loops back to ask for an area again, dragged as
+                // a rectangle.
                 newArea = false;          // the stored area is not used again
                 if (effectiveMode == ArrangeAreaMode.Saved)
-                    effectiveMode = ArrangeAreaMode.Rectangle; // back to the full sheet
+                    effectiveMode = ArrangeAreaMode.Rectangle; // back to dragging an area
                 continue;
             }
             if (preview.Choice != ArrangePreviewChoice.Arrange)

@@ -138,8 +138,12 @@ namespace ScheduleLink.Core.Licensing
         private TrialPeriod Trial(bool start)
         {
             var today = _today().Date;
-            if (File.Exists(Locations.TrialFile) && LicenseData.TryParseDate(File.ReadAllText(Locations.TrialFile), out var started))
-                return new TrialPeriod(started, false, today);
+            if (File.Exists(Locations.TrialFile))
+            {
+                // A trial file that can't be read, or that starts after today, counts as a trial that has ended.
+                var read = LicenseData.TryParseDate(File.ReadAllText(Locations.TrialFile), out var started) && started.Date <= today;
+                return new TrialPeriod(read ? started : today.AddDays(-TrialPeriod.Days), false, today);
+            }
             if (!start)
                 return new TrialPeriod(today, true, today);
             Directory.CreateDirectory(Locations.PerUserFolder);

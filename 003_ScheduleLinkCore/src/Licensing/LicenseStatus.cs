@@ -40,7 +40,7 @@ namespace ScheduleLink.Core.Licensing
     /// <summary>The trial's days, counted from the first day it was used.</summary>
     public sealed class TrialPeriod
     {
-        private const int Days = 30;
+        internal const int Days = 30;
 
         internal TrialPeriod(DateTime started, bool notStarted, DateTime today)
         {

@@ -432,7 +432,7 @@ public sealed class NotesService
         plan = null;
         try
         {
-            // Reads the document with up to three retries, for a document that another program may
+            // Reads the document in up to three attempts, for a document that another program may
             // have open.
             snapshot = SourceSnapshot.Read(path, attempts: 3);
             using Stream text = snapshot.OpenStream();

@@ -96,6 +96,19 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void ArrangesTablesTallestFirstUntilTheOrderIsChanged()
+    {
+        var preview = new ArrangePreview(new SheetPackingArea(new LayoutRect(0, 0, 100, 50)), [],
+            [new ArrangeTable("A", "A", 60, 40), new ArrangeTable("B", "B", 30, 20)], 5, PackCorner.TopLeft, canAddSheets: false);
+        double Left(string id) => preview.Layout.Pages[0].Placements.Single(p => p.Id == id).Bounds.X;
+
+        Assert.Equal(new[] { "A", "B" }, preview.Order);
+        Assert.True(Left("A") < Left("B"));
+        preview.MoveInOrder("B", 0);
+        Assert.True(Left("B") < Left("A"));
+    }
+
+    [Fact]
     public void LoadsASelfTestPlanAndRefusesOneOutsideItsRoot()
     {
         var run = Path.Combine(_folder, "selftest", "run1");

@@ -44,6 +44,13 @@ public class LicenseServiceTests
         Assert.Equal(LicenseMode.NotLicensed, after.Mode);
         Assert.Equal(0, after.Trial!.DaysLeft);
         Assert.StartsWith("The trial ended on", after.Headline);
+
+        // A trial file moved past today, or spoilt, ends the trial rather than lengthening or restarting it.
+        foreach (var text in new[] { "2099-01-01", "garbled" })
+        {
+            File.WriteAllText(Path.Combine(folder, "user", "trial.txt"), text);
+            Assert.Equal(LicenseMode.NotLicensed, Service(folder, lastDay).Evaluate().Mode);
+        }
     }
 
     [Fact]
