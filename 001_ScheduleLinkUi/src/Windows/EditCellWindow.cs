@@ -56,17 +56,7 @@ public sealed class EditCellWindow : Window
         _problem = new TextBlock { Foreground = Theme.Bad, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0) };
         body.Children.Add(_problem);
 
-        var writeButton = Theme.Button("Write", primary: true, isDefault: true);
-        writeButton.Click += (_, _) => Write();
-        var cancel = Theme.Button("Cancel");
-        cancel.IsCancel = true;
-        var actions = new StackPanel { Orientation = Orientation.Horizontal };
-        actions.Children.Add(writeButton);
-        actions.Children.Add(cancel);
-        var root = new DockPanel();
-        root.Children.Add(Theme.ButtonBar(actions, Theme.Hint("A backup of the workbook is kept.")));
-        root.Children.Add(body);
-        Content = root;
+        Content = Theme.WriteCancelFrame(body, Write, writeIsDefault: true, "A backup of the workbook is kept.");
 
         AccessKeys.Attach(this);
         Loaded += (_, _) => { _value.Focus(); _value.SelectAll(); };

@@ -63,17 +63,7 @@ public sealed class EditNotesWindow : Window
         body.Children.Add(under);
         body.Children.Add(_lines);
 
-        var writeButton = Theme.Button("Write", primary: true);
-        writeButton.Click += (_, _) => Write();
-        var cancel = Theme.Button("Cancel");
-        cancel.IsCancel = true;
-        var actions = new StackPanel { Orientation = Orientation.Horizontal };
-        actions.Children.Add(writeButton);
-        actions.Children.Add(cancel);
-        var root = new DockPanel();
-        root.Children.Add(Theme.ButtonBar(actions, Theme.Hint($"A backup of the {_info.Program} file is kept.")));
-        root.Children.Add(body);
-        Content = root;
+        Content = Theme.WriteCancelFrame(body, Write, writeIsDefault: false, $"A backup of the {_info.Program} file is kept.");
 
         AccessKeys.Attach(this);
         Loaded += (_, _) => _lines.Focus();

@@ -344,6 +344,22 @@ public static class Theme
     };
 
     /// <summary>The bottom bar: the footer on the left, the actions on the right.</summary>
+    /// <summary>The edit windows' frame: their body over a bar of Write and Cancel with a note on the backup kept.</summary>
+    public static DockPanel WriteCancelFrame(UIElement body, Action write, bool writeIsDefault, string backupNote)
+    {
+        var writeButton = Button("Write", primary: true, isDefault: writeIsDefault);
+        writeButton.Click += (_, _) => write();
+        var cancel = Button("Cancel");
+        cancel.IsCancel = true;
+        var actions = new StackPanel { Orientation = Orientation.Horizontal };
+        actions.Children.Add(writeButton);
+        actions.Children.Add(cancel);
+        var root = new DockPanel();
+        root.Children.Add(ButtonBar(actions, Hint(backupNote)));
+        root.Children.Add(body);
+        return root;
+    }
+
     public static UIElement ButtonBar(UIElement actions, UIElement footer)
     {
         var row = new DockPanel();
