@@ -337,7 +337,7 @@ namespace ScheduleLink.Core.Layout
             // Only this one table is packed. The result is used just for its position and is then
             // stored as a pin.
             var pack = SheetPacker.Pack(_inner.Allowed, _area.KeepOuts, taken0.Concat(taken), new[] { new PackItem(id, table.Width, table.Height) },
-                _gap, _corner, true, _inner.Outside);
+                _gap, _corner, keepOrder: true, walls: _inner.Outside);
             // An empty result means the table went to overflow or was too large on that sheet.
             // Nothing is changed in that case.
             if (pack.Placed.Count == 0)
@@ -486,7 +486,7 @@ namespace ScheduleLink.Core.Layout
                 var occupied = (page == 0 ? _obstacles.Select(e => e.Bounds) : Enumerable.Empty<LayoutRect>())
                     .Concat(pinned.Select(p => p.Bounds));
                 var pack = SheetPacker.Pack(_inner.Allowed, keepOuts, occupied, items, _gap, _corner,
-                    true, _inner.Outside);
+                    keepOrder: true, walls: _inner.Outside);
                 foreach (var p in pack.Placed)
                 {
                     placements.Add(new ArrangePlacement(_tables[p.Item.Id], priority[p.Item.Id], p.Bounds, pinned: false, problem: null));

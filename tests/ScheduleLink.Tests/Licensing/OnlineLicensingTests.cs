@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using ScheduleLink.Core.Licensing;
 using ScheduleLink.Core.Licensing.Online;
+using ScheduleLink.Ui.Licensing;
 
 namespace ScheduleLink.Tests.Licensing;
 
@@ -38,21 +39,26 @@ public class OnlineLicensingTests
         }
     }
 
-    [Fact]
-    public async Task Activation_against_the_stand_in_is_refused_and_offers_the_offline_way()
+    /// <summary>Starts the licence-server stand-in; it prints one line once it listens, then one per request.</summary>
+    private static async Task<Process> StandIn(int port)
     {
-        var port = FreePort();
         var stub = Path.Combine(AppContext.BaseDirectory, "LicenseServer.dll");
-        using var server = Process.Start(new ProcessStartInfo("dotnet", "\"" + stub + "\" " + port)
+        var server = Process.Start(new ProcessStartInfo("dotnet", "\"" + stub + "\" " + port)
         {
             RedirectStandardOutput = true,
             UseShellExecute = false
         })!;
+        Assert.NotNull(await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+        return server;
+    }
+
+    [Fact]
+    public async Task Activation_against_the_stand_in_is_refused_and_offers_the_offline_way()
+    {
+        var port = FreePort();
+        using var server = await StandIn(port);
         try
         {
-            // The stand-in prints one line once it listens.
-            Assert.NotNull(await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
-
             var service = LicenseServiceTests.Service(TestFiles.TempFolder(), LicenseServiceTests.Day0);
             var result = await ActivateAgainst("http://127.0.0.1:" + port + "/", service, () => false);
 
@@ -97,6 +103,32 @@ public class OnlineLicensingTests
         {
             Environment.SetEnvironmentVariable(OfflineSwitch.Variable, null);
             listener.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task With_the_offline_switch_set_the_update_check_sends_nothing_to_the_stand_in()
+    {
+        var port = FreePort();
+        using var server = await StandIn(port);
+        Environment.SetEnvironmentVariable(OnlineLicensingClient.ServerVariable, "http://127.0.0.1:" + port + "/");
+        Environment.SetEnvironmentVariable(OfflineSwitch.Variable, "1");
+        try
+        {
+            var check = new FileLicenseCheck(() => LicenseServiceTests.Service(TestFiles.TempFolder(), LicenseServiceTests.Day0));
+            var result = await check.CheckForUpdatesAsync();
+
+            Assert.Equal(OnlineLicensingClient.OffText, result.Text);
+            // The stand-in logs each request in turn: the first it logs must be this probe, not a "latest".
+            using var http = new HttpClient();
+            (await http.GetAsync("http://127.0.0.1:" + port + "/probe")).Dispose();
+            Assert.Contains("/probe", await server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(OfflineSwitch.Variable, null);
+            Environment.SetEnvironmentVariable(OnlineLicensingClient.ServerVariable, null);
+            server.Kill();
         }
     }
 }

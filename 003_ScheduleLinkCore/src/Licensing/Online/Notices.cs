@@ -90,10 +90,12 @@ namespace ScheduleLink.Core.Licensing.Online
         /// <summary>Whether About / License offers "Check for updates".</summary>
         public static readonly bool Released = true;
 
+        /// <remarks>With the offline switch set the client sends nothing, and an unanswered check says so.</remarks>
         public static UpdateCheckResult Result(LicenseData? license, LatestRelease? latest, BuildStamp build, bool available)
         {
             if (!available || latest == null)
-                return new UpdateCheckResult("Could not check for updates: the update service did not answer.", string.Empty, string.Empty, true);
+                return new UpdateCheckResult(OfflineSwitch.IsSet() ? OnlineLicensingClient.OffText
+                    : "Could not check for updates: the update service did not answer.", string.Empty, string.Empty, true);
             var name = "Schedule Link " + latest.Version.ToString(3);
             if (latest.Version <= build.Version)
                 return new UpdateCheckResult("Schedule Link " + build.VersionText + " is the latest version.", string.Empty, string.Empty, false);

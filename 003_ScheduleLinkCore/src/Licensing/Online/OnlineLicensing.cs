@@ -116,8 +116,7 @@ namespace ScheduleLink.Core.Licensing.Online
         private async Task<OnlineResult> ExchangeAsync(string action, Dictionary<string, string> fields, string installed)
         {
             if (_offline())
-                return new OnlineResult(OnlineResultKind.Disabled,
-                    "Online licensing is off on this computer (an IT setting), so nothing was sent.", offerOffline: true);
+                return new OnlineResult(OnlineResultKind.Disabled, OnlineLicensingClient.OffText, offerOffline: true);
 
             var reply = await _client.SendAsync(action, fields, withVersion: true).ConfigureAwait(false);
             var result = Result(reply, installed);

@@ -7,7 +7,8 @@ namespace ScheduleLink.Core.Licensing.Online
 
     /// <summary>
     /// Talks to the licence server. Its address comes from the environment variable SCHEDULELINK_LICENSE_SERVER
-    /// (e.g. http://127.0.0.1:5077/); without it nothing is sent and every call is unreachable.
+    /// (e.g. http://127.0.0.1:5077/); without it nothing is sent and every call is unreachable. With the offline
+    /// switch set nothing is sent either, and every call is disabled.
     /// </summary>
     /// <remarks>
     /// Each call is a form POST to address + action. The reply's first line is a word saying what it is
@@ -16,6 +17,9 @@ namespace ScheduleLink.Core.Licensing.Online
     public sealed class OnlineLicensingClient : IDisposable
     {
         public const string ServerVariable = "SCHEDULELINK_LICENSE_SERVER";
+
+        /// <summary>What a call answers while the offline switch is set.</summary>
+        public const string OffText = "Online licensing is off on this computer (an IT setting), so nothing was sent.";
 
         private const string Product = "ScheduleLink";
 
@@ -42,6 +46,8 @@ namespace ScheduleLink.Core.Licensing.Online
         /// <summary>Sends one request. Activation-type calls add the product version to the fields.</summary>
         internal async Task<OnlineReply> SendAsync(string action, Dictionary<string, string> fields, bool withVersion = false)
         {
+            if (OfflineSwitch.IsSet())
+                return new OnlineReply(OnlineOutcome.Disabled, 0, OffText);
             if (_server == null)
                 return new OnlineReply(OnlineOutcome.Unreachable, 0, "No license server is set (" + ServerVariable + ").");
             fields["product"] = Product;
@@ -77,7 +83,7 @@ namespace ScheduleLink.Core.Licensing.Online
             Status = status;
             var text = (body ?? string.Empty).Replace("\r\n", "\n");
             var newline = text.IndexOf('\n');
-            if (outcome == OnlineOutcome.Unreachable)
+            if (outcome == OnlineOutcome.Unreachable || outcome == OnlineOutcome.Disabled)
             {
                 Word = string.Empty;
                 Text = text;
