@@ -341,6 +341,6 @@ namespace ScheduleLink.Ui.Hosting
         }
 
         private static readonly string[] CancelWords
-            = new[] { "Cancel", "No", "Close", "OK", "Stop", "NotNow" };
+            = new[] { "Cancel", "Stop", "No", "Close", "OK", "NotNow" };
     }
 }
