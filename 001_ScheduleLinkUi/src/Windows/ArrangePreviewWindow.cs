@@ -485,7 +485,8 @@ public sealed class ArrangePreviewWindow : ScheduleLinkWindow
         foreach (var id in asked)
         {
             // Every table is still taken off. Only the first notice is kept for display.
-            notice ??= _preview.TakeOff(id);
+            var result = _preview.TakeOff(id);
+            notice ??= result;
         }
         Refresh(notice);
         // The animation plays only when nothing was refused and the drag came from the sheet with
@@ -517,7 +518,8 @@ public sealed class ArrangePreviewWindow : ScheduleLinkWindow
         string? notice = null;
         foreach (var id in ids.ToList())
         {
-            notice ??= _preview.MoveToSheet(id, page);
+            var result = _preview.MoveToSheet(id, page);
+            notice ??= result;
         }
         // The view follows the tables to the target sheet even when a notice came back. The old
         // selection belongs to the sheet being left.
