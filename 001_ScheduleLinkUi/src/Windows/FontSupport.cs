@@ -123,8 +123,8 @@ public static class FontSupport
     }
 
     /// <summary>True when the face really has what it is asked for: bold is
-    /// a weight of SemiBold or heavier, or a simulated bold; italic is a
-    /// style other than normal, or a simulated italic.</summary>
+    /// a weight of SemiBold or heavier, not simulated; italic is a
+    /// style other than normal, not simulated.</summary>
     private static bool Matches(Typeface face, bool bold, bool italic)
     {
         try
@@ -137,11 +137,11 @@ public static class FontSupport
             // SemiBold or heavier counts as bold, so a family whose heaviest face is SemiBold
             // still matches.
             bool weightOk = !bold
-                || glyphs.Weight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight()
-                || (glyphs.StyleSimulations & StyleSimulations.BoldSimulation) != 0;
+                || (glyphs.Weight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight()
+                    && (glyphs.StyleSimulations & StyleSimulations.BoldSimulation) == 0);
             bool styleOk = !italic
-                || glyphs.Style != FontStyles.Normal
-                || (glyphs.StyleSimulations & StyleSimulations.ItalicSimulation) != 0;
+                || (glyphs.Style != FontStyles.Normal
+                    && (glyphs.StyleSimulations & StyleSimulations.ItalicSimulation) == 0);
             return weightOk && styleOk;
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException
