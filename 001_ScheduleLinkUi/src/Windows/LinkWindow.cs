@@ -844,12 +844,19 @@ public sealed class LinkWindow : ScheduleLinkWindow
         {
             // The preview and the OK button use only the first piece; the other pieces add their
             // warnings and notes and the part count.
-            var pieces = _builder.BuildPieces(_sheet, CurrentOptions());
+            var options = CurrentOptions();
+            var pieces = _builder.BuildPieces(_sheet, options);
             var plan = pieces[0].Plan;
 
             // Done before the plan is stored; it only refills when the detected count changes, so
             // most redraws leave the list alone.
             FillTitleRows(plan.DetectedTitleRows);
+            // A refill that changed the title-row choice redraws with the choice now shown.
+            if ((_titleRows.SelectedItem as TitleChoice)?.Rows != options.TitleRows)
+            {
+                pieces = _builder.BuildPieces(_sheet, CurrentOptions());
+                plan = pieces[0].Plan;
+            }
 
             _plan = plan;
             _preview.Show(plan);
