@@ -556,6 +556,7 @@ public sealed class ManageLinksWindow : ScheduleLinkWindow
         var version = ++this._checkVersion;
         var path = this._host.DocumentPath;
         var rows = this._rows.ToList();
+        var failed = false;
 
         // Reading a workbook from a network share takes as long as it takes, and on the UI thread
         // the window sat unable even to close while it did.
@@ -563,22 +564,30 @@ public sealed class ManageLinksWindow : ScheduleLinkWindow
         {
             foreach (var row in rows)
             {
-                var check = this._checker.CheckSheet(this._checker.FullCheck(row.Record, path));
-                this.Dispatcher.BeginInvoke(() =>
+                try
                 {
-                    // Rows from an older Refresh are no longer in _rows; applying to them would
-                    // only recount pills and refilter against the new list, so the whole callback
-                    // is skipped.
-                    if (version != this._checkVersion) return; // a later Refresh has the say
-                    row.Apply(check);
-                    this.UpdatePills();
-                    this.ApplyFilter();
+                    var check = this._checker.CheckSheet(this._checker.FullCheck(row.Record, path));
+                    this.Dispatcher.BeginInvoke(() =>
+                    {
+                        // Rows from an older Refresh are no longer in _rows; applying to them would
+                        // only recount pills and refilter against the new list, so the whole callback
+                        // is skipped.
+                        if (version != this._checkVersion) return; // a later Refresh has the say
+                        row.Apply(check);
+                        this.UpdatePills();
+                        this.ApplyFilter();
 
-                    // The rest of the list can be sorted underneath the selection, so check it
-                    // is still the one row being checked before reading what just came back.
-                    if (this._list.SelectedItems.Count == 1 && ReferenceEquals(this._list.SelectedItem, row))
-                        this.SelectionChanged();
-                });
+                        // The rest of the list can be sorted underneath the selection, so check it
+                        // is still the one row being checked before reading what just came back.
+                        if (this._list.SelectedItems.Count == 1 && ReferenceEquals(this._list.SelectedItem, row))
+                            this.SelectionChanged();
+                    });
+                }
+                catch (Exception ex)
+                {
+                    Log.Error($"Manage Links: status check for {row.Name}", ex);
+                    failed = true;
+                }
             }
         }).ContinueWith(t => this.Dispatcher.BeginInvoke(() =>
         {
@@ -592,7 +601,9 @@ public sealed class ManageLinksWindow : ScheduleLinkWindow
             }
             // With no rows the "nothing linked" message set earlier stays in place instead of
             // being replaced by an empty summary.
-            if (rows.Count > 0)
+            if (rows.Count > 0 && (failed || t.IsFaulted))
+                this.SetStatus("Some files could not be checked; see the log.", Theme.Bad);
+            else if (rows.Count > 0)
                 this.SetStatus(ManageLinksTexts.Footer(rows.Select(r => r.State), rows.Count(r => !r.IsPlaced)),
                     rows.Any(r => r.NeedsAttention) ? Theme.Warning : Theme.Good);
         }), TaskScheduler.Default);
