@@ -62,8 +62,10 @@ public static class WindowFrame
 
             // The resize band follows later changes to ResizeMode; a band left behind would allow
             // resizing a window that no longer may be.
-            DependencyPropertyDescriptor.FromProperty(Window.ResizeModeProperty, typeof(Window))
-                ?.AddValueChanged(window, (_, _) => chrome.ResizeBorderThickness = ResizeBorder(window.ResizeMode));
+            var resizeModeDescriptor = DependencyPropertyDescriptor.FromProperty(Window.ResizeModeProperty, typeof(Window));
+            EventHandler onResizeModeChanged = (_, _) => chrome.ResizeBorderThickness = ResizeBorder(window.ResizeMode);
+            resizeModeDescriptor?.AddValueChanged(window, onResizeModeChanged);
+            window.Closed += (_, _) => resizeModeDescriptor?.RemoveValueChanged(window, onResizeModeChanged);
 
             // The title bar's buttons live in this window's own template, so the system commands are bound
             // here.
