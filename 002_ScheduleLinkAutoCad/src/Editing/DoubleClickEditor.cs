@@ -227,7 +227,7 @@ namespace ScheduleLink.AutoCad.Editing
                                                 + "it is still restored when the command starts.");
                     // The marker is written before DBLCLKEDIT is changed, so a crash after this
                     // line can still be put right on the next start.
-                    Application.SetSystemVariable(Variable, 0);
+                    Application.SetSystemVariable(Variable, (short)0);
                 }
                 // Arming is done after the variable change so that the guard's restore timing
                 // starts from the edit being set up.
