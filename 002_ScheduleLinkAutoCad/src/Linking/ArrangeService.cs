@@ -780,7 +780,7 @@ public sealed class ArrangeService
                             Db.DeepCloneObjects(new ObjectIdCollection { cur.Block }, newSpace, map, false);
                             var newId = map[cur.Block].Value;
                             var original = (BlockReference)tr.GetObject(cur.Block, OpenMode.ForWrite, false, true);
-                            var r = (BlockReference)tr.GetObject(newId, OpenMode.ForWrite);
+                            var r = (BlockReference)tr.GetObject(newId, OpenMode.ForWrite, false, true);
                             var target = new Point3d(left, top, original.Position.Z) + cur.Offset;
                             // The clone keeps the original position, so it is displaced to the
                             // target; its Z stays that of the original.
@@ -1451,12 +1451,12 @@ public sealed class ArrangeService
                                 if (tr.GetObject(attributeId, OpenMode.ForRead) is AttributeReference attribute
                                     && string.Equals(attribute.TextString.Trim(), plan.OldNumber, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    attribute.UpgradeOpen();
-                                    attribute.TextString = number;
+                                    var writable = (AttributeReference)tr.GetObject(attributeId, OpenMode.ForWrite, false, true);
+                                    writable.TextString = number;
                                 }
                             continue;
                         }
-                        entity.UpgradeOpen();
+                        entity = (Entity)tr.GetObject(id, OpenMode.ForWrite, false, true);
                         entity.Erase();
                     }
                     tr.Commit();
@@ -1493,7 +1493,7 @@ public sealed class ArrangeService
                             Db.WblockCloneObjects(
                                 new ObjectIdCollection { currentPlacement.Block }, spaceId,
                                 map, DuplicateRecordCloning.Ignore, false);
-                            var clone = (BlockReference)build.GetObject(map[currentPlacement.Block].Value, OpenMode.ForWrite);
+                            var clone = (BlockReference)build.GetObject(map[currentPlacement.Block].Value, OpenMode.ForWrite, false, true);
                             // The clone keeps its Z and moves to the target X and Y.
                             clone.TransformBy(Matrix3d.Displacement(
                                 new Point3d(position.X, position.Y, clone.Position.Z) - clone.Position));
