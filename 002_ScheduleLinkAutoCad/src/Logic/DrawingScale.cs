@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace ScheduleLink.AutoCad.Logic;
 
@@ -46,7 +47,8 @@ public static class DrawingScale
     {
         ratio = 0;
         if (string.IsNullOrWhiteSpace(text)) return false;
-        var cleaned = text.Trim().Replace(" ", string.Empty);
+        // A space between a whole number and a fraction becomes a dash, so "1 1/2" reads as 1.5.
+        var cleaned = Regex.Replace(text.Trim(), @"(\d)\s+(?=\d+/)", "$1-").Replace(" ", string.Empty);
         // "=" is looked for before ":", so the feet-and-inches form is split at its equals sign.
         int sign = cleaned.IndexOf('=');
         if (sign < 0) sign = cleaned.IndexOf(':');
