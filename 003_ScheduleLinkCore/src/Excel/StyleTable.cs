@@ -104,6 +104,7 @@ namespace ScheduleLink.Core.Excel
             if (u == null) return UnderlineStyle.None;
             switch (u.Attr("val"))
             {
+                case null:
                 case "single":
                 // Accounting underlines draw the same number of lines, so they map to Single and
                 // Double.
