@@ -224,6 +224,11 @@ namespace ScheduleLink.Core.Layout
 
             AddGap(gap);
             var across = !y;
+            // A pair with a third thing of the same row sitting between them is not adjacent.
+            bool Between(int i, int j) => Enumerable.Range(0, others.Count).Any(k => k != i && k != j
+                && Overlap(others[i].Bounds, others[k].Bounds, across)
+                && Lo(others[k].Bounds, y) >= Hi(others[i].Bounds, y) - Same
+                && Hi(others[k].Bounds, y) <= Lo(others[j].Bounds, y) + Same);
             for (var i = 0; i < others.Count; i++)
             {
                 for (var j = 0; j < others.Count; j++)
@@ -237,7 +242,7 @@ namespace ScheduleLink.Core.Layout
                     var b = others[j].Bounds;
                     // Only pairs that overlap across the axis and do not overlap along it yield a
                     // spacing, so a pair that overlaps gives no negative gap.
-                    if (Overlap(a, b, across) && Lo(b, y) >= Hi(a, y) - Same)
+                    if (Overlap(a, b, across) && Lo(b, y) >= Hi(a, y) - Same && !Between(i, j))
                     {
                         AddGap(Lo(b, y) - Hi(a, y));
                     }
@@ -269,7 +274,7 @@ namespace ScheduleLink.Core.Layout
                     // The space is only used when the box fits. Example: a space of 4 and a box of
                     // 2 put the low edge at 1 past a's high side.
                     var space = Lo(b, y) - Hi(a, y);
-                    if (space >= size && Overlap(a, b, across))
+                    if (space >= size && Overlap(a, b, across) && !Between(i, j))
                     {
                         list.Add(new Target(Hi(a, y) + (space - size) / 2, lo, "Equal gap", false));
                     }
