@@ -22,8 +22,9 @@ public static class TestFiles
     /// <summary>
     /// One sheet whose cells all carry thin borders, so the layout reads them as a table grid. A cell
     /// is a number when it parses, "=F|V" is formula F with cached value V, anything else an inline string.
+    /// <paramref name="merged"/> is a range such as "A1:A3" merged into one cell.
     /// </summary>
-    public static string Workbook(string folder, string sheetName, string[][] rows, string name = "book.xlsx")
+    public static string Workbook(string folder, string sheetName, string[][] rows, string name = "book.xlsx", string? merged = null)
     {
         var data = new StringBuilder();
         for (var r = 0; r < rows.Length; r++)
@@ -61,7 +62,8 @@ public static class TestFiles
                 + "<fills count=\"1\"><fill><patternFill patternType=\"none\"/></fill></fills>"
                 + "<borders count=\"2\"><border/><border><left style=\"thin\"/><right style=\"thin\"/><top style=\"thin\"/><bottom style=\"thin\"/></border></borders>"
                 + "<cellXfs count=\"2\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"1\" applyBorder=\"1\"/></cellXfs></styleSheet>",
-            ["xl/worksheets/sheet1.xml"] = $"<worksheet xmlns=\"{Main}\"><sheetData>{data}</sheetData></worksheet>",
+            ["xl/worksheets/sheet1.xml"] = $"<worksheet xmlns=\"{Main}\"><sheetData>{data}</sheetData>"
+                + (merged == null ? string.Empty : $"<mergeCells count=\"1\"><mergeCell ref=\"{merged}\"/></mergeCells>") + "</worksheet>",
         });
         return path;
     }

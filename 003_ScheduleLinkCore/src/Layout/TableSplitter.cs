@@ -106,7 +106,7 @@ namespace ScheduleLink.Core.Layout
                     // If a merge starts in the repeated rows and reaches past them, the whole
                     // merge joins the repeat. The loop runs again because widening the repeat can
                     // bring in another merge.
-                    if (t < repeat && b >= repeat)
+                    if (t < repeat && b >= repeat && repeat < rows.Count - 1)
                     {
                         // The repeat is capped at rows.Count - 1, so one body row always remains
                         // even if a merge runs to the last row.
@@ -124,7 +124,7 @@ namespace ScheduleLink.Core.Layout
                 moved = false;
                 foreach ((int _1, int _2, int l, int r) in merges)
                 {
-                    if (l < repeatColumns && r >= repeatColumns)
+                    if (l < repeatColumns && r >= repeatColumns && repeatColumns < columns.Count - 1)
                     {
                         repeatColumns = Math.Min(r + 1, columns.Count - 1);
                         moved = true;

@@ -54,6 +54,21 @@ public class EditAndDrawingRuleTests
     }
 
     [Fact]
+    public void ASplitWithAHeadingMergedDownToTheLastRowEnds()
+    {
+        var path = TestFiles.Workbook(_folder, "Doors",
+            [["Doors", "Mark"], ["", "D1"], ["", "D2"], ["", "D3"], ["", "D4"]], merged: "A1:A5");
+        var options = new LinkOptions();
+        options.Split.RowsPerPiece = 2;
+        options.Split.RepeatRows = 1;
+
+        var split = Task.Run(() => new DrawingPlanBuilder().BuildPieces(new WorkbookReader().ReadSheet(path, "Doors"), options));
+
+        Assert.True(split.Wait(TimeSpan.FromSeconds(20)), "The split never ended.");
+        Assert.NotEmpty(split.Result);
+    }
+
+    [Fact]
     public void BordersAreDrawnHeavierThanTheBaseline()
     {
         Assert.Equal(3, PenWeights.For(BorderWeight.Double, 1));
