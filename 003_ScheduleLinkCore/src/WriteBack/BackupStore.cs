@@ -127,16 +127,29 @@ namespace ScheduleLink.Core.WriteBack
             {
                 string path = Path.Combine(folder, fileName + "." + stamp +
                     (step == 0 ? String.Empty : "-" + step.ToString(CultureInfo.InvariantCulture)) + ".bak");
+                bool created = false;
                 try
                 {
                     // CreateNew makes the existence check atomic, so a concurrent save fails
                     // instead of overwriting a backup.
                     using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
-                        stream.Write(content, 0, content.Length);
-                        // Flushing to disk before pruning means old copies are removed only once
-                        // the new one is durable.
-                        stream.Flush(true);
+                        created = true;
+                        try
+                        {
+                            stream.Write(content, 0, content.Length);
+                            // Flushing to disk before pruning means old copies are removed only once
+                            // the new one is durable.
+                            stream.Flush(true);
+                        }
+                        catch (IOException)
+                        {
+                            // An incomplete copy is not kept as a backup.
+                            stream.Dispose();
+                            try { File.Delete(path); }
+                            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+                            throw;
+                        }
                     }
 
                     // Pruning runs after the write, so the new backup counts toward Keep and the
@@ -144,7 +157,7 @@ namespace ScheduleLink.Core.WriteBack
                     Prune(full);
                     return path;
                 }
-                catch (IOException) when (File.Exists(path) && step < 9999)
+                catch (IOException) when (!created && File.Exists(path) && step < 9999)
                 {
                     // Two saves in the same millisecond: take the next name over.
                     step++;
