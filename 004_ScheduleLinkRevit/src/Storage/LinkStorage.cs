@@ -138,7 +138,7 @@ public static class LinkStorage
         entity.Set(nameof(Schemas.Options), options.Serialize());
         entity.Set(nameof(Schemas.Fingerprint), FingerprintText.Format(fingerprint));
         // Nothing is drawn yet, so the drawn list starts empty rather than unset.
-        entity.Set(nameof(Schemas.DrawnElements), new List<ElementId>());
+        entity.Set<IList<ElementId>>(nameof(Schemas.DrawnElements), new List<ElementId>());
         entity.Set(nameof(Schemas.AddinVersion), addinVersion);
         entity.Set(nameof(Schemas.DrawnUtc),
             DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
@@ -281,7 +281,7 @@ public static class LinkStorage
         entity.Set(nameof(Schemas.RelativePath), link.Link.RelativePath ?? string.Empty);
         entity.Set(nameof(Schemas.Options), link.Options.Serialize());
         entity.Set(nameof(Schemas.Fingerprint), FingerprintText.Format(link.Fingerprint));
-        entity.Set(nameof(Schemas.DrawnElements), new List<ElementId>(link.Drawn));
+        entity.Set<IList<ElementId>>(nameof(Schemas.DrawnElements), new List<ElementId>(link.Drawn));
         entity.Set(nameof(Schemas.AddinVersion), addinVersion);
         entity.Set(nameof(Schemas.DrawnUtc), DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
         // SetEntity replaces any earlier entity of this schema on the holder, so the whole set is
