@@ -112,7 +112,7 @@ public sealed class Entity
     {
         var (type, isArray) = Field(fieldName);
         var fits = isArray
-            ? typeof(IList<>).MakeGenericType(type).IsAssignableFrom(typeof(FieldType))
+            ? typeof(FieldType) == typeof(IList<>).MakeGenericType(type)
             : typeof(FieldType) == type;
         if (!fits) throw new Exceptions.ArgumentException($"Field {fieldName} does not take {typeof(FieldType).Name}.");
         if (value is null) throw new Exceptions.ArgumentException($"Field {fieldName} cannot be set to null.");
