@@ -53,11 +53,10 @@ namespace ScheduleLink.AutoCad.Commands
         {
             // Done once here rather than wherever a path text-box happens to take focus.
             StyleCatalog.Current = LayerCatalog(context);
-            // TILEMODE 0 means a layout is current; that flag is passed as isModelSpace as it
-            // stands.
-            bool isModelSpace = CommandContext.IntVariable("TILEMODE") == 0;
+            // TILEMODE 0 means a layout is current, so the link is made on a sheet.
+            bool onSheet = CommandContext.IntVariable("TILEMODE") == 0;
             var request = LinkSchedulesFlow.Show(
-                context.Owner, UserSettings.Load(), isModelSpace, false,
+                context.Owner, UserSettings.Load(), onSheet, false,
                 w => Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(context.Owner, w, false) == true,
                 start, before);
             if (request == null) return;
