@@ -35,11 +35,11 @@ public sealed class LinkOptions
     /// </summary>
     private const string FormatVersion = "1";
 
-    /// <summary>Null or empty = the link's default sheet (S2 "sheet").</summary>
+    /// <summary>Null or empty = the link's default sheet ("sheet" token).</summary>
     public string? SheetName { get; set; }
 
     /// <summary>
-    /// Range choice (S2 "mode" token): written as "range" for
+    /// Range choice ("mode" token): written as "range" for
     /// <see cref="DrawRangeMode.Range"/> and as "default" otherwise.
     /// </summary>
     public DrawRangeMode RangeMode { get; set; }
@@ -57,13 +57,13 @@ public sealed class LinkOptions
     public int? TitleRows { get; set; }
 
     /// <summary>
-    /// Use the line weight named by the chosen line style (S2 "lsw" token) instead of
+    /// Use the line weight named by the chosen line style ("lsw" token) instead of
     /// <see cref="LineWeight"/>.
     /// </summary>
     public bool UseStyleWeight { get; set; }
 
     /// <summary>
-    /// Draw each element of the table at its own weight and color (S2 "roles" token
+    /// Draw each element of the table at its own weight and color ("roles" token
     /// and the "rl.&lt;role&gt;" tokens).
     /// </summary>
     public bool PerRoleLines { get; set; }
@@ -96,21 +96,21 @@ public sealed class LinkOptions
 
     /// <summary>
     /// Excel-style output column width percent relative to the range's own column
-    /// widths (S2 "cw" token): 100 = the columns as they are on the sheet, 200 = twice
+    /// widths ("cw" token): 100 = the columns as they are on the sheet, 200 = twice
     /// as wide, and so on. Clamped to 50..300 on deserialization.
     /// </summary>
     public int ColumnWidthPercent { get; set; } = 100;
 
     /// <summary>
-    /// Named line style (S2 "ls" token): empty = the default style.
+    /// Named line style ("ls" token): empty = the default style.
     /// </summary>
     public string LineStyle { get; set; } = string.Empty;
 
-    /// <summary>Line weight (point) for the default style (S2 "lw" token), 1..5.</summary>
+    /// <summary>Line weight (point) for the default style ("lw" token), 1..5.</summary>
     public int LineWeight { get; set; } = 1;
 
     /// <summary>
-    /// Flatten the line weights (S2 "flat" token).
+    /// Flatten the line weights ("flat" token).
     /// </summary>
     public bool FlattenWeights { get; set; }
 
@@ -125,7 +125,7 @@ public sealed class LinkOptions
     /// </summary>
     public bool IsDefaultLineStyle => LineStyle.Length == 0;
 
-    /// <summary>Font family name (S2 "font" token); empty = default.</summary>
+    /// <summary>Font family name ("font" token); empty = default.</summary>
     public string FontName { get; set; } = string.Empty;
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace ScheduleLink.Ui.Links;
 
 /// <summary>
 /// Per-link status, shared by the draw flow ("has anything changed?") and the
-/// Manage Links dialog (S11). One checker is created per draw run/dialog session;
+/// Manage Links dialog. One checker is created per draw run/dialog session;
 /// by default all checkers share <see cref="VerifiedUnchangedCache.Session"/>, so
 /// separate sessions share hash work.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed class LinkStatusChecker
 
     /// <summary>
     /// Metadata only — resolve + size/timestamp, never a hash. Used to paint the row
-    /// list at open so it appears before any slow check finishes (S11 "instant
+    /// list at open so it appears before any slow check finishes ("instant
     /// open"); the explicit Check buttons do the hashing via <see cref="FullCheck"/>.
     /// </summary>
     public LinkCheck QuickCheck(LinkRecord record, string hostDocumentPath)
@@ -148,7 +148,7 @@ public sealed class LinkStatusChecker
     /// <summary>
     /// Upgrade a <see cref="LinkState.Changed"/> result to
     /// <see cref="LinkState.SheetMissing"/> when the recorded sheet no longer exists
-    /// in an otherwise-changed workbook (S14: the sheet is found by name, so a renamed
+    /// in an otherwise-changed workbook (the sheet is found by name, so a renamed
     /// sheet is the one case that must be caught at check time, before any replace or
     /// move runs). A single by-name listing — callers run this only on Changed rows.
     /// </summary>
