@@ -41,7 +41,7 @@ public class EditTests
     }
 
     [Fact]
-    public void J8_a_pick_on_a_drawn_value_finds_its_link_and_cell()
+    public void A_pick_on_a_drawn_value_finds_its_link_and_cell()
     {
         using var s = new Sources();
         var reference = Placed(s, out var block);
@@ -57,7 +57,7 @@ public class EditTests
     }
 
     [Fact]
-    public void J9_a_picked_column_border_moved_half_an_inch_widens_the_column_in_Excel_and_the_reload_draws_it()
+    public void A_picked_column_border_moved_half_an_inch_widens_the_column_in_Excel_and_the_reload_draws_it()
     {
         using var s = new Sources();
         var reference = Placed(s, out var block);
@@ -85,7 +85,7 @@ public class EditTests
     }
 
     [Fact]
-    public void A5_column_grips_sit_on_the_inner_borders_and_the_right_edge_of_a_placed_schedule()
+    public void Column_grips_sit_on_the_inner_borders_and_the_right_edge_of_a_placed_schedule()
     {
         using var s = new Sources();
         var reference = Placed(s, out var block);
@@ -110,7 +110,7 @@ public class EditTests
     }
 
     [Fact]
-    public void A6_a_double_click_on_a_value_queues_the_edit_and_the_next_start_puts_back_DBLCLKEDIT_left_at_0()
+    public void A_double_click_on_a_value_queues_the_edit_and_the_next_start_puts_back_DBLCLKEDIT_left_at_0()
     {
         using var s = new Sources();
         var reference = Placed(s, out var block);

@@ -31,7 +31,7 @@ public class LinkTests
     }
 
     [Fact]
-    public void J1_a_linked_sheet_is_drawn_into_a_schedule_block_whose_link_record_reads_back()
+    public void A_linked_sheet_is_drawn_into_a_schedule_block_whose_link_record_reads_back()
     {
         using var s = new Sources();
         var book = s.Workbook("doors.xlsx", "Doors", Doors);
@@ -52,7 +52,7 @@ public class LinkTests
     }
 
     [Fact]
-    public void J2_word_notes_become_one_MText_in_a_notes_block_inserted_at_the_picked_point()
+    public void Word_notes_become_one_MText_in_a_notes_block_inserted_at_the_picked_point()
     {
         using var s = new Sources();
         var notes = s.Document("notes.docx", "1. Verify all dimensions on site.", "2. Doors are solid core.");
@@ -74,7 +74,7 @@ public class LinkTests
     }
 
     [Fact]
-    public void J3_J4_a_reload_redraws_only_the_links_own_entities_from_the_changed_sheet_and_rewrites_the_record()
+    public void A_reload_redraws_only_the_links_own_entities_from_the_changed_sheet_and_rewrites_the_record()
     {
         using var s = new Sources();
         var book = s.Workbook("doors.xlsx", "Doors", Doors);
@@ -108,7 +108,7 @@ public class LinkTests
     }
 
     [Fact]
-    public void J5_manage_links_relinks_through_the_host_and_unlink_leaves_an_ordinary_block()
+    public void Manage_links_relinks_through_the_host_and_unlink_leaves_an_ordinary_block()
     {
         using var s = new Sources();
         Link(s, s.Workbook("doors.xlsx", "Doors", Doors), new HostResult());

@@ -18,7 +18,7 @@ public class RuleTests
     private static readonly string[][] Doors = { new[] { "Mark", "Width" }, new[] { "D1", "36" } };
 
     [Fact]
-    public void J1_a_cancelled_link_check_takes_back_the_new_block_and_restores_the_unplaced_one_it_replaced()
+    public void A_cancelled_link_check_takes_back_the_new_block_and_restores_the_unplaced_one_it_replaced()
     {
         using var s = new Sources();
         var book = s.Workbook("doors.xlsx", "Doors", Doors);
@@ -36,7 +36,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J3_a_split_schedule_whose_sheet_grew_redraws_its_parts_and_adds_the_new_part_uninserted()
+    public void A_split_schedule_whose_sheet_grew_redraws_its_parts_and_adds_the_new_part_uninserted()
     {
         using var s = new Sources();
         string[][] Rows(int count) => new[] { Doors[0] }.Concat(Enumerable.Range(1, count).Select(i => new[] { "D" + i, "36" })).ToArray();
@@ -77,7 +77,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void A3_an_opened_drawing_is_checked_unless_read_only_and_its_changed_link_is_offered_for_reload()
+    public void An_opened_drawing_is_checked_unless_read_only_and_its_changed_link_is_offered_for_reload()
     {
         using var s = new Sources(readOnly: true);
         var book = s.Workbook("doors.xlsx", "Doors", Doors);
@@ -95,7 +95,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void A4_a_plot_goes_on_while_links_are_current_and_with_an_out_of_date_link_is_vetoed_to_ask_first_and_a_dash_plot_only_warns()
+    public void A_plot_goes_on_while_links_are_current_and_with_an_out_of_date_link_is_vetoed_to_ask_first_and_a_dash_plot_only_warns()
     {
         using var s = new Sources();
         var book = s.Workbook("doors.xlsx", "Doors", Doors);
@@ -117,7 +117,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J6_J7_the_area_an_arrange_drew_is_stored_for_its_title_block_and_read_back_next_time()
+    public void The_area_an_arrange_drew_is_stored_for_its_title_block_and_read_back_next_time()
     {
         using var s = new Sources();
         var db = s.Drawing.Database;
@@ -155,7 +155,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J11_SCHEDHELP_gives_the_quick_start_address()
+    public void SCHEDHELP_gives_the_quick_start_address()
     {
         using var s = new Sources();
 
@@ -165,7 +165,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J12_SCHEDSETTINGS_without_a_window_says_where_the_settings_file_is()
+    public void SCHEDSETTINGS_without_a_window_says_where_the_settings_file_is()
     {
         using var s = new Sources();
 

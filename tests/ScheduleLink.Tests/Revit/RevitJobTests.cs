@@ -77,7 +77,7 @@ public class RevitJobTests : IDisposable
         link.Drawn.Select(_doc.GetElement).OfType<TextNote>().Single(t => t.Text == text);
 
     [Fact]
-    public void J1_a_linked_table_is_drawn_in_a_drafting_view_and_its_link_is_read_back_from_storage()
+    public void A_linked_table_is_drawn_in_a_drafting_view_and_its_link_is_read_back_from_storage()
     {
         var link = Link(Book());
 
@@ -90,7 +90,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J2_J4_word_notes_become_one_text_note_carrying_its_link_and_a_reload_brings_the_new_text()
+    public void Word_notes_become_one_text_note_carrying_its_link_and_a_reload_brings_the_new_text()
     {
         var path = TestFiles.Document(_folder, "GENERAL NOTES", "1. Verify all dimensions on site.");
         var floorPlan = new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>().Single(v => v.ViewType == ViewType.FloorPlan);
@@ -115,7 +115,7 @@ public class RevitJobTests : IDisposable
 
     // RevitLinks.ReloadAsOne without its wait cursor (WPF): LinkService.Reload in one undo step.
     [Fact]
-    public void J3_reload_replaces_only_the_addins_elements_keeps_the_viewport_corner_and_is_one_undo_step()
+    public void Reload_replaces_only_the_addins_elements_keeps_the_viewport_corner_and_is_one_undo_step()
     {
         var link = Link(Book());
         Outline before;
@@ -145,7 +145,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J5_unlink_through_manage_links_keeps_the_drawing_and_forgets_the_link()
+    public void Unlink_through_manage_links_keeps_the_drawing_and_forgets_the_link()
     {
         var link = Link(Book());
         var host = new RevitLinkHost(_ui, _doc);
@@ -159,7 +159,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J5_relink_through_manage_links_redraws_the_same_view_from_the_other_workbook()
+    public void Relink_through_manage_links_redraws_the_same_view_from_the_other_workbook()
     {
         var link = Link(Book());
         var other = TestFiles.Workbook(_folder, "Windows", [["Mark", "Height"], ["W1", "1200"]], "other.xlsx");
@@ -175,7 +175,7 @@ public class RevitJobTests : IDisposable
     // What ArrangeService.Apply does for a table that goes to an overflow sheet, by the public
     // pieces it joins (Run and Apply themselves name the arrange windows).
     [Fact]
-    public void J6_J7_an_arrange_plan_saves_its_area_on_the_title_block_type_and_redraws_a_sheet_table_on_a_new_sheet()
+    public void An_arrange_plan_saves_its_area_on_the_title_block_type_and_redraws_a_sheet_table_on_a_new_sheet()
     {
         var path = Book();
         var titleType = TitleBlockType();
@@ -221,7 +221,7 @@ public class RevitJobTests : IDisposable
     // The direct edit typed into a drawn value, as EditCellWindow writes it and the edit host
     // redraws: the cell it shows, written to the workbook, then the table reloaded.
     [Fact]
-    public void J8_a_value_typed_into_a_drawn_cell_is_written_to_the_workbook_and_the_table_redrawn_from_it()
+    public void A_value_typed_into_a_drawn_cell_is_written_to_the_workbook_and_the_table_redrawn_from_it()
     {
         var path = Book();
         var link = Link(path);
@@ -243,7 +243,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J9_word_notes_edited_through_their_source_are_written_to_the_document_and_the_note_redrawn()
+    public void Word_notes_edited_through_their_source_are_written_to_the_document_and_the_note_redrawn()
     {
         var path = TestFiles.Document(_folder, "GENERAL NOTES", "1. Verify all dimensions on site.");
         var floorPlan = new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>().Single(v => v.ViewType == ViewType.FloorPlan);
@@ -263,7 +263,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J10_a_column_border_dragged_right_is_written_as_a_wider_column_and_the_table_redrawn_wider()
+    public void A_column_border_dragged_right_is_written_as_a_wider_column_and_the_table_redrawn_wider()
     {
         var path = Book();
         var link = Link(path);
@@ -286,7 +286,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J11_tools_hidden_in_the_saved_settings_hide_their_ribbon_panel()
+    public void Tools_hidden_in_the_saved_settings_hide_their_ribbon_panel()
     {
         new UserSettings { HiddenRibbonTools = ["arrange", "quickArrange"] }.Save();
         var controlled = new UIControlledApplication(new Application());
@@ -298,7 +298,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J12_a_refused_licence_stops_a_command_before_it_changes_the_model()
+    public void A_refused_licence_stops_a_command_before_it_changes_the_model()
     {
         var link = Link(Book());
         Book("950");
@@ -318,7 +318,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J17_opening_a_model_whose_workbook_changed_offers_a_reload_and_a_read_only_model_is_not_checked()
+    public void Opening_a_model_whose_workbook_changed_offers_a_reload_and_a_read_only_model_is_not_checked()
     {
         Link(Book());
         Book("950");
@@ -339,7 +339,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J18_an_up_to_date_model_prints_without_a_question_and_a_playing_journal_is_never_asked()
+    public void An_up_to_date_model_prints_without_a_question_and_a_playing_journal_is_never_asked()
     {
         Link(Book());
         var controlled = new UIControlledApplication(_revit);
@@ -358,7 +358,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J19_typing_into_a_drawn_value_is_caught_for_the_edit_and_the_addins_own_changes_are_not()
+    public void Typing_into_a_drawn_value_is_caught_for_the_edit_and_the_addins_own_changes_are_not()
     {
         var link = Link(Book());
         var controlled = new UIControlledApplication(_revit);
@@ -383,7 +383,7 @@ public class RevitJobTests : IDisposable
     // What DirectEditMonitor does with an edit that is refused or cancelled: the table is redrawn
     // from its workbook over the typing.
     [Fact]
-    public void J19_a_direct_edit_that_is_not_written_is_put_back_from_the_workbook()
+    public void A_direct_edit_that_is_not_written_is_put_back_from_the_workbook()
     {
         var link = Link(Book());
         var note = Drawn(link, "900");
@@ -403,7 +403,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J20_a_requested_view_opens_when_revit_runs_the_external_event()
+    public void A_requested_view_opens_when_revit_runs_the_external_event()
     {
         var link = Link(Book());
         using var opener = new ViewOpener();
@@ -416,7 +416,7 @@ public class RevitJobTests : IDisposable
     }
 
     [Fact]
-    public void J21_an_error_rolls_the_transaction_back_with_its_message_and_a_warning_is_deleted()
+    public void An_error_rolls_the_transaction_back_with_its_message_and_a_warning_is_deleted()
     {
         using (var warned = new Transaction(_doc, "Schedule Link: warned"))
         {
