@@ -595,11 +595,10 @@ public sealed class ArrangeService
                         continue;
                     if (en is DBText or MText && Extents(en) is { } e3)
                     {
-                        var e4 = e3;
                         // Definition texts are in block coordinates and are moved to the sheet
                         // through the reference's transform before becoming keep-outs.
-                        e4.TransformBy(tb.BlockTransform);
-                        AddText(e4);
+                        e3.TransformBy(tb.BlockTransform);
+                        AddText(e3);
                     }
                 }
             tr.Commit();
@@ -817,13 +816,13 @@ public sealed class ArrangeService
                         Point3d position, List<string> layerWarnings,
                         Database? into = null)
     {
-        var into0 = into ?? Db;
+        var target = into ?? Db;
         // The schedule layer is made in the target database when missing; problems with it are
         // collected as warnings.
-        var layerId = ScheduleLayer.Ensure(tr, into0, layerWarnings);
+        var layerId = ScheduleLayer.Ensure(tr, target, layerWarnings);
 
         var r = new BlockReference(position, blockId);
-        r.SetDatabaseDefaults(into0);
+        r.SetDatabaseDefaults(target);
         r.LayerId = layerId;
         // The reference follows its layer.
         r.ColorIndex = 256;
@@ -1400,9 +1399,9 @@ public sealed class ArrangeService
 
                 using (var tr = copy.TransactionManager.StartTransaction())
                 {
-                    var layouts2 = (DBDictionary)tr.GetObject(copy.LayoutDictionaryId, OpenMode.ForRead);
-                    var layout2 = (Layout)tr.GetObject(layouts2.GetAt(layoutName), OpenMode.ForRead);
-                    var paper = (BlockTableRecord)tr.GetObject(layout2.BlockTableRecordId, OpenMode.ForWrite);
+                    var layouts = (DBDictionary)tr.GetObject(copy.LayoutDictionaryId, OpenMode.ForRead);
+                    var layout = (Layout)tr.GetObject(layouts.GetAt(layoutName), OpenMode.ForRead);
+                    var paper = (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite);
 
                     var frames = new List<ObjectId>();
                     foreach (ObjectId id in paper)
@@ -1466,8 +1465,8 @@ public sealed class ArrangeService
                 // on the first page.
                 using (var build = copy.TransactionManager.StartTransaction())
                 {
-                    var layouts3 = (DBDictionary)build.GetObject(copy.LayoutDictionaryId, OpenMode.ForRead);
-                    var spaceId = ((Layout)build.GetObject(layouts3.GetAt(layoutName), OpenMode.ForRead)).BlockTableRecordId;
+                    var layouts = (DBDictionary)build.GetObject(copy.LayoutDictionaryId, OpenMode.ForRead);
+                    var spaceId = ((Layout)build.GetObject(layouts.GetAt(layoutName), OpenMode.ForRead)).BlockTableRecordId;
                     var space = (BlockTableRecord)build.GetObject(spaceId, OpenMode.ForWrite);
                     foreach (var placement in page.Placements)
                     {
