@@ -116,16 +116,16 @@ public static class NotesBlockPlanner
             hanging = DefaultHangingIndent;
         }
 
-        var runs2 = lines.SelectMany(l => l.Runs).ToList();
+        var allRuns = lines.SelectMany(l => l.Runs).ToList();
         // The block's left edge is the leftmost left-anchored run; with none, the mapped left of
         // the bounds.
-        var x = runs2.Where(r => r.Anchor == TextAnchor.Left).Select(r => mapX(r.X)).DefaultIfEmpty(mapX(bounds.X)).Min();
+        var x = allRuns.Where(r => r.Anchor == TextAnchor.Left).Select(r => mapX(r.X)).DefaultIfEmpty(mapX(bounds.X)).Min();
         var right = Math.Max(mapX(bounds.Right),
-            runs2.Select(r => mapX(r.X) + measurer.MeasureWidth(r.Text, r.Height, r.Bold)).DefaultIfEmpty(0).Max());
-        var top = runs2.Min(r => r.BaselineY);
+            allRuns.Select(r => mapX(r.X) + measurer.MeasureWidth(r.Text, r.Height, r.Bold)).DefaultIfEmpty(0).Max());
+        var top = allRuns.Min(r => r.BaselineY);
         // Thirty percent of the text height is added below the last baseline, and one more text
         // height to the total height.
-        var bottom = runs2.Max(r => r.BaselineY) + bodyHeight * 0.30;
+        var bottom = allRuns.Max(r => r.BaselineY) + bodyHeight * 0.30;
         return new PlannedNoteBlock(
             x,
             top,
@@ -134,7 +134,7 @@ public static class NotesBlockPlanner
             bodyHeight,
             hanging,
             paragraphs.Select(p => new NoteParagraph(p.Style, p.Level, p.Marker, p.Spans)).ToList(),
-            runs2[0].Source.ToString());
+            allRuns[0].Source.ToString());
     }
 }
 

@@ -111,11 +111,9 @@ public sealed class WordNotesPlan
                            .Replace('_', ' ')
                            .Trim();
 
-        string label2 = label;
-
-        if (string.IsNullOrWhiteSpace(label2)) label2 = "GENERAL NOTES";
+        if (string.IsNullOrWhiteSpace(label)) label = "GENERAL NOTES";
         return new WordNotesPlan(
-            label2.Replace('\n', ' ').ToUpperInvariant(),
+            label.Replace('\n', ' ').ToUpperInvariant(),
             paragraphs);
     }
 

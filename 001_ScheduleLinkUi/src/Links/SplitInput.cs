@@ -155,7 +155,7 @@ public static class SplitInput
         if (char.IsDigit(token[0]))
             return int.TryParse(token, NumberStyles.None, CultureInfo.InvariantCulture, out int number)
                 ? number : 0;
-        int number2 = 0, position = 0;
+        int column = 0, position = 0;
         string upper = token.ToUpperInvariant();
         while (position < upper.Length)
         {
@@ -163,13 +163,13 @@ public static class SplitInput
             if (letter is < 'A' or > 'Z')
                 return 0;
             // Base 26 with no zero digit: "AB" is 1×26 + 2 = 28.
-            number2 = number2 * 26 + (letter - 'A' + 1);
+            column = column * 26 + (letter - 'A' + 1);
             position++;
             // Stopping above 16384 here keeps a long run of letters from overflowing int.
-            if (number2 > 16384)
+            if (column > 16384)
                 return 0;
         }
-        return number2;
+        return column;
     }
 
     /// <summary>The letters a column number is shown with in Excel (<c>12</c> → <c>L</c>).</summary>

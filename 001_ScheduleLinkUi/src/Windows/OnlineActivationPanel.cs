@@ -205,13 +205,13 @@ internal sealed class OnlineActivationPanel : StackPanel
         _nameRow.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         // The button lives in whichever row is shown.
         var hide = show ? _keyRow : _nameLine;
-        var show2 = show ? _nameLine : _keyRow;
+        var shown = show ? _nameLine : _keyRow;
         // The Contains checks keep this safe to call twice with the same value. WPF throws if an
         // element is added while it already has a parent.
         if (hide.Children.Contains(Activate))
             hide.Children.Remove(Activate);
-        if (!show2.Children.Contains(Activate))
-            show2.Children.Add(Activate);
+        if (!shown.Children.Contains(Activate))
+            shown.Children.Add(Activate);
     }
 
     private async Task OnCheckIn()

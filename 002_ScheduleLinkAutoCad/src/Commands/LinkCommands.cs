@@ -338,8 +338,8 @@ namespace ScheduleLink.AutoCad.Commands
             }
             // The point is asked straight after Enter, while the guide says it comes next.
             if (DrawingScale.NeedsScale(space) && !fixedScale.HasValue) guide.Step(1);
-            PromptPointOptions options2 = new PromptPointOptions("\nPick the " + what + ": ");
-            PromptPointResult point = ed.GetPoint(options2);
+            PromptPointOptions pointOptions = new PromptPointOptions("\nPick the " + what + ": ");
+            PromptPointResult point = ed.GetPoint(pointOptions);
             if (point.Status != PromptStatus.OK) { return null; }
             // GetPoint comes back in the current UCS; the placement stays in world.
             Autodesk.AutoCAD.Geometry.Matrix3d ucs = ed.CurrentUserCoordinateSystem;

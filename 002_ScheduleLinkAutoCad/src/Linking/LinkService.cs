@@ -278,7 +278,7 @@ namespace ScheduleLink.AutoCad.Linking
             var blockLinkId = Guid.NewGuid();
             var drawer = new BlockDrawer(tr, Db, styles, problems);
             var drawn = drawer.Draw(definition, plan, blockLinkId, new BlockGeometry(unitsPerInch));
-            var stored2 = new LinkData
+            var linkData = new LinkData
             {
                 LinkId = blockLinkId,
                 FullPath = stored.FullPath,
@@ -287,7 +287,7 @@ namespace ScheduleLink.AutoCad.Linking
                 Fingerprint = FingerprintText.Format(snapshot.Fingerprint),
                 UnitsPerInch = unitsPerInch,
             };
-            LinkStorage.Write(tr, definition, stored2, drawn);
+            LinkStorage.Write(tr, definition, linkData, drawn);
             return blockId;
         }
 
