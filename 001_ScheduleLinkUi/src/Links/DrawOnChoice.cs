@@ -67,7 +67,7 @@ namespace ScheduleLink.Ui.Links
         {
             // With no sheet available there was only one option, so nothing is stored and the
             // earlier preference survives.
-            return SheetAvailable ? (bool?)sheetPicked : null;
+            return SheetAvailable ? sheetPicked : null;
         }
 
         /// <summary>

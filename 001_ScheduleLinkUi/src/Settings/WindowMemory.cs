@@ -93,7 +93,7 @@ namespace ScheduleLink.Ui.Settings
             {
                 WindowSize size;
                 return System.IO.File.Exists(WindowMemory.File) && Parse(System.IO.File.ReadAllText(WindowMemory.File, Encoding.UTF8)).TryGetValue(key, out size)
-                    ? (WindowSize?)size : null;
+                    ? size : null;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {

@@ -16,6 +16,6 @@ public static class OriginalPathPrompt
             "Yes", "Yes to all", "No", "No to all");
         // There is no WPF owner window, only a native handle, so the popup is parented through
         // owner. The returned string is the label of the button that was clicked.
-        return MessageWindow.Show((Window?)null, owner, message);
+        return MessageWindow.Show(null, owner, message);
     }
 }

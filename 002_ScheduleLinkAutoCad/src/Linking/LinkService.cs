@@ -1172,7 +1172,7 @@ namespace ScheduleLink.AutoCad.Linking
             }
             catch (Acad.Runtime.Exception)
             {
-                return notes ? NotesBlockNames.For(null, taken) : BlockNames.For((string)null, taken);
+                return notes ? NotesBlockNames.For(null, taken) : BlockNames.For(null, taken);
             }
         }
 

@@ -65,7 +65,7 @@ namespace ScheduleLink.Core.Excel
             // A start past an end on either axis means the ranges only touch or are apart, so no
             // range is built and null is returned.
             return firstRow > lastRow || firstColumn > lastColumn
-                ? (CellRange?)null
+                ? null
                 : new CellRange(firstRow, firstColumn, lastRow, lastColumn);
         }
 

@@ -237,11 +237,11 @@ namespace ScheduleLink.Core.Excel
         private static double? Number(string? text) =>
             double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value)
                 ? value
-                : (double?)null;
+                : null;
 
         private static int? Integer(string? text) =>
             int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var value)
                 ? value
-                : (int?)null;
+                : null;
     }
 }

@@ -25,7 +25,7 @@ namespace ScheduleLink.Core.Layout
             // width is passed as an extra factor.
             return string.IsNullOrWhiteSpace(fontName)
                 ? new ArialNarrowTextMeasurer(widthFactor)
-                : (ITextMeasurer)new ArialNarrowTextMeasurer(widthFactor, RelativeWidth(fontName));
+                : new ArialNarrowTextMeasurer(widthFactor, RelativeWidth(fontName));
         }
 
         private static readonly Dictionary<string, double> Relative = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)

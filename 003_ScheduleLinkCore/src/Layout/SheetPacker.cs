@@ -417,7 +417,7 @@ namespace ScheduleLink.Core.Layout
                 if (!double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i])
                     || double.IsNaN(v[i]) || double.IsInfinity(v[i])) { return null; }
             }
-            return v[2] < 0 || v[3] < 0 ? (LayoutRect?)null : new LayoutRect(v[0], v[1], v[2], v[3]);
+            return v[2] < 0 || v[3] < 0 ? null : new LayoutRect(v[0], v[1], v[2], v[3]);
         }
 
         private static IReadOnlyList<ShapePoint> ReadPoints(string text)

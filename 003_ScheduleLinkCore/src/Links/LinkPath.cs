@@ -330,7 +330,7 @@ namespace ScheduleLink.Core.Links
         public static IDriveMapper ForCurrentPlatform()
         {
             return System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)
-                ? (IDriveMapper)new WindowsDriveMapper()
+                ? new WindowsDriveMapper()
                 : new NoDriveMapper();
         }
 

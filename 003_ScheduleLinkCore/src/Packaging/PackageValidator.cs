@@ -257,12 +257,12 @@ namespace ScheduleLink.Core.Packaging
             // For "xl/workbook.xml" the folder is "xl/"; a workbook at the root gives "", since
             // LastIndexOf returns -1.
             string folder = workbookPart.Substring(0, workbookPart.LastIndexOf('/') + 1);
-            foreach (var rel in (root == null ? (IEnumerable<XElement>)System.Linq.Enumerable.Empty<XElement>() : root.Children("Relationship")))
+            foreach (var rel in (root == null ? System.Linq.Enumerable.Empty<XElement>() : root.Children("Relationship")))
                 rels[rel.Attr("Id") ?? string.Empty] = OpcPackage.ResolveTarget(folder, rel.Attr("Target") ?? string.Empty);
 
             // Each listed sheet that resolves, through a relationship of the workbook, to a worksheet is checked.
             foreach (var sheet in (workbook.Child("sheets") == null
-                ? (IEnumerable<XElement>)System.Linq.Enumerable.Empty<XElement>()
+                ? System.Linq.Enumerable.Empty<XElement>()
                 : workbook.Child("sheets").Children("sheet")))
             {
                 string id = sheet.RelationshipId("id");
@@ -276,7 +276,7 @@ namespace ScheduleLink.Core.Packaging
 
             // Defined names must name something.
             foreach (var name in (workbook.Child("definedNames") == null
-                ? (IEnumerable<XElement>)System.Linq.Enumerable.Empty<XElement>()
+                ? System.Linq.Enumerable.Empty<XElement>()
                 : workbook.Child("definedNames").Children("definedName")))
             {
                 if (string.IsNullOrEmpty(name.Attr("name")))
@@ -323,7 +323,7 @@ namespace ScheduleLink.Core.Packaging
             var formulas = new HashSet<CellReference>();
             int low = 0;
             foreach (var row in (root.Child("sheetData") == null
-                ? (IEnumerable<XElement>)System.Linq.Enumerable.Empty<XElement>()
+                ? System.Linq.Enumerable.Empty<XElement>()
                 : root.Child("sheetData").Children("row")))
             {
                 // NumberStyles.None rejects signs and spaces, so "-1" or " 3" count as a missing
@@ -362,7 +362,7 @@ namespace ScheduleLink.Core.Packaging
 
             var merged = new List<CellRange>();
             foreach (var m in (root.Child("mergeCells") == null
-                ? (IEnumerable<XElement>)System.Linq.Enumerable.Empty<XElement>()
+                ? System.Linq.Enumerable.Empty<XElement>()
                 : root.Child("mergeCells").Children("mergeCell")))
             {
                 if (!CellRange.TryParse(m.Attr("ref"), out CellRange range))

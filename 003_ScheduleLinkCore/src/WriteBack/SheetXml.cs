@@ -318,6 +318,6 @@ namespace ScheduleLink.Core.WriteBack
         public static int? Int(string text)
             => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
                 ? value
-                : (int?)null;
+                : null;
     }
 }
