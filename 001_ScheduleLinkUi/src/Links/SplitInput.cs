@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using ScheduleLink.Core.Excel;
 
 namespace ScheduleLink.Ui.Links;
 
@@ -104,7 +105,7 @@ public static class SplitInput
         {
             // 1048576 is the last row Excel has; anything outside 1 to 1048576 is refused.
             if (!int.TryParse(token, NumberStyles.None, CultureInfo.InvariantCulture, out int row) ||
-                row < 1 || row > 1048576)
+                row < 1 || row > CellReference.MaxRow)
             {
                 // One bad token rejects the whole field, and rows is set to empty so it is never
                 // left unassigned.
@@ -131,7 +132,7 @@ public static class SplitInput
         {
             int column = ColumnNumber(token);
             // 16384 is the last column Excel has, column XFD; 0 from ColumnNumber also lands here.
-            if (column < 1 || column > 16384)
+            if (column < 1 || column > CellReference.MaxColumn)
             {
                 columns = Array.Empty<int>();
                 error = "\"" + token + "\" is not a column.";
@@ -166,7 +167,7 @@ public static class SplitInput
             column = column * 26 + (letter - 'A' + 1);
             position++;
             // Stopping above 16384 here keeps a long run of letters from overflowing int.
-            if (column > 16384)
+            if (column > CellReference.MaxColumn)
                 return 0;
         }
         return column;

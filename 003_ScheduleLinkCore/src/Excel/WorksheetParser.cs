@@ -68,7 +68,7 @@ namespace ScheduleLink.Core.Excel
                 implicitRow = Integer(XmlNames.Attr(row, "r")) ?? implicitRow + 1;
                 // Bounds match the sheet limit of 1,048,576 rows; a row number of 0, negative or
                 // above the limit stops the whole parse.
-                if (implicitRow < 1 || implicitRow > 1048576)
+                if (implicitRow < 1 || implicitRow > CellReference.MaxRow)
                 {
                     throw new InvalidDataException($"Row number {implicitRow} is out of range.");
                 }
@@ -224,7 +224,7 @@ namespace ScheduleLink.Core.Excel
                 .Select(col =>
                     new ColumnInfo(
                         Math.Max(1, Integer(XmlNames.Attr(col, "min")) ?? 1),
-                        Math.Min(16384, Integer(XmlNames.Attr(col, "max")) ?? Integer(XmlNames.Attr(col, "min")) ?? 1),
+                        Math.Min(CellReference.MaxColumn, Integer(XmlNames.Attr(col, "max")) ?? Integer(XmlNames.Attr(col, "min")) ?? 1),
                         Number(XmlNames.Attr(col, "width")),
                         XmlNames.BoolAttr(col, "hidden")))
                 .ToList();

@@ -126,7 +126,7 @@ namespace ScheduleLink.Core.Layout
         {
             // Excel's sheet limits are 1048576 rows and 16384 columns. Coordinates beyond them, or
             // below 1, have no cell, so they read as no border.
-            if (row < 1 || column < 1 || row > 1048576 || column > 16384)
+            if (row < 1 || column < 1 || row > CellReference.MaxRow || column > CellReference.MaxColumn)
                 return BorderWeight.None;
             return side(_sheet.StyleAt(row, column).Borders);
         }

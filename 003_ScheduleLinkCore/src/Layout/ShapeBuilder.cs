@@ -125,7 +125,7 @@ namespace ScheduleLink.Core.Layout
             var width = _sheet.ColumnEmu(column);
             // Walks columns from the first until the one holding the x, stopping at Excel's last
             // column, 16384.
-            while (emu >= start + width && column < 16384)
+            while (emu >= start + width && column < CellReference.MaxColumn)
             {
                 start += width;
                 column++;
@@ -153,7 +153,7 @@ namespace ScheduleLink.Core.Layout
             int row = 1;
             var height = _sheet.RowEmu(row);
             // Same walk over rows, capped at Excel's last row, 1048576.
-            while (emu >= start + height && row < 1048576)
+            while (emu >= start + height && row < CellReference.MaxRow)
             {
                 start += height;
                 row++;
