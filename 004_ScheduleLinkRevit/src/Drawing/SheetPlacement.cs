@@ -159,7 +159,7 @@ public static class SheetPlacement
         tx.Start();
         double topY = point.Y;
         // Paper inches become feet, the model unit; a 0.25 inch gap is about 0.0208 ft.
-        double gap = gapInches / 12.0;
+        double gap = gapInches / PaperGeometry.InchesPerFoot;
         ElementId type = null;
         foreach (ViewDrafting view in views)
         {

@@ -129,11 +129,11 @@ public sealed class TableDrawer
             ElementId typeId = _textTypes.For(nb.TextHeight, plan.FontName);
 
             // The note's top sits a line's height above its first baseline.
-            double top = nb.FirstBaselineY - 1.26 * nb.TextHeight;
+            double top = nb.FirstBaselineY - PaperGeometry.BoxTopAboveBaseline * nb.TextHeight;
 
             // The measured width gets a little slack, so a line the layout
             // measured does not wrap earlier in Revit.
-            double widthFeet = (nb.Width * 1.25 + 0.05) / 12.0;
+            double widthFeet = (nb.Width * PaperGeometry.TextBoxSlack + PaperGeometry.TextBoxPadInches) / PaperGeometry.InchesPerFoot;
             TextNote note = NoteTexts.Create(_doc, view, P(PaperGeometry.X(nb.X),
                 PaperGeometry.Y(top)), widthFeet, typeId, nb.Paragraphs, Problems);
             LinkStorage.Tag(note, linkId, nb.SourceCell);

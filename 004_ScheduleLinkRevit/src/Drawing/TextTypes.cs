@@ -80,7 +80,7 @@ public sealed class TextTypes
             _types.Select(t => t.Name).ToList());
         var type = (TextNoteType)source.Duplicate(name);
         Set(type, BuiltInParameter.TEXT_FONT, StyleNames.FontOrDefault(font));
-        Set(type, BuiltInParameter.TEXT_SIZE, heightInches / 12.0);
+        Set(type, BuiltInParameter.TEXT_SIZE, heightInches / PaperGeometry.InchesPerFoot);
         Set(type, BuiltInParameter.TEXT_WIDTH_SCALE, 1.0);
         Set(type, BuiltInParameter.TEXT_STYLE_BOLD, 0);
         Set(type, BuiltInParameter.TEXT_STYLE_ITALIC, 0);

@@ -173,7 +173,7 @@ public sealed class NotesService
             var overflow = new List<string>();
             // Revit lengths are in feet, so the width is converted from inches; for example, a
             // width of 6 inches becomes 0.5 feet.
-            TextNote note = NoteTexts.Create(_doc, view, point, request.Options.WidthInches / 12.0,
+            TextNote note = NoteTexts.Create(_doc, view, point, request.Options.WidthInches / PaperGeometry.InchesPerFoot,
                 type, plan.Paragraphs, overflow);
             // Each new link gets a new Guid and the fingerprint taken when the document was read,
             // which a later reload compares against.

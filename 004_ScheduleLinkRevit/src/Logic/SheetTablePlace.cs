@@ -66,11 +66,11 @@ public static class SheetTables
 
   /// <summary>A point offset from an origin, by paper inches</summary>
   public static (double X, double Y) Offset((double X, double Y) origin, double rightInches, double downInches)
-    => (origin.X + rightInches / 12.0, origin.Y - downInches / 12.0);
+    => (origin.X + rightInches / PaperGeometry.InchesPerFoot, origin.Y - downInches / PaperGeometry.InchesPerFoot);
 
   /// <summary>The origin one more table sits at, below an earlier one of a given height</summary>
   public static (double X, double Y) Below((double X, double Y) origin, double heightInches, double gapInches)
-    => (origin.X, origin.Y - (heightInches + gapInches) / 12.0);
+    => (origin.X, origin.Y - (heightInches + gapInches) / PaperGeometry.InchesPerFoot);
 
   /// <summary>
   /// What to measure from: a horizontal line outranks text, which outranks any

@@ -17,7 +17,7 @@ public sealed class TextTypeFacts
 
   public bool MatchesSchedule(double sizeInches, string? font = null)
     => string.Equals(Font, StyleNames.FontOrDefault(font), StringComparison.OrdinalIgnoreCase)
-    && Math.Abs(SizeFeet - sizeInches / 12.0) < StyleNames.SizeToleranceFeet
+    && Math.Abs(SizeFeet - sizeInches / PaperGeometry.InchesPerFoot) < StyleNames.SizeToleranceFeet
     && Math.Abs(WidthFactor - 1.0) < 1e-9
     && !Bold && !Italic && !Underline
     && TransparentBackground && !ShowBorder && Color == 0;
