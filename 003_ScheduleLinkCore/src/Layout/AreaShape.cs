@@ -101,7 +101,7 @@ namespace ScheduleLink.Core.Layout
             var bbox = Bounds(shape);
             var raw = new List<LayoutRect>();
             // Inside runs are taken only where they hold at both sides of a slice, so the gaps
-            // between them, which become the outside rectangles, never cut into the outline.
+            // between them, which become the outside rectangles, cover all of the outside.
             foreach (var (x0, x1, runs) in Strips(shape, conservativeInside: true))
             {
                 double top = bbox.Y;
