@@ -146,8 +146,7 @@ namespace ScheduleLink.Core.WriteBack
                         {
                             // An incomplete copy is not kept as a backup.
                             stream.Dispose();
-                            try { File.Delete(path); }
-                            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+                            SafeFileWriter.TryDelete(path);
                             throw;
                         }
                     }

@@ -293,7 +293,7 @@ namespace ScheduleLink.Core.WriteBack
             }
         }
 
-        private static void TryDelete(string path)
+        internal static void TryDelete(string path)
         {
             try
             {
